@@ -1,0 +1,7 @@
+namespace RalmeNex.Administration
+{
+    public interface IAdministrationIdResolver
+    {
+        string DetermineLocalId();
+    }
+}

@@ -1,0 +1,7 @@
+namespace RalmeNex {
+    class NamespaceDoc { }
+}
+
+namespace RalmeNex.Administration {
+    class NamespaceDoc { }
+}

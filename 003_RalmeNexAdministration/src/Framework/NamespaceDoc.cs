@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+namespace RalmeNex.Administration.Framework
+{
+    /// <exclude/>
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+namespace RalmeNex.Administration.Providers
+{
+    /// <exclude/>
+    internal class NamespaceDoc
+    {
+    }
+}

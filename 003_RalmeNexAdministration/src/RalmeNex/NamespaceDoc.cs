@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+namespace RalmeNex
+{
+    /// <exclude/>
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace RalmeNex
+{
+	/// <summary>
+	/// 
+	/// </summary>
+	public interface IIdResolver
+	{
+		/// <summary>
+		/// Returns the local identifier as a string.
+		/// </summary>
+		string DetermineLocalId();
+	}
+}

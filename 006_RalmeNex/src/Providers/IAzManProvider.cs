@@ -1,0 +1,17 @@
+namespace RalmeNex.Providers
+{
+    /// <summary>
+    /// Gives the application name and the NetSqlAzMan connection that authorization uses.
+    /// </summary>
+    public interface IAzManProvider
+    {
+        string ApplicationName
+        {
+            get;
+        }
+        NetSqlAzMan.NetSqlAzManConnection AzManConnection
+        {
+            get;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Web;
+
+namespace RalmeNex.Security.Permissions
+{
+    internal interface IBuiltInPermission
+    {
+        int GetTokenIndex();
+    }
+}

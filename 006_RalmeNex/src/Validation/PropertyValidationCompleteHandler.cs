@@ -1,0 +1,4 @@
+namespace RalmeNex.Validation
+{
+    public delegate void PropertyValidationCompleteHandler(object target, PropertyValidationEventArgs args);
+}

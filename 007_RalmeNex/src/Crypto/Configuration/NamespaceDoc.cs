@@ -1,0 +1,6 @@
+namespace RalmeNex.Crypto.Configuration
+{
+    class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace RalmeNex.Crypto.Dto
+{
+    class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace RalmeNex.Crypto
+{
+    /// <summary>
+    /// Empty internal type of the RalmeNex.Crypto namespace with no members.
+    /// </summary>
+    class NamespaceDoc {}
+}

@@ -1,0 +1,6 @@
+namespace RalmeNex.Crypto.Registrators {
+    
+    
+    class NamespaceDoc {
+    }
+}

@@ -1,0 +1,76 @@
+using System;
+using ServiceStack.ServiceHost;
+using ProtoBuf;
+using System.Runtime.Serialization.Json;
+using ServiceStack.ServiceInterface.ServiceModel;
+using RalmeNex.Rpc;
+using ServiceStack.ServiceInterface;
+using RalmeNex.Crypto;
+using RalmeNex.Web.Services.Common;
+
+namespace RalmeNex.CryptoV2.Dto
+{
+	#region EncryptedRequest
+
+	/// <summary>
+	/// This describes an encrypted request.
+	/// </summary>
+	[ProtoContract]
+	[Route("/encryptedrequestV2", "POST,GET")]
+	public class EncryptedRequest : ReturnableRequest<EncryptedResponse>
+	{
+		#region attributes
+
+		/// <summary>
+		/// ProtoBuf specific key.
+		/// </summary>
+		public static int ProtoBufKey { get { return 301; } }
+
+		#endregion
+
+		#region properties
+
+		/// <summary>
+		/// String that indicates the endpoint.
+		/// </summary>
+		[ProtoMember(1)]
+		public string Type { get; set; }
+
+		/// <summary>
+		/// Hash that ties to the a key pair on the host.
+		/// </summary>
+		[ProtoMember(2)]
+		public string PublicKeyHash { get; set; }
+
+		/// <summary>
+		/// Signature.
+		/// </summary>
+		[ProtoMember(3)]
+		public byte[] Signature { get; set; }
+
+		/// <summary>
+		/// Shared key.
+		/// </summary>
+		[ProtoMember(4)]
+		public byte[] SymKey { get; set; }
+
+		/// <summary>
+		/// The encrypted body.
+		/// </summary>
+		[ProtoMember(5)]
+		public byte[] EncryptedBody { get; set; }
+
+		#endregion
+
+		#region ctor
+
+		public EncryptedRequest()
+			: base()
+		{
+		}
+
+		#endregion
+	}
+
+	#endregion
+}

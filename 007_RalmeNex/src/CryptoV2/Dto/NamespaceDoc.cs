@@ -1,0 +1,6 @@
+namespace RalmeNex.CryptoV2.Dto
+{
+    class NamespaceDoc
+    {
+    }
+}

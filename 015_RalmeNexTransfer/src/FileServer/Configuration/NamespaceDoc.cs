@@ -1,0 +1,16 @@
+using System.Configuration;
+using RalmeNex.Resources.MessageHandler;
+using RalmeNex.Resources.ExepctionHandler;
+
+namespace RalmeNex.Transfer.FileServer.Configuration
+{
+    /// <summary>
+    /// Holds no configuration. It carries only a parameterless constructor.
+    /// </summary>
+    class NamespaceDoc
+    {
+        public NamespaceDoc()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using ServiceStack.ServiceHost;
+
+namespace RalmeNex.Web.Services.Common
+{
+    public class ReturnableRequest<T>
+        : AuditableRequest, IReturn<T>
+        where T : Response
+    {
+    }
+}
