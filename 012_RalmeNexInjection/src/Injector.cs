@@ -41,10 +41,7 @@ namespace RalmeNex.Injection
 		{
 			ScriptHost.UnderIIS = UnderIIS;
 			string uri = ScriptHost.Initialize(scriptPath, specifiedRefs, reinit, throwOnScriptCompilerErr, isolatedAppDomain);
-			if (isolatedAppDomain)
-				_proxy = (ScriptEngine)Activator.GetObject(typeof(ScriptEngine), uri);
-			else
-				_proxy = ScriptHost.Engine;
+			_proxy = ScriptHost.Engine;
 		}
 
 		public static AssemblyData[] GetAssemblyInfos()

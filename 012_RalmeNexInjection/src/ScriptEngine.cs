@@ -425,8 +425,6 @@ namespace RalmeNex.Injection
 			IpcChannel channel = new IpcChannel(string.Format("{0}-{1}", IPC_PORT_NAME, System.Guid.NewGuid().ToString()));
 				ChannelServices.RegisterChannel(channel, false);
 
-			RemotingConfiguration.RegisterWellKnownServiceType(typeof(ScriptEngine), URI, WellKnownObjectMode.Singleton);
-
             ObjRef oblRef = RemotingServices.Marshal(this, URI);
             return oblRef.URI;
 		}
