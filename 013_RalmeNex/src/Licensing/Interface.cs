@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace RalmeNex.Licensing
 {
-    public delegate void LockRenewedHandler(LockRecord record);
-    public delegate void LockTimedOutHandler(LockRecord record);
-
     #region ILicensable
     public interface ILicensable
     {
