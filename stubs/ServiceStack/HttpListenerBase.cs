@@ -115,7 +115,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
             _listener.Prefixes.Add(urlBase.EndsWith("/") ? urlBase : urlBase + "/");
             _listener.Start();
             var thread = new Thread(listen) { IsBackground = true, Name = GetType().Name };
-            thread.Start(_listener);
+            thread.Start(Tuple.Create(_listener, _pool));
         }
 
         public virtual void Stop()
@@ -138,7 +138,9 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         private void listen(object state)
         {
-            var listener = (HttpListener)state;
+            var started = (Tuple<HttpListener, SemaphoreSlim>)state;
+            HttpListener listener = started.Item1;
+            SemaphoreSlim pool = started.Item2;
             while (listener.IsListening)
             {
                 HttpListenerContext context;
@@ -152,7 +154,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
                         _log.Error("The listener failed to take a request.", ex);
                     break;
                 }
-                _pool.Wait();
+                pool.Wait();
                 ThreadPool.QueueUserWorkItem(c =>
                 {
                     try
@@ -161,7 +163,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
                     }
                     finally
                     {
-                        _pool.Release();
+                        pool.Release();
                     }
                 }, context);
             }
