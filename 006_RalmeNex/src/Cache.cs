@@ -517,7 +517,7 @@ namespace RalmeNex
 		private TimeSpan _checkInterval = new TimeSpan(0, 0, 10);
 		private TimeSpan _retryInterval = new TimeSpan(0, 1, 0);
 		private RalmeNex.Diagnostics.ThreadGlobalScopeOption _diagOption
-			= RalmeNex.Diagnostics.ThreadGlobalScopeOption.No;
+			= RalmeNex.Diagnostics.ThreadGlobalScopeOption.Off;
 		protected object SyncLock = new object();
 		private volatile bool _loading = false;
 		#endregion

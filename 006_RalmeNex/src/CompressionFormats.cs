@@ -1,6 +1,5 @@
 #region Using Directives
 
-using RalmeNex.Data;
 using RalmeNex.Validation;
 
 #endregion

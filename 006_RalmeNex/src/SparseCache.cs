@@ -175,7 +175,7 @@ namespace RalmeNex {
             try {
                 // The timing scope is disposed on every return or throw, so each Get is timed
                 // once. Marks record the load and store steps.
-                using (var perf = Timing.TimingScope.Create(string.Format("SparseCache({0}).Get(key{1})", Name, forceReload ? ", forceReload" : string.Empty))) {
+                using (var perf = Diagnostics.Timing.TimingScope.Create(string.Format("SparseCache({0}).Get(key{1})", Name, forceReload ? ", forceReload" : string.Empty))) {
                     var descr = OnGetKeyDescriptor(key);
                     CachedFacade<T> entry = null;
                     CachedItems.TryGetValue(key, out entry);

@@ -1,10 +1,6 @@
 #region Using Directives
 
 
-using CFSP = RalmeNex.Configuration.FrameworkSectionProvider;
-using CFM = RalmeNex.Configuration.FrameworkSectionProvider.ModeConstants;
-using CKN = RalmeNex.Configuration.FrameworkSectionProvider.KeyNames;
-using DMN = RalmeNex.Configuration.FrameworkSectionProvider.Domain.ModeXmlNode.NodeName;
 
 #endregion
 

@@ -1044,6 +1044,25 @@ namespace RalmeNex
 			smtp.Send(msg);
 		}
 
+		/// <summary>
+		/// Sends a messaging message by email from the sender to every recipient, with the
+		/// message's attachment files.
+		/// </summary>
+		public static void SendEmail(Messaging.Message message, Messaging.MessagingAddress sender, IEnumerable<Messaging.MessagingAddress> recipients)
+		{
+			using (MailMessage msg = new MailMessage())
+			{
+				msg.From = new MailAddress(sender.Address, sender.Name);
+				foreach (Messaging.MessagingAddress recipient in recipients)
+					msg.To.Add(new MailAddress(recipient.Address, recipient.Name));
+				msg.Subject = message.Subject;
+				msg.Body = message.Body;
+				foreach (string file in message.AttachmentNames)
+					msg.Attachments.Add(new Attachment(file));
+				SendEmail(msg);
+			}
+		}
+
 
 		/// <summary>
 		/// Generic helper to test for empty strings.

@@ -6,7 +6,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Globalization;
 using RalmeNex.Diagnostics.Timing;
-using Resources = RalmeNex.Resources.WELROZOData;
 
 namespace RalmeNex
 {

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Reflection;
 using System.ComponentModel;
 using RalmeNex.Diagnostics.Timing;
-using Resources = RalmeNex.Resources.WELROZOData;
 
 namespace RalmeNex
 {

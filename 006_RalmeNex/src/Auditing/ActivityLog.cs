@@ -3,10 +3,8 @@
 using System;
 using RalmeNex.Validation;
 using System.Xml.Serialization;
-using RalmeNex.Utilities;
+using static RalmeNex.Utilities;
 
-using RAI = RalmeNex.GlobalResources.RuleActionInstructions;
-using STP = RalmeNex.GlobalResources.ServiceTracingParameters;
 
 #endregion
 

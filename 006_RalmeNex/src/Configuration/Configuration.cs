@@ -9,7 +9,7 @@ namespace RalmeNex.Configuration
 {
     using Diagnostic = System.Diagnostics.Debug;
     using RalmeNex.Diagnostics.Timing;
-    using RalmeNex.Utilities;
+    using static RalmeNex.Utilities;
     using RalmeNex.Validation;
 
     /// <summary>

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using RalmeNex.Validation;
 using RalmeNex.Diagnostics.Timing;
-using RalmeNex.Logging.Tracing;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Configuration;

@@ -1,6 +1,5 @@
 using System.Configuration;
 using System.Text;
-using RalmeNex.Resources;
 
 namespace RalmeNex.Configuration
 {

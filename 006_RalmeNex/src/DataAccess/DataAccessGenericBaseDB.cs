@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using log4net;
 using RalmeNex.Auditing;
 using RalmeNex.Configuration;
-using RalmeNex.Design;
 using RalmeNex.Logic;
 using RalmeNex.Providers;
 

@@ -503,7 +503,7 @@ namespace RalmeNex.Messaging
 				{
 					key = reader.GetAttribute( "key" );
 					typeStr = reader.GetAttribute( "type" );
-					type = Type.GetType( typeStr );
+					type = System.Type.GetType( typeStr );
 
 					if( !IsSerializableType( type ) )
 						throw new SerializationException( string.Format( "The property {0} is of type {1} which is not serializable.", key, typeStr ) );

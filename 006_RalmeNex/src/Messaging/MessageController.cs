@@ -21,8 +21,6 @@ namespace RalmeNex.Messaging
 {
     #region Delegates
 
-    public delegate void DistributionFailureHandler(object sender, DistributionFailureEventArgs e);
-    public delegate void MessageControllerStatusHandler(object sender, MessageControllerStatusEventArgs e);
 
     #endregion
 

@@ -6,19 +6,6 @@ using log4net;
 
 namespace RalmeNex.Processors
 {
-	#region IProcessor<T>
-
-	public interface IProcessor<T, A> where A: ProcessingArgs
-	{
-		string Name { get; set; }
-		bool AllowNullTarget { get; set; }
-		bool Process(T target, A args);
-
-		event ProcessorStatusHandler ProcessorStatus;
-	}
-
-	#endregion
-
 	#region class ProcessorStatusEventArgs
 
 	[Serializable]
@@ -121,7 +108,7 @@ namespace RalmeNex.Processors
 		/// starting true.
 		/// </summary>
 		protected System.Transactions.TransactionScopeOption _TransactionScopeOption = new System.Transactions.TransactionScopeOption();
-		protected RalmeNex.Diagnostics.ThreadGlobalScopeOption _diagOption = RalmeNex.Diagnostics.ThreadGlobalScopeOption.kThreadScope;
+		protected RalmeNex.Diagnostics.ThreadGlobalScopeOption _diagOption = RalmeNex.Diagnostics.ThreadGlobalScopeOption.Normal;
 		#endregion protected class members decls... 
 
 		#region protected construction... 

@@ -8,7 +8,6 @@ using System.Web.Configuration;
 using System.Configuration.Provider;
 using NetSqlAzMan;
 using RalmeNex.Auditing;
-using RalmeNex.Datastore;
 using RalmeNex.Diagnostics;
 using RalmeNex.Diagnostics.Timing;
 using RalmeNex.GlobalResources;
@@ -26,7 +25,7 @@ namespace RalmeNex.Providers
         private static GroupsSection _config = null;
         private static WELROZOProviderCollection<GroupProvider> _providers = null;
         private static object _lock = new object();
-        private static ThreadGlobalScopeOption _tsOption = ThreadGlobalScopeOption.UniqueName;
+        private static ThreadGlobalScopeOption _tsOption = ThreadGlobalScopeOption.New;
         /// <summary>
         /// A single auditor shared by all calls. Static field initializers run before the static
         /// constructor body.

@@ -9,7 +9,7 @@ namespace RalmeNex.Providers
         {
             get;
         }
-        NetSqlAzMan.NetSqlAzManConnection AzManConnection
+        NetSqlAzManConnection AzManConnection
         {
             get;
         }

@@ -14,7 +14,7 @@ namespace RalmeNex.Providers
             get;
         }
 
-        NetSqlAzMan.NetSqlAzManConnection AzManConnection
+        NetSqlAzManConnection AzManConnection
         {
             get;
         }

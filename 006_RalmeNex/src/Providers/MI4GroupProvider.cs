@@ -36,7 +36,7 @@ namespace RalmeNex.Providers
             get { return _application; }
         }
         
-        public override RalmeNex.Security.AzManProvider.NetSqlAzManConnection AzManConnection
+        public override NetSqlAzManConnection AzManConnection
         {
             // Reading this property always throws.
             get { throw new Exception("The method or operation is not implemented."); } 

@@ -10,7 +10,6 @@ using System.Transactions;
 using RalmeNex.Security;
 using GlobalResources = RalmeNex.GlobalResources;
 using System.Data;
-using RalmeNex.Resources;
 using System.Web.Configuration;
 using System.Security.Principal;
 using RalmeNex.Security.Principal;

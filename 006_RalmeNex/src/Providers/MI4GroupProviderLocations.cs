@@ -33,7 +33,7 @@ namespace RalmeNex.Providers
       get { return _application; }
     }
 
-    public override NetSqlAzMan.NetSqlAzManConnection AzManConnection { get { throw new Exception("The method or operation is not implemented."); } }
+    public override NetSqlAzManConnection AzManConnection { get { throw new Exception("The method or operation is not implemented."); } }
 
     /// <summary>
     /// Ensures that the specified username is in the supplied group.

@@ -124,7 +124,7 @@ namespace RalmeNex.Providers
             e.Interrogate = false;
             e.Establish = false;
 
-            IAuditor<DbConnection> auditor = RalmeNex.Auditing.Auditor<DbConnection>.CreateAuditor();
+            IAuditor<DbConnection> auditor = RalmeNex.Providers.Auditor<DbConnection>.CreateAuditor();
 
             AuditInfo log = new AuditInfo(true, string.Empty, e.UserName, e.UserName, _appId.ToString(), "Security",
                 "Login:VerifyUser", string.Empty, e.IsAlternateUid ? e.AlternateUid : e.UserName, string.Empty,
@@ -789,7 +789,7 @@ namespace RalmeNex.Providers
         {
             // Make sure the provided connection was not null
             if (connection == null)
-                throw new ArgumentNullException("connection", GlobalResources.Resources.ERR_PROVIDER_DBCONNECTION_NOTSET);
+                throw new ArgumentNullException("connection", Resources.ERR_PROVIDER_DBCONNECTION_NOTSET);
 
             // Close the connection if open
             if (ConnectionState.Closed != connection.State)

@@ -6,7 +6,6 @@ using System.Data.Common;
 
 using RalmeNex.Configuration;
 
-using RalmeNex.GlobalResources.Exceptions;
 using RalmeNex.GlobalResources;
 using System.Collections.Specialized;
 using System.Transactions;

@@ -1,5 +1,4 @@
 using System;
-using NetSqlAzMan.Cache;
 using NetSqlAzMan.Interfaces;
 using NetSqlAzMan;
 

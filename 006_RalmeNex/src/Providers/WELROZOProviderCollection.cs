@@ -1,7 +1,6 @@
 using System;
 using log4net;
 using System.Configuration.Provider;
-using RalmeNex.Resources;
 
 namespace RalmeNex.Providers
 {

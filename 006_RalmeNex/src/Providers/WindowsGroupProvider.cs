@@ -10,7 +10,6 @@ using RalmeNex.Diagnostics;
 using RalmeNex.Diagnostics.Timing;
 using RalmeNex.Security;
 using RalmeNex.Security.Principal;
-using RalmeNex.Resources;
 using RalmeNex.GlobalResources;
 using NetSqlAzMan;
 using NetSqlAzMan.Interfaces;

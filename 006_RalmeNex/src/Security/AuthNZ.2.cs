@@ -7,7 +7,6 @@ using System.Web.Security;
 using RalmeNex.Diagnostics;
 using RalmeNex.Providers;
 using NetSqlAzMan;
-using NetSqlAzMan.Cache;
 using NetSqlAzMan.Interfaces;
 
 namespace RalmeNex.Security

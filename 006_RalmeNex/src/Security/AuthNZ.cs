@@ -7,7 +7,6 @@ using System.Web.Security;
 using RalmeNex.Diagnostics;
 using RalmeNex.Providers;
 using NetSqlAzMan;
-using NetSqlAzMan.Cache;
 using NetSqlAzMan.Interfaces;
 
 namespace RalmeNex.Security
@@ -190,12 +189,12 @@ namespace RalmeNex.Security
 
         private static List<GroupInfo> getGroupsForUserPrincipal(UserPrincipal usr) {
             List<GroupInfo> groups = new List<GroupInfo>();
-            PrincipalSearchResult<Principal> results = null;
+            PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> results = null;
             if (usr != null) {
                 results = usr.GetAuthorizationGroups();
             }
             if (results != null) {
-                foreach (Principal p in results) {
+                foreach (System.DirectoryServices.AccountManagement.Principal p in results) {
                     // Groups without a name are skipped. Every entry is created with the same
                     // false flag.
                     if (p.Name != null) groups.Add(new GroupInfo(p.Name, p.Description, false));

@@ -4,8 +4,6 @@ using System.Security.Principal;
 using RalmeNex.Security.Principal;
 using log4net;
 using RalmeNex.Diagnostics;
-using RalmeNex.Data;
-using RalmeNex.Utilities;
 namespace RalmeNex.Security
 {
     /// <summary>
@@ -108,7 +106,7 @@ namespace RalmeNex.Security
                 Log.DebugFormat("Injecting WELROZOGenericPrincipal for [{0}] type: [{1}]", key.Data.Name, key.Data.AuthenticationType);
             // The injected principal carries no roles and no group authorizations; its source
             // depends on the cookie check.
-            return new Security.Principal.WELROZOGenericPrincipal(key.Data, new List<String>().ToArray(), new List<GroupAuthorization>(), key.Data.AuthenticationType.Equals("cookie", StringComparison.OrdinalIgnoreCase) ? PrincipalSources.ExternalApp : PrincipalSources.ActiveDirectory);
+            return new Security.Principal.WELROZOGenericPrincipal(key.Data, new List<String>().ToArray(), new List<GroupAuthorization>(), key.Data.AuthenticationType.Equals("cookie", StringComparison.OrdinalIgnoreCase) ? PrincipalSources.Cookie : PrincipalSources.Windows);
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using RalmeNex.Configuration;
-using RalmeNex.Utilities;
+using static RalmeNex.Utilities;
 
 namespace RalmeNex.Configuration.Typed
 {

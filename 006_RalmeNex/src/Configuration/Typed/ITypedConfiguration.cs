@@ -3,11 +3,11 @@ using System.Configuration;
 namespace RalmeNex.Configuration.Typed
 {
     /// <summary>
-    /// A typed settings object that both reads from and writes back to a .NET configuration file.
+    /// A typed settings object that both reads from and writes back to a stored RalmeNex configuration.
     /// </summary>
     public interface ITypedConfiguration
     {
-        void LoadConfiguration(System.Configuration.Configuration config);
-        void UpdateConfiguration(System.Configuration.Configuration config);
+        void LoadConfiguration(RalmeNex.Configuration.Configuration config);
+        void UpdateConfiguration(RalmeNex.Configuration.Configuration config);
     }
 }

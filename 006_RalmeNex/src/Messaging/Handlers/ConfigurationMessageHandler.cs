@@ -4,7 +4,6 @@ using RalmeNex.Messaging.Messages;
 using RalmeNex.Configuration;
 using System.Collections.Generic;
 using RalmeNex.Logic;
-using RalmeNex.Resources;
 
 namespace RalmeNex.Messaging.Handlers
 {

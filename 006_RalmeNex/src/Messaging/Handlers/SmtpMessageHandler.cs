@@ -29,7 +29,7 @@ namespace RalmeNex.Messaging.Handlers
             DeliveryStatus result = new DeliveryStatus(MessagingProtocols.SMTP);
             try
             {
-                using (Timing.TimingScope timing = Timing.TimingScope.Create("SmtpMessageHandler.Deliver"))
+                using (Diagnostics.Timing.TimingScope timing = Diagnostics.Timing.TimingScope.Create("SmtpMessageHandler.Deliver"))
                 {
                     Utilities.SendEmail(message, sender, recipients);
                     timing.SetMark("Message sent");

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using RalmeNex.Messaging.MessageTypes.MessagingConfigMessages;
 
 namespace RalmeNex.Messaging.Messages
 {

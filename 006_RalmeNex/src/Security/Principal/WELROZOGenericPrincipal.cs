@@ -47,7 +47,7 @@ namespace RalmeNex.Security.Principal {
 
         public WELROZOGenericPrincipal(IIdentity identity, string[] roles, IEnumerable<GroupAuthorization> groupAuths, PrincipalSources source)
                 : base(identity, roles)  {
-            using (Timing.TimingScope.Create("WELROZOGenericPrincipal Creation")) {
+            using (Diagnostics.Timing.TimingScope.Create("WELROZOGenericPrincipal Creation")) {
                 // groupAuths may be empty but not null. With no groups, or no
                 // ServiceLocator.SecurityInfo, only group-level checks have data and every
                 // location-specific check returns false.
@@ -93,7 +93,7 @@ namespace RalmeNex.Security.Principal {
                         }
                     }
 
-                    int[] ids = _locationAuths.GetLocationIDs();
+                    int[] ids = _locationAuths.GetLocationIDs().ToArray();
                     Dictionary<int, int[]> accountsbylocation = _securityInfo.GetAccountIDsForLocations(ids);
                      // Back fill accounts by location into location authorization
                     SecurityAccess secacc = null;
