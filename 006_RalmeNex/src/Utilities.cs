@@ -114,7 +114,7 @@ namespace RalmeNex
 		/// <returns></returns>
 		public static string GetAssemblyName(this Assembly assembly)
 		{
-			string codeBase = Path.GetDirectoryName(assembly.CodeBase);
+			string codeBase = Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath);
 			string aName = Path.GetFileNameWithoutExtension(assembly.CodeBase);
 
 			Uri uri = new Uri(Path.Combine(codeBase, aName));
@@ -359,9 +359,9 @@ namespace RalmeNex
 				}
 				else
 				{
-					// CodeBase is a file: URI. Combining it with the relative path and reading
-					// Uri.LocalPath turns the result back into a local file system path.
-					string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+					// The folder comes from the CodeBase URI's local path. Combining it with the relative
+					// path and reading Uri.LocalPath gives a normalized local file system path.
+					string baseDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 					Uri uri = new Uri(Path.Combine(baseDir, path));
 					return uri.LocalPath;
 				}

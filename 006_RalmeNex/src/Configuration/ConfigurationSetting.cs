@@ -354,7 +354,7 @@ namespace RalmeNex.Configuration
             _attributes.Add(AttributeName.ApplicationCategory.ToString(), -1);
             _attributes.Add(AttributeName.Configuration.ToString(), -1);
             _attributes.Add(AttributeName.User.ToString(), string.Empty);
-            _attributes.Add(AttributeName.LocationID.ToString(), null);
+            _attributes.Add(AttributeName.LocationID.ToString(), (object)null);
         }
 
         public override string[] AttributeNames
