@@ -114,7 +114,7 @@ namespace RalmeNex
 		/// <returns></returns>
 		public static string GetAssemblyName(this Assembly assembly)
 		{
-			string codeBase = Path.GetDirectoryName(assembly.CodeBase);
+			string codeBase = Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath);
 			string aName = Path.GetFileNameWithoutExtension(assembly.CodeBase);
 
 			Uri uri = new Uri(Path.Combine(codeBase, aName));
@@ -359,9 +359,9 @@ namespace RalmeNex
 				}
 				else
 				{
-					// CodeBase is a file: URI. Combining it with the relative path and reading
-					// Uri.LocalPath turns the result back into a local file system path.
-					string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+					// The folder comes from the CodeBase URI's local path. Combining it with the relative
+					// path and reading Uri.LocalPath gives a normalized local file system path.
+					string baseDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 					Uri uri = new Uri(Path.Combine(baseDir, path));
 					return uri.LocalPath;
 				}
@@ -1042,6 +1042,25 @@ namespace RalmeNex
 			smtp.EnableSsl = result;
 			// The SmtpClient is never disposed, and sending throws on any failure.
 			smtp.Send(msg);
+		}
+
+		/// <summary>
+		/// Sends a messaging message by email from the sender to every recipient, with the
+		/// message's attachment files.
+		/// </summary>
+		public static void SendEmail(Messaging.Message message, Messaging.MessagingAddress sender, IEnumerable<Messaging.MessagingAddress> recipients)
+		{
+			using (MailMessage msg = new MailMessage())
+			{
+				msg.From = new MailAddress(sender.Address, sender.Name);
+				foreach (Messaging.MessagingAddress recipient in recipients)
+					msg.To.Add(new MailAddress(recipient.Address, recipient.Name));
+				msg.Subject = message.Subject;
+				msg.Body = message.Body;
+				foreach (string file in message.AttachmentNames)
+					msg.Attachments.Add(new Attachment(file));
+				SendEmail(msg);
+			}
 		}
 
 

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using RalmeNex.Validation;
 using RalmeNex.Diagnostics.Timing;
-using RalmeNex.Logging.Tracing;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Configuration;
@@ -355,7 +354,7 @@ namespace RalmeNex.Configuration
             _attributes.Add(AttributeName.ApplicationCategory.ToString(), -1);
             _attributes.Add(AttributeName.Configuration.ToString(), -1);
             _attributes.Add(AttributeName.User.ToString(), string.Empty);
-            _attributes.Add(AttributeName.LocationID.ToString(), null);
+            _attributes.Add(AttributeName.LocationID.ToString(), (object)null);
         }
 
         public override string[] AttributeNames
