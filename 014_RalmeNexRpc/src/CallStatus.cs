@@ -65,7 +65,8 @@ namespace RalmeNex.Rpc
 		}
 
 		[ProtoMember(1)]
-		public int Code { get; set; } = 0;
+		public int Code { get { return _code; } set { _code = value; base.ErrorCode = value.ToString(); } }
+		private int _code;
 
 		/// <summary>
 		/// Success needs both a zero Code and no entries in Errors.
