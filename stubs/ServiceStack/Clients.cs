@@ -187,6 +187,13 @@ namespace ServiceStack.ServiceClient.Web
     /// <summary>A client that speaks JSON (ServiceStack.Text).</summary>
     public class JsonServiceClient : ServiceClientBase
     {
+        static JsonServiceClient()
+        {
+            // v3 read every "__type" that it wrote (a subtype in a property of its base type);
+            // ServiceStack.Text 10 reads only the types of its whitelist.
+            JsConfig.AllowRuntimeType = type => true;
+        }
+
         public JsonServiceClient(string baseUri)
             : base(baseUri, "json")
         {

@@ -312,6 +312,8 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         public ContentTypes()
         {
+            // As the JSON client: v3 read every "__type", ServiceStack.Text 10 only whitelisted ones.
+            JsConfig.AllowRuntimeType = type => true;
             Register(Json, (context, dto, stream) => JsonSerializer.SerializeToStream(dto, dto.GetType(), stream),
                 (type, stream) => JsonSerializer.DeserializeFromStream(type, stream));
             Register(ProtoBuf, (context, dto, stream) => RuntimeTypeModel.Default.Serialize(stream, dto),
