@@ -81,7 +81,7 @@ namespace RalmeNex.Web.Services.Common
 
             auth = false;
             this.PermissionsRequired.ForEach(permission => {
-                auth |= (principal.CanPerformTask(permission));
+                auth |= (principal.CanPerformTask(permission, null));
             });
 
             return auth;

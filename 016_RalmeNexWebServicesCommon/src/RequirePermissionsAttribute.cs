@@ -79,7 +79,7 @@ namespace RalmeNex.Web.Services.Common
 
             auth = true;
             this.PermissionsRequired.ForEach(permission => {
-                auth &= (principal.CanPerformTask(permission));
+                auth &= (principal.CanPerformTask(permission, null));
             });
 
             return auth;
