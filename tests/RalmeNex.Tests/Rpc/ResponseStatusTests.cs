@@ -10,21 +10,24 @@ namespace RalmeNex.Tests.Rpc
 {
     public class ResponseStatusTests
     {
-        static ResponseStatusTests()
+        // The host's protobuf format is protobuf-net with CallStatus as subtype 400 of ResponseStatus,
+        // as the programs set up the default model (016 Utilities, 007 CryptoV2); a model of its own
+        // here leaves the default model open to the services' set-ups in the other tests.
+        private static readonly RuntimeTypeModel _model = protobufModel();
+
+        private static RuntimeTypeModel protobufModel()
         {
-            // As the programs set up protobuf (007 CryptoV2, 016 Utilities): CallStatus is subtype 400 of ResponseStatus.
-            MetaType status = RuntimeTypeModel.Default[typeof(ResponseStatus)];
-            if (status.GetSubtypes().Length == 0)
-                status.AddSubType(400, typeof(CallStatus));
+            RuntimeTypeModel model = TypeModel.Create();
+            model[typeof(ResponseStatus)].AddSubType(400, typeof(CallStatus));
+            return model;
         }
 
-        // The host's two body formats: protobuf-net's default model and ServiceStack.Text JSON.
         private static Response overProtobuf(Response response)
         {
             var stream = new MemoryStream();
-            RuntimeTypeModel.Default.Serialize(stream, response);
+            _model.Serialize(stream, response);
             stream.Position = 0;
-            return (Response)RuntimeTypeModel.Default.Deserialize(stream, null, typeof(Response));
+            return (Response)_model.Deserialize(stream, null, typeof(Response));
         }
 
         private static Response overJson(Response response)
