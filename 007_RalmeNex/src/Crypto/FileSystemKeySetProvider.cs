@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 using ServiceStack.Text;
+using ServiceStack;
 
 namespace RalmeNex.Crypto
 {
@@ -26,7 +27,7 @@ namespace RalmeNex.Crypto
             // whatever its original Kind.
             JsConfig<DateTime>.SerializeFn = time => new DateTime(time.Ticks, DateTimeKind.Local).ToString("o");
             JsConfig<DateTime?>.SerializeFn = time => time != null ? new DateTime(time.Value.Ticks, DateTimeKind.Local).ToString("o") : null;
-            JsConfig.DateHandler = JsonDateHandler.ISO8601;
+            JsConfig.DateHandler = DateHandler.ISO8601;
         }
 
         /// <summary>

@@ -26,6 +26,8 @@ namespace RalmeNex.Crypto
 
         private KeySet() { }
 
+        public KeySet(byte[] sharedSymKey) : this(sharedSymKey, null, null) { }
+
         public KeySet(byte[] sharedSymKey, RSA asymKey, IEnumerable<PeerCommunicationState> peerKeys)
         {
             _sharedSymKey = sharedSymKey;

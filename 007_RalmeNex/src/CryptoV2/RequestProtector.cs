@@ -6,6 +6,8 @@ using RalmeNex.CryptoV2.Dto;
 
 namespace RalmeNex.CryptoV2
 {
+    using ServiceLocator = RalmeNex.Crypto.ServiceLocator;
+
     /// <summary>
     /// Wraps RPC messages in a fresh symmetric key, encrypts that key for the recipient and signs
     /// the ciphertext, and unwraps and checks messages coming the other way.

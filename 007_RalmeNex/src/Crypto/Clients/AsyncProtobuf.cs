@@ -6,7 +6,7 @@ using RalmeNex.Crypto;
 using RalmeNex.CryptoV2;
 using RalmeNex.CryptoV2.Dto;
 using RalmeNex.Rpc;
-using RegistrationStates = RalmeNex.Crypto.RegistrationStates;
+using ServiceStack.Plugins.ProtoBuf;
 
 namespace RalmeNex.Crypto.Clients
 {
@@ -100,7 +100,7 @@ namespace RalmeNex.Crypto.Clients
                 RegistrationState = RegistrationStates.Failed;
                 return false;
             }
-                RegistrationResponse response = null;
+                CryptoV2.Dto.RegistrationResponse response = null;
 
                 // Once the await has returned without throwing, the task has run to completion, so
                 // these faulted and cancelled branches do not fire in practice.
@@ -186,7 +186,7 @@ namespace RalmeNex.Crypto.Clients
                     return false;
                 }
 
-                UnRegistrationResponse response = null;
+                CryptoV2.Dto.UnRegistrationResponse response = null;
 
                 if (_tcs.IsFaulted)
                 {
@@ -234,7 +234,7 @@ namespace RalmeNex.Crypto.Clients
                     RegistrationStates originalState = RegistrationState;
                     RegistrationState = RegistrationStates.Unregsitering;
                     
-                    var response = Post<UnRegistrationResponse>(request);
+                    var response = Post<CryptoV2.Dto.UnRegistrationResponse>(request);
 
                     flag = true;
                 }
@@ -248,6 +248,15 @@ namespace RalmeNex.Crypto.Clients
             }
 
             return flag;
+        }
+
+        /// <summary>
+        /// Registration exchanges the public keys: this registers once with the settings of the last
+        /// periodic registration.
+        /// </summary>
+        public Task<bool> RegisterAndExchangeKeys(string context)
+        {
+            return Register(context, _hostName, _registrationFrequency, _fileTransferFrequency);
         }
 
         /// <summary>

@@ -3,8 +3,6 @@ using System.Text;
 using System.Configuration;
 using System.Runtime.Serialization;
 using log4net;
-using RalmeNex.Core;
-using RalmeNex.Core.Configuration;
 
 namespace RalmeNex.Crypto.Configuration
 {
@@ -34,6 +32,11 @@ namespace RalmeNex.Crypto.Configuration
 
         public CryptoConfigurationElement()
         {
+        }
+
+        protected override ConfigurationPropertyCollection Properties
+        {
+            get { return _props; }
         }
 
         protected CryptoConfigurationElement(SerializationInfo info, StreamingContext context)

@@ -4,8 +4,6 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Security.Permissions;
 using log4net;
-using RalmeNex.Core;
-using RalmeNex.Core.Configuration;
 
 namespace RalmeNex.Crypto.Configuration
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Text;
 using System.Configuration;
-using RalmeNex.Core;
 using System.Runtime.Serialization;
 using RalmeNex.Configuration;
-using RalmeNex.Core.Configuration;
 
 namespace RalmeNex.Crypto.Configuration
 {

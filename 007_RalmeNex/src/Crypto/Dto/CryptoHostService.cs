@@ -7,6 +7,8 @@ using ServiceStack.ServiceInterface;
 
 namespace RalmeNex.Crypto.Dto
 {
+    using Utilities = RalmeNex.Web.Services.Common.Utilities;
+
     /// <summary>
     /// This service provides remote clients with necessary registration 
     /// and key management support, sort of part of a Key Management System

@@ -4,7 +4,6 @@ using ServiceStack.DataAnnotations;
 using ServiceStack.ServiceHost;
 using System.CodeDom;
 using ServiceStack.Common.Web;
-using RalmeNex.Core.Configuration;
 
 namespace RalmeNex.Crypto.Dto
 {

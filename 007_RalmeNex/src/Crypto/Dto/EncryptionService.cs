@@ -1,16 +1,16 @@
 using System;
 using ServiceStack.ServiceInterface;
 using log4net;
-using RalmeNex.Core.Configuration;
 using RalmeNex.Crypto.Configuration;
 using System.Configuration;
 using RalmeNex.Web.Services.Common;
-using RalmeNex.Crypto.Keys;
 using ProtoBuf.Meta;
 using System.Diagnostics;
 
 namespace RalmeNex.Crypto.Dto
 {
+    using Utilities = RalmeNex.Web.Services.Common.Utilities;
+
     public class EncryptionService : Service
     {
         private static ILog _log = LogManager.GetLogger(typeof(EncryptionService));

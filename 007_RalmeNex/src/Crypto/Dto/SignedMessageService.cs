@@ -3,6 +3,7 @@ using ServiceStack.ServiceInterface;
 using RalmeNex.Web.Services.Common;
 using ServiceStack.ServiceHost;
 using ServiceStack.Text;
+using ServiceStack;
 
 namespace RalmeNex.Crypto.Dto
 {

@@ -7,9 +7,13 @@ using RalmeNex.Injection;
 using RalmeNex.Rpc;
 using RalmeNex.Crypto;
 using RalmeNex.Web.Services.Common;
+using AuditableRequest = RalmeNex.Rpc.AuditableRequest;
+using Response = RalmeNex.Rpc.Response;
 
 namespace RalmeNex.CryptoV2.Dto
 {
+    using ServiceLocator = RalmeNex.Crypto.ServiceLocator;
+
     #region CryptoHostService
 
     public class CryptoHostService : Service

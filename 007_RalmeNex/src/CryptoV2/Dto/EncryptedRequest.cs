@@ -17,7 +17,7 @@ namespace RalmeNex.CryptoV2.Dto
 	/// </summary>
 	[ProtoContract]
 	[Route("/encryptedrequestV2", "POST,GET")]
-	public class EncryptedRequest : ReturnableRequest<EncryptedResponse>
+	public class EncryptedRequest : RalmeNex.Rpc.ReturnableRequest<EncryptedResponse>
 	{
 		#region attributes
 

@@ -2,10 +2,13 @@ using System;
 using System.Linq;
 using ServiceStack.ServiceHost;
 using ServiceStack.Text;
+using ServiceStack;
 using ServiceStack.ServiceInterface;
 using RalmeNex.Crypto;
 using RalmeNex.Web.Services.Common;
 using RalmeNex.Rpc;
+using Request = RalmeNex.Rpc.Request;
+using Response = RalmeNex.Rpc.Response;
 
 namespace RalmeNex.CryptoV2.Dto
 {

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using RalmeNex.Crypto;
+using RalmeNex.Crypto.Clients;
+using RalmeNex.Crypto.Registrators;
+using RalmeNex.Tests.Web;
+using RalmeNex.Web.Services.Common;
+using Xunit;
+using V2 = RalmeNex.CryptoV2.Dto;
+
+namespace RalmeNex.Tests.Crypto
+{
+    using ServiceLocator = RalmeNex.Crypto.ServiceLocator;
+
+    /// <summary>
+    /// The crypto services on 016's host, set up as the file listener (015) sets them up: the
+    /// protobuf model of the V1 and V2 services, and a crypto host per registration context whose
+    /// registrator comes from its configured type name ("*" admits everyone, "refused" nobody).
+    /// </summary>
+    public class CryptoHostFixture : IDisposable
+    {
+        public CryptoHostFixture()
+        {
+            RalmeNex.Crypto.Dto.CryptoHostService.SetupProtobufSerializers(false);
+            RalmeNex.Crypto.Dto.EncryptionService.SetupProtobufSerializers(false);
+            V2.CryptoHostService.SetupProtobufSerializers(false);
+            V2.EncryptionService.SetupProtobufSerializers(true);
+
+            Host = new CryptoHost(StaticCryptoProvider.GetRegistrationProvider(typeof(AlwaysTrueRegistrator).AssemblyQualifiedName));
+            ServiceLocator.AddCryptoHost("*", Host);
+            ServiceLocator.AddCryptoHost("refused", new CryptoHost(new RefusingRegistrator()));
+
+            BaseUrl = string.Format("http://127.0.0.1:{0}/", WebHostFixture.FreePort());
+            Listener = DynamicLongRunningAppHostHttpListener.Create("crypto", false, new[] { typeof(V2.CryptoHostService).Assembly });
+            Listener.Start(BaseUrl);
+        }
+
+        public CryptoHost Host { get; private set; }
+
+        public string BaseUrl { get; private set; }
+
+        public DynamicLongRunningAppHostHttpListener Listener { get; private set; }
+
+        public void Dispose()
+        {
+            Listener.Stop();
+        }
+
+        private class RefusingRegistrator : RegistratorBase
+        {
+            protected override bool OnRegister(RegistrationRequest registration, string source)
+            {
+                return false;
+            }
+        }
+    }
+
+    public class CryptoTests : IClassFixture<CryptoHostFixture>
+    {
+        private readonly CryptoHostFixture _fixture;
+
+        public CryptoTests(CryptoHostFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void ClientRegistersOverProtobufAndBothSidesKnowThePeer()
+        {
+            var events = new List<RegistrationEventArgs>();
+            EventHandler<RegistrationEventArgs> record = (sender, e) => events.Add(e);
+            _fixture.Host.RegisteredEvent += record;
+            _fixture.Host.UnRegisteredEvent += record;
+            try
+            {
+                var client = new AsyncProtobufCryptoClient(_fixture.BaseUrl);
+                bool registered = client.Register("atm-7", "atm7.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)).Result;
+
+                Assert.True(registered);
+                Assert.Equal(RegistrationStates.Registered, client.RegistrationState);
+                PeerCommunicationState server = ServiceLocator.KeySet.PeerKeys[ServiceLocator.KeySet.PublicKeyHash];
+                Assert.Equal(ServiceLocator.KeySet.PublicKeyXML, server.PublicKeyXML);
+                RegistrationEventArgs registration = Assert.Single(events);
+                Assert.True(registration.Registered);
+                Assert.Equal("atm-7", registration.RegistrationContext);
+                Assert.Equal("atm7.local", registration.PeerCommunicationState.HostName);
+                Assert.Equal("127.0.0.1", registration.PeerCommunicationState.IPAddress.ToString());
+                Assert.Equal(TimeSpan.FromMinutes(5), registration.PeerCommunicationState.RegistrationFrequency);
+
+                Assert.True(client.Unregister("atm-7").Result);
+                Assert.Equal(RegistrationStates.Unregsitered, client.RegistrationState);
+                Assert.False(events[1].Registered);
+                Assert.False(ServiceLocator.KeySet.PeerKeys.ContainsKey(ServiceLocator.KeySet.PublicKeyHash));
+            }
+            finally
+            {
+                _fixture.Host.RegisteredEvent -= record;
+                _fixture.Host.UnRegisteredEvent -= record;
+            }
+        }
+
+        [Fact]
+        public void RegistrationThatTheRegistratorRefusesFailsAtTheClient()
+        {
+            var client = new AsyncProtobufCryptoClient(_fixture.BaseUrl);
+
+            Assert.False(client.Register("refused", "atm8.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)).Result);
+            Assert.Equal(RegistrationStates.Failed, client.RegistrationState);
+        }
+
+        [Fact]
+        public void ProtectedRequestForARegisteredPeerDecryptsBackAndATamperedOneIsRefused()
+        {
+            // This process is its own peer: it registers its own public key.
+            _fixture.Host.Register(new RegistrationRequest("1.0")
+            {
+                RegistrationContext = "self",
+                PublicKeyXML = ServiceLocator.KeySet.PublicKeyXML,
+                RemoteIp = "127.0.0.1",
+            });
+            var request = new V2.Registration("2.1") { RegistrationContext = "atm-9", HostName = "atm9.local", PublicKeyHash = "abc", Context = "audit-ctx" };
+
+            V2.EncryptedRequest secured = RalmeNex.CryptoV2.RequestProtector.SecureRequest(request, ServiceLocator.KeySet.PublicKeyHash);
+            var back = (V2.Registration)RalmeNex.CryptoV2.RequestProtector.InterpretRequest(secured);
+
+            Assert.Equal(typeof(V2.Registration).AssemblyQualifiedName, secured.Type);
+            Assert.Equal(new[] { "atm-9", "atm9.local", "abc", "2.1", "audit-ctx", request.CallingContext.Id },
+                new[] { back.RegistrationContext, back.HostName, back.PublicKeyHash, back.Version, back.Context, back.CallingContext.Id });
+
+            secured.EncryptedBody[secured.EncryptedBody.Length / 2] ^= 0x01;
+            Assert.Null(RalmeNex.CryptoV2.RequestProtector.InterpretRequest(secured));
+
+            V2.EncryptedRequest unknownSender = RalmeNex.CryptoV2.RequestProtector.SecureRequest(request, ServiceLocator.KeySet.PublicKeyHash);
+            unknownSender.PublicKeyHash = "0000";
+            Assert.Null(RalmeNex.CryptoV2.RequestProtector.InterpretRequest(unknownSender));
+        }
+    }
+}
