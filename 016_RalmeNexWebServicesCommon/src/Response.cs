@@ -84,7 +84,10 @@ namespace RalmeNex.Web.Services.Common
 
         public void SetException(string errorCode, Exception exception)
         {
-            this.ResponseStatus.ErrorCode = errorCode;
+            if (this.ProcessStatus != null)
+                this.ProcessStatus.ErrorCode = errorCode;
+            else
+                this.ResponseStatus.ErrorCode = errorCode;
             this.ResponseStatus.Message = exception.Message;
         }
 

@@ -113,6 +113,19 @@ namespace RalmeNex.Tests.Web
         }
 
         [Fact]
+        public void ResponseKeepsTheErrorOfItsExceptionAcrossJson()
+        {
+            var response = new HolidaysResponse("r1");
+            response.SetException(new InvalidOperationException("boom"));
+
+            Assert.False(response.IsSuccessful);
+            var back = ServiceStack.Text.JsonSerializer.DeserializeFromString<HolidaysResponse>(ServiceStack.Text.JsonSerializer.SerializeToString(response));
+            Assert.Equal("-1", back.ResponseStatus.ErrorCode);
+            Assert.Equal("boom", back.ResponseStatus.Message);
+            Assert.False(back.IsSuccessful);
+        }
+
+        [Fact]
         public void ListenerPrefixesWithAWildcardHostGiveTheirPort()
         {
             Assert.Equal(8082, new RalmeNex.Web.Services.Common.Uri("http://+:8082/").Port);
