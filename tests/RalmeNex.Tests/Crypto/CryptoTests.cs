@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using RalmeNex.Crypto;
 using RalmeNex.Crypto.Clients;
 using RalmeNex.Crypto.Registrators;
@@ -65,7 +66,7 @@ namespace RalmeNex.Tests.Crypto
         }
 
         [Fact]
-        public void ClientRegistersOverProtobufAndBothSidesKnowThePeer()
+        public async Task ClientRegistersOverProtobufAndBothSidesKnowThePeer()
         {
             var events = new List<RegistrationEventArgs>();
             EventHandler<RegistrationEventArgs> record = (sender, e) => events.Add(e);
@@ -74,7 +75,7 @@ namespace RalmeNex.Tests.Crypto
             try
             {
                 var client = new AsyncProtobufCryptoClient(_fixture.BaseUrl);
-                bool registered = client.Register("atm-7", "atm7.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)).Result;
+                bool registered = await client.Register("atm-7", "atm7.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1));
 
                 Assert.True(registered);
                 Assert.Equal(RegistrationStates.Registered, client.RegistrationState);
@@ -87,7 +88,7 @@ namespace RalmeNex.Tests.Crypto
                 Assert.Equal("127.0.0.1", registration.PeerCommunicationState.IPAddress.ToString());
                 Assert.Equal(TimeSpan.FromMinutes(5), registration.PeerCommunicationState.RegistrationFrequency);
 
-                Assert.True(client.Unregister("atm-7").Result);
+                Assert.True(await client.Unregister("atm-7"));
                 Assert.Equal(RegistrationStates.Unregsitered, client.RegistrationState);
                 Assert.False(events[1].Registered);
                 Assert.False(ServiceLocator.KeySet.PeerKeys.ContainsKey(ServiceLocator.KeySet.PublicKeyHash));
@@ -100,11 +101,11 @@ namespace RalmeNex.Tests.Crypto
         }
 
         [Fact]
-        public void RegistrationThatTheRegistratorRefusesFailsAtTheClient()
+        public async Task RegistrationThatTheRegistratorRefusesFailsAtTheClient()
         {
             var client = new AsyncProtobufCryptoClient(_fixture.BaseUrl);
 
-            Assert.False(client.Register("refused", "atm8.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)).Result);
+            Assert.False(await client.Register("refused", "atm8.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)));
             Assert.Equal(RegistrationStates.Failed, client.RegistrationState);
         }
 
