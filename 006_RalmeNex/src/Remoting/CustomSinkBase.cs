@@ -86,10 +86,10 @@ namespace RalmeNex.Remoting
 
     /// <summary>
     /// Server sink provider for the remoting configuration: its customSinkType attribute names the
-    /// CustomSinkBase type to build, and the other attributes reach that sink, e.g.
+    /// CustomSinkBase type to build, and the attributes of its customData child reach that sink, e.g.
     /// &lt;provider type="RalmeNex.Remoting.CustomServerSinkProvider, RalmeNex.Core"
-    /// customSinkType="RalmeNex.Remoting.IPRestrictionServerSink, RalmeNex.Core"
-    /// AllowedIPAddresses="127.0.0.1" /&gt; placed before the formatter.
+    /// customSinkType="RalmeNex.Remoting.IPRestrictionServerSink, RalmeNex.Core"&gt;
+    /// &lt;customData AllowedIPAddresses="127.0.0.1" /&gt;&lt;/provider&gt; placed before the formatter.
     /// </summary>
     public class CustomServerSinkProvider : IServerChannelSinkProvider
     {
@@ -100,8 +100,13 @@ namespace RalmeNex.Remoting
         {
             foreach (DictionaryEntry entry in properties)
                 _data.Properties[entry.Key] = entry.Value;
-            foreach (object child in providerData)
+            foreach (SinkProviderData child in providerData)
+            {
                 _data.Children.Add(child);
+                if (child.Name == "customData")
+                    foreach (DictionaryEntry entry in child.Properties)
+                        _data.Properties[entry.Key] = entry.Value;
+            }
             string typeName = (string)properties["customSinkType"];
             if (string.IsNullOrEmpty(typeName))
                 throw new CustomSinkException("CustomServerSinkProvider requires a customSinkType attribute.");
