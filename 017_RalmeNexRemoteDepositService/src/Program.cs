@@ -150,8 +150,9 @@ namespace RalmeNex.RemoteDepositService
         private static Args a = null;
         static void Main(string[] args) {
             // This is false when the service control manager launches the process; the process
-            // then runs as a service and arguments are not parsed.
-            if (Environment.UserInteractive) {
+            // then runs as a service and arguments are not parsed. Under Mono it is always false:
+            // mono-service runs Main in an AppDomain of its own, a console run in the default one.
+            if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && AppDomain.CurrentDomain.IsDefaultAppDomain())) {
                 // Names the current step in the error message below.
                 string action = "processing arguments";
                 a = new Args(args);
