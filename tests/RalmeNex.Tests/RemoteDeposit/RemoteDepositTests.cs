@@ -141,7 +141,7 @@ namespace RalmeNex.Tests.RemoteDeposit
         /// <summary>The shipped config on the given port and allow-list, logging at debug level.</summary>
         private static string ShippedConfig(int port, string allowed)
         {
-            return File.ReadAllText(Path.Combine(Bin, "RemoteDepositFileServer.exe.config"))
+            return File.ReadAllText(Path.Combine(Bin, "..", "..", "App.config"))
                 .Replace("port=\"8001\"", "port=\"" + port + "\"")
                 .Replace("AllowedIPAddresses=\"127.0.0.1\"", "AllowedIPAddresses=\"" + allowed + "\"")
                 .Replace("<level value=\"INFO\" />", "<level value=\"DEBUG\" />");
