@@ -14,6 +14,7 @@ using ServiceStack.WebHost.Endpoints.Support;
 using RalmeNex.Crypto;
 using RalmeNex.Web.Services.Common;
 using RalmeNex.Rpc;
+using ServiceStack.Common;
 
 namespace RalmeNex.Administration
 {
@@ -163,7 +164,7 @@ namespace RalmeNex.Administration
             bool foundPushFile = false;
             bool foundCycleAdminHost = false;
             List<Assembly> manifestList = new List<Assembly>();
-            Type appendTofile = null;
+            const string appendTofile = "RalmeNex.Transfer.FileServer.Dto.AppendToFile";
             Type cycleHost = typeof(CycleAdministrationHost);
             Type agentComponent = typeof(IStatefulAgentComponent);
             List<Type> agentComponentTypes = new List<Type>();
@@ -171,7 +172,7 @@ namespace RalmeNex.Administration
             {
                 if(!manifestList.Contains(t.Assembly)) manifestList.Add(t.Assembly);
 
-                if (t.AssemblyQualifiedName.Equals(appendTofile.AssemblyQualifiedName, StringComparison.OrdinalIgnoreCase))
+                if (t.FullName.Equals(appendTofile, StringComparison.OrdinalIgnoreCase))
                 {
                     foundPushFile = true;
                 }
@@ -314,7 +315,7 @@ namespace RalmeNex.Administration
 
         public void InjectDependencies(Funq.Container container)
         {
-            AuditableRequest.AuditPath = _servicesAuditPath.FullName;
+            RalmeNex.Rpc.AuditableRequest.AuditPath = _servicesAuditPath.FullName;
         }
 
         public string ModulesSubdirectory

@@ -212,7 +212,7 @@ namespace RalmeNex.Administration.Providers
                 }
 
                 // build the predicate used to update the records
-                var expr = new PredicateExpression("PkgId", PredicateOperators.Equal, package.Id.ToString(), TypeOfData.Number);
+                var expr = new PredicateExpression("PkgId", PredicateOperators.EqualTo, package.Id.ToString(), TypeOfData.Numeric);
                 PredicateSet predicate = new PredicateSet(expr);
 
                 // if there are no actions, delete all existing ones
@@ -240,7 +240,7 @@ namespace RalmeNex.Administration.Providers
                     if (sb.Length > 0)
                     {
                         // Add the AND to the predicate
-                        predicate.And(new PredicateExpression("Id", PredicateOperators.NotIn, sb.ToString(), TypeOfData.Number));
+                        predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
 
                         using (DbCommand cmd = this.BuildDeletePackageActionsCmd(conn, predicate))
                         {
@@ -289,7 +289,7 @@ namespace RalmeNex.Administration.Providers
                         // rebuild the query
                         predicate.Clear();
                         predicate.First(expr);
-                        predicate.And(new PredicateExpression("Id", PredicateOperators.NotIn, sb.ToString(), TypeOfData.Number));
+                        predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
 
                         using (DbCommand cmd = this.BuildDeleteVariablesCmd(conn, predicate))
                         {
@@ -905,7 +905,7 @@ namespace RalmeNex.Administration.Providers
         {
             List<Variable> variables = new List<Variable>();
             // A null PKGID marks a variable as global, that is, not tied to any package.
-            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.Nul, null, TypeOfData.Number);
+            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.IsEmpty, null, TypeOfData.Numeric);
             PredicateSet predicate = new PredicateSet(expr);
 
             using (DbConnection conn = this.DataConnection)
@@ -999,7 +999,7 @@ namespace RalmeNex.Administration.Providers
         /// </summary>
         private void getActionStatuses(DbConnection conn, PackageDeployment deployment)
         {
-            PredicateExpression expr = new PredicateExpression("PKGDEPLOYMENTID", PredicateOperators.Equal, deployment.Id.ToString(), TypeOfData.Number);
+            PredicateExpression expr = new PredicateExpression("PKGDEPLOYMENTID", PredicateOperators.EqualTo, deployment.Id.ToString(), TypeOfData.Numeric);
             PredicateSet predicate = new PredicateSet(expr);
             using (DbCommand cmd = this.BuildGetPackageActionStatusesCmd(conn, predicate))
             {
@@ -1031,7 +1031,7 @@ namespace RalmeNex.Administration.Providers
         {
             List<Variable> variables = new List<Variable>();
             // The package id is passed as its decimal string, for example "12".
-            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.Equal, pkgId.ToString(), TypeOfData.String);
+            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.EqualTo, pkgId.ToString(), TypeOfData.AlphaNumeric);
             PredicateSet predicate = new PredicateSet(expr);
 
             using (DbCommand cmd = this.BuildGetVariablesCmd(conn, predicate))
@@ -1052,7 +1052,7 @@ namespace RalmeNex.Administration.Providers
         /// </summary>
         private void getPackageActions(DbConnection conn, Package pkg)
         {
-            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.Equal, pkg.Id.ToString(), TypeOfData.Number);
+            PredicateExpression expr = new PredicateExpression("PKGID", PredicateOperators.EqualTo, pkg.Id.ToString(), TypeOfData.Numeric);
             PredicateSet predicate = new PredicateSet(expr);
             StringBuilder idsList = new StringBuilder();
 
@@ -1085,7 +1085,7 @@ namespace RalmeNex.Administration.Providers
         {
             if (actions != null && actions.Count > 0 && !Utilities.IsNullOrEmpty(idsCommaSep))
             {
-                PredicateExpression expr = new PredicateExpression("PKGACTIONID", PredicateOperators.In, idsCommaSep, TypeOfData.Number);
+                PredicateExpression expr = new PredicateExpression("PKGACTIONID", PredicateOperators.IsOneOf, idsCommaSep, TypeOfData.Numeric);
                 PredicateSet predicate = new PredicateSet(expr);
 
                 using (DbCommand cmd = this.BuildGetPackageActionsInputsCmd(conn, predicate))
@@ -1269,7 +1269,7 @@ namespace RalmeNex.Administration.Providers
             FileInfo script = new FileInfo(scriptPath);
             string contents = script.OpenText().ReadToEnd();
 
-            using (DbConnection conn = ProvidersCommon.GetAdministrationConnection(null))
+            using (DbConnection conn = ProvidersCommon.GetAdministrationConnection((System.Collections.Specialized.NameValueCollection)null))
             {
                 conn.Open();
 
