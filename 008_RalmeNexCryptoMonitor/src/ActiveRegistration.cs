@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RalmeNex.Crypto.Runtime;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -1,5 +1,4 @@
 using System;
-using RalmeNex.Crypto.Runtime;
 
 namespace RalmeNex.Crypto.Monitor
 {

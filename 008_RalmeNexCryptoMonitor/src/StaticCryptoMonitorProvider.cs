@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using RalmeNex.Crypto.Configuration;
-using RalmeNex.Crypto.Runtime;
 using log4net;
 
 namespace RalmeNex.Crypto.Monitor
