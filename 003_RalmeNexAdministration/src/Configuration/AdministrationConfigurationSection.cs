@@ -55,6 +55,10 @@ namespace RalmeNex.Administration.Configuration
         }
         public AdministrationConfigurationSection() 
             : base() {}
+        protected override ConfigurationPropertyCollection Properties
+        {
+            get { return _props; }
+        }
         /// <summary>
         /// The base constructor runs with no serialization data; every property is restored by its
         /// setter.
