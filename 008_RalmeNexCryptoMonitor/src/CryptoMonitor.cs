@@ -511,7 +511,7 @@ namespace RalmeNex.Crypto.Monitor
                 lock (_persistLock)
                 {
                     var json = File.ReadAllText(resolvedFile);
-                    var list = JsonConvert.DeserializeObject<List<ActiveRegistration>>(json);
+                    var list = JsonConvert.DeserializeObject<List<ActiveRegistration>>(json, new IPAddressConverter());
 
                     _activeRegistrations.Clear();
 

@@ -42,6 +42,11 @@ namespace RalmeNex.Crypto.Monitor
                 RegistraionState == other.RegistraionState;
         }
 
+        public override int GetHashCode()
+        {
+            return (Context == null ? 0 : Context.ToLower().GetHashCode()) ^ RegistraionState.GetHashCode();
+        }
+
         public static bool operator ==(Registration reg1, Registration reg2)
         {
             // Checks for null through object, so it does not call this operator recursively.
