@@ -19,6 +19,7 @@ namespace RalmeNex.Tests.Administration
         [Fact]
         public void AdminServiceGivesItsInfoRunsAProcessAndTimesTheCalls()
         {
+            string dir = ConfigDomain.NewTempDir();
             string result = ConfigDomain.Run(ConfigDomain.AppSettings(), () =>
             {
                 string services = Path.Combine(ConfigDomain.Dir, "HostedServices");
@@ -51,7 +52,8 @@ namespace RalmeNex.Tests.Administration
                 {
                     host.Stop();
                 }
-            });
+            }, dir);
+            Directory.Delete(dir, true);
 
             Assert.Equal("True|True|HostedServices-backup,HostedServices-backup-20240101120000|{'files':[]}|True|3|out|err|False|File not found.|2|1", result);
         }
