@@ -4,6 +4,7 @@ namespace RalmeNex.Transfer.Clients
     using System.Threading.Tasks;
     using RalmeNex.Transfer.Chunky;
     using RalmeNex.Transfer.FileServerV2.Dto;
+    using FileMetadata = RalmeNex.Transfer.FileMetadata;
     using log4net;
     using Crypt = RalmeNex.CryptoV2;
     using RalmeNex.Rpc;

@@ -11,9 +11,7 @@ using ServiceStack.WebHost.Endpoints;
 
 using log4net;
 
-using RalmeNex.KeyStore;
 using RalmeNex.Configuration;
-using RalmeNex.State;
 using RalmeNex.Web.Services.Common;
 using RalmeNex.Web.Services.Common.Plugins;
 using RalmeNex.Rpc;
@@ -23,7 +21,6 @@ using RalmeNex.Crypto;
 using RalmeNex.Crypto.Monitor;
 using RalmeNex.Crypto.Dto;
 using RalmeNex.Crypto.Configuration;
-using RalmeNex.Configuration.Monitor;
 using RalmeNex.Text;
 using RalmeNex.Transfer.FileServer.Configuration;
 using RalmeNex.Transfer.FileServer.Dto;
@@ -137,7 +134,7 @@ namespace RalmeNex.Transfer.FileServer
                     CryptoHost cryptoHost = new CryptoHost(registrator);
 
                     // add it to the Crypto Host
-                    result = ServiceLocator.AddCryptoHost(el.Key, cryptoHost);
+                    result = RalmeNex.Crypto.ServiceLocator.AddCryptoHost(el.Key, cryptoHost);
 
                     if (!result)
                     {

@@ -11,7 +11,7 @@ namespace RalmeNex.IO.Compression
     /// An existing archive is opened in Update mode and keeps its entries. Otherwise a new archive
     /// is created.
     /// </summary>
-    public static void AddFiles(string archiveFile, IEnumerable<FileInfo> files)
+    public static void AddFiles(this string archiveFile, IEnumerable<FileInfo> files)
     {
       FileInfo file = new FileInfo(archiveFile);
 
@@ -52,7 +52,7 @@ namespace RalmeNex.IO.Compression
       }
     }
 
-    public static void AddFiles(string archiveFile, string directoryName, string fileMatch, bool includeSubdirectories)
+    public static void AddFiles(this string archiveFile, string directoryName, string fileMatch, bool includeSubdirectories)
     {
       FileInfo file = new FileInfo(archiveFile);
 

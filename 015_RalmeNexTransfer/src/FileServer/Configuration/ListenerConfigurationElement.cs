@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using System.Runtime.Serialization;
-using RalmeNex.Resources.MessageHandler;
-using RalmeNex.Resources.ExepctionHandler;
 
 namespace RalmeNex.Transfer.FileServer.Configuration
 {

@@ -1,7 +1,5 @@
 using System.Configuration;
 using System.Runtime.Serialization;
-using RalmeNex.Resources.MessageHandler;
-using RalmeNex.Resources.ExepctionHandler;
 
 namespace RalmeNex.Transfer.FileServer.Configuration
 {

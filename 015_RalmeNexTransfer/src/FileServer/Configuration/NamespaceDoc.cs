@@ -1,6 +1,4 @@
 using System.Configuration;
-using RalmeNex.Resources.MessageHandler;
-using RalmeNex.Resources.ExepctionHandler;
 
 namespace RalmeNex.Transfer.FileServer.Configuration
 {

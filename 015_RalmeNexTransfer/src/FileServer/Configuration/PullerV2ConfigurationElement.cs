@@ -2,8 +2,6 @@ using System;
 using System.Configuration;
 using System.Runtime.Serialization;
 using RalmeNex.FileHandler.Fileset.Configuration;
-using RalmeNex.Resources.MessageHandler;
-using RalmeNex.Resources.ExepctionHandler;
 
 namespace RalmeNex.Transfer.FileServer.Configuration
 {

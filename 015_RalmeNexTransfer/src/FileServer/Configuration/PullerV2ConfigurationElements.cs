@@ -1,7 +1,5 @@
 using System;
 using System.Configuration;
-using RalmeNex.Resources.MessageHandler;
-using RalmeNex.Resources.ExepctionHandler;
 
 namespace RalmeNex.Transfer.FileServer.Configuration
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Web;
 using System.Web.Configuration;
 using System.Configuration;
 
@@ -598,7 +597,7 @@ namespace RalmeNex.Transfer.FileServer.Dto
 
             try
             {
-                path = Utilities.GetPath(request);
+                path = Utilities.GetPath(request, null);
                 var dir         = new DirectoryInfo(path);
                 Directory.CreateDirectory(path);
                 response.Path = path;

@@ -22,7 +22,7 @@ namespace RalmeNex.Transfer.FileServer.Dto
         /// <summary>
         /// Files found.  Extraneous .READY files are filtered out.
         /// </summary>
-        public List<FileMetadata> Files { get; set; }
+        public List<RalmeNex.Transfer.FileMetadata> Files { get; set; }
 
     } // end class GetFileListResponse
 }

@@ -18,10 +18,12 @@ using ServiceStack.ServiceInterface;
 using RalmeNex.Transfer.FileServer.Dto;
 using System.Diagnostics;
 using RalmeNex.Rpc;
-using Utilities = RalmeNex.Web.Services.Common.Utilities;
+using RalmeNex.Web.Services.Common.Logging;
 
 namespace RalmeNex.Transfer.FileServerV2.Dto
 {
+    using Utilities = RalmeNex.Web.Services.Common.Utilities;
+
     public class FileServerService : Service
     {
         private static readonly ILog _log;
@@ -794,7 +796,7 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                     }
                 }
 
-                var authenticableType = RuntimeTypeModel.Default[typeof(AuditableRequest)];
+                var authenticableType = RuntimeTypeModel.Default[typeof(RalmeNex.Rpc.AuditableRequest)];
                 Utilities.TryAddSubType(authenticableType, TransferContextRequest.ProtoBufKey, typeof(TransferContextRequest));
                 if (_log.IsDebugEnabled)
                 {

@@ -107,18 +107,18 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
             // Metadata is always built here, even when both the file and the checksum are null, so
             // a response made through any constructor carries a FileMetadata object rather than
             // null.
-            Metadata = new FileMetadata(fi, checksum);
+            Metadata = new RalmeNex.Transfer.FileMetadata(fi, checksum);
         }
 
         [ProtoBuf.ProtoMember(1)]
-        public FileMetadata Metadata { get; set; }
+        public RalmeNex.Transfer.FileMetadata Metadata { get; set; }
 
         /// <summary>
         /// Replaces Metadata with a new object rather than changing the existing one, so any
         /// reference taken earlier keeps its old values.
         /// </summary>
         public void SetMetadata(FileInfo fi, string checksum)
-            => Metadata = new FileMetadata(fi, checksum);
+            => Metadata = new RalmeNex.Transfer.FileMetadata(fi, checksum);
     }
 
     [ProtoBuf.ProtoContract]

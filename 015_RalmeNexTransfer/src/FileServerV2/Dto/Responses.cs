@@ -127,6 +127,6 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
         /// either as null.
         /// </summary>
         [ProtoMember(1)]
-        public List<FileMetadata> Files { get; set; }
+        public List<RalmeNex.Transfer.FileMetadata> Files { get; set; }
     }
 }
