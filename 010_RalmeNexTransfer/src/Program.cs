@@ -34,8 +34,9 @@ namespace RalmeNex.Transfer
         static void Main(string[] args)
         {
             // Under the Service Control Manager there is no interactive user, so the process runs
-            // as the service itself and ignores any console arguments.
-            if (!Environment.UserInteractive)
+            // as the service itself and ignores any console arguments. Under Mono UserInteractive is
+            // always false: mono-service runs Main in an AppDomain of its own, a console run in the default one.
+            if (!Environment.UserInteractive && !(Type.GetType("Mono.Runtime") != null && AppDomain.CurrentDomain.IsDefaultAppDomain()))
             {
                 ServiceBase.Run(new ServiceBase[] { new FileServerService() });
             }
