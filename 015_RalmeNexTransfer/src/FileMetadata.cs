@@ -26,16 +26,22 @@ namespace RalmeNex.Transfer
         }
 
         /// <summary>
-        /// A null FileInfo gives metadata that only carries the checksum.
+        /// A null FileInfo gives metadata that only carries the checksum. The FileInfo is refreshed
+        /// first, as the file may have been written since it was made; a file that does not exist
+        /// has no size.
         /// </summary>
         public FileMetadata(FileInfo fi, String checksum)
         {
             if (fi != null)
             {
+                fi.Refresh();
                 Name = fi.Name;
                 Path = fi.FullName;
-                Size = fi.Length;
-                LastWriteTime = fi.LastWriteTime;
+                if (fi.Exists)
+                {
+                    Size = fi.Length;
+                    LastWriteTime = fi.LastWriteTime;
+                }
             }
             Checksum = checksum;
         }

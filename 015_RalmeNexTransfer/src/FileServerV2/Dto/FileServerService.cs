@@ -519,7 +519,7 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                     contextConfig = _listenerConfig.Contexts.GetDefaultContext();
                 }
 
-                path = RalmeNex.Transfer.FileServer.Utilities.GetPath(request, request.Context, contextConfig.TransferTemporaryFolder);
+                path = RalmeNex.Transfer.FileServer.Utilities.GetPath(request, request.TransferContext.Context, contextConfig.TransferTemporaryFolder);
 
                 var directoryInfo = new DirectoryInfo(path);
                 Directory.CreateDirectory(path);
