@@ -120,6 +120,23 @@ namespace RalmeNex.Tests.Transfer
         }
 
         [Fact]
+        public void V2ZipsAFolderThatUnzipsElsewhere()
+        {
+            RunInHost(() => WithHost((url, dir) =>
+            {
+                byte[] bytes = WriteFile(Path.Combine(dir, "out", "sub", "z.bin"), 1000);
+                var client = new ProtoBufServiceClient(url);
+                var context = new TransferContext { Context = "*" };
+                string archive = Path.Combine(dir, "out.zip");
+
+                Assert.True(client.Post(new V2.Zip { FileName = archive, Directories = new[] { Path.Combine(dir, "out") }, IncludeSubdirectories = true, TransferContext = context }).IsSuccessful);
+                V2.UnzipResponse unzipped = client.Post(new V2.Unzip { ArchivePath = archive, ExtractionPath = Path.Combine(dir, "back"), TransferContext = context });
+                Assert.True(unzipped.IsSuccessful, unzipped.ProcessStatus.Message);
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dir, "back", "out", "sub", "z.bin")));
+            }));
+        }
+
+        [Fact]
         public void RegisteredClientPushesAFileThroughEncryptedRequests()
         {
             RunInHost(() => WithHost((url, dir) =>

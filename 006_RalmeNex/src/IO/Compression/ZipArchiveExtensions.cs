@@ -90,14 +90,14 @@ namespace RalmeNex.IO.Compression
     }
 
     /// <summary>
-    /// Case-insensitive match. With "C:\Out" and "C:\Out\a\b.txt" the result is "\a\b.txt". A file
+    /// Case-insensitive match. With "C:\Out" and "C:\Out\a\b.txt" the result is "a\b.txt". A file
     /// that does not match returns only its name.
     /// </summary>
     public static string GetRelativeEntryName(string entryNamesRelativeTo, FileInfo file)
     {
       if (file.FullName.ToLower().Contains(entryNamesRelativeTo.ToLower()))
       {
-        return file.FullName.Substring(entryNamesRelativeTo.Length);
+        return file.FullName.Substring(entryNamesRelativeTo.Length).TrimStart('\\', '/');
       }
       else
         return file.Name;

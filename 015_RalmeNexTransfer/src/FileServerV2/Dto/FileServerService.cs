@@ -399,7 +399,7 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
         [ServiceStack.ServiceInterface.ClientCanSwapTemplates]
         public object Post(Unzip request)
         {
-            var response = RalmeNex.Rpc.Response.Start<ZipResponse>(request, ZipResponse.Create);
+            var response = RalmeNex.Rpc.Response.Start<UnzipResponse>(request, context => new UnzipResponse());
             string archivePath = string.Empty;
             string extractionPath = string.Empty;
             try
@@ -787,6 +787,10 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                 Utilities.TryAddSubType(requestType, TransferComplete.ProtoBufKey, typeof(TransferComplete));
                 Utilities.TryAddSubType(requestType, DirectoryListing.ProtoBufKey, typeof(DirectoryListing));                
                 Utilities.TryAddSubType(requestType, GetFileSet.ProtoBufKey, typeof(GetFileSet));
+                Utilities.TryAddSubType(requestType, Zip.ProtoBufKey, typeof(Zip));
+                Utilities.TryAddSubType(requestType, Unzip.ProtoBufKey, typeof(Unzip));
+                Utilities.TryAddSubType(requestType, ClearDirectory.ProtoBufKey, typeof(ClearDirectory));
+                Utilities.TryAddSubType(requestType, EnsurePathExists.ProtoBufKey, typeof(EnsurePathExists));
                 if (_log.IsDebugEnabled)
                 {
                     _log.DebugFormat("Request [{0}]", requestType.Type.Name);
@@ -818,6 +822,10 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                 Utilities.TryAddSubType(responseType, TransferCompleteResponse.ProtoBufKey, typeof(TransferCompleteResponse));
                 Utilities.TryAddSubType(responseType, DirectoryListingResponse.ProtoBufKey, typeof(DirectoryListingResponse));
                 Utilities.TryAddSubType(responseType, GetFileSetResponse.ProtoBufKey, typeof(GetFileSetResponse));
+                Utilities.TryAddSubType(responseType, ZipResponse.ProtoBufKey, typeof(ZipResponse));
+                Utilities.TryAddSubType(responseType, UnzipResponse.ProtoBufKey, typeof(UnzipResponse));
+                Utilities.TryAddSubType(responseType, ClearDirectoryResponse.ProtoBufKey, typeof(ClearDirectoryResponse));
+                Utilities.TryAddSubType(responseType, EnsurePathExistsResponse.ProtoBufKey, typeof(EnsurePathExistsResponse));
                 if (_log.IsDebugEnabled)
                 {
                     _log.DebugFormat("Response [{0}]", responseType.Type.Name);
