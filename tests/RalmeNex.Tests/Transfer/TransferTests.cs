@@ -14,7 +14,6 @@ using RalmeNex.Transfer.FileServer.Configuration;
 using ServiceStack.Plugins.ProtoBuf;
 using Xunit;
 using ChunkStates = RalmeNex.Transfer.FileServer.Dto.ChunkStates;
-using V1 = RalmeNex.Transfer.FileServer.Dto;
 using V2 = RalmeNex.Transfer.FileServerV2.Dto;
 
 namespace RalmeNex.Tests.Transfer
