@@ -1,5 +1,6 @@
 // Stand-in for NetSqlAzMan's SqlAzManStorage (a SQL Server authorization store). The store is kept
-// in a local XML file named by the connection string ("Data Source=<file>", or the path alone):
+// in a local XML file named by the connection string ("Data Source=<file>", or the path alone; a
+// relative path is taken from the program's folder):
 //   <storage>
 //     <store name="S" description="...">
 //       <storeGroup name="Admins" description="..." sid="(optional; the name by default)">
@@ -17,6 +18,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Xml.Linq;
@@ -39,7 +41,7 @@ namespace NetSqlAzMan
                 builder.TryGetValue("Data Source", out file);
             }
             catch (ArgumentException) { }
-            _file = file as string ?? connectionString;
+            _file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file as string ?? connectionString);
             Load();
         }
 
