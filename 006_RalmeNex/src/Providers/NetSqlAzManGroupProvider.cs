@@ -152,6 +152,7 @@ namespace RalmeNex.Providers
         /// <summary>
         /// The principal's groups are the user's groups; its roles are the Role items of the
         /// application that one of those groups is allowed (not denied).
+        /// A user whom the store lists in none of its groups is unknown: no principal.
         /// </summary>
         internal override IJSDPrincipal GetPrincipalInternal(IIdentity identity)
         {
@@ -164,6 +165,8 @@ namespace RalmeNex.Providers
             using (TimingScope tscope = TimingScope.Create("NetSqlAzManGroupProvider GetPrincipal"))
             {
                 GroupInfo[] groups = GetGroupsForUser(identity.Name);
+                if (groups.Length == 0)
+                    return null;
                 foreach (GroupInfo g in groups)
                     groupauths.Add(new GroupAuthorization(g, null));
                 tscope.SetMark("Group Authorizations loaded");
