@@ -206,7 +206,7 @@ namespace RalmeNex.Transfer.FileServer
             // GetFullPath collapses ".." segments, so "..\x" is judged by where it actually lands.
             // If relativePath is rooted, Combine returns it unchanged, and the check below rejects
             // it.
-            var fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
+            var fullPath = Path.GetFullPath(Path.Combine(root, relativePath ?? string.Empty));
             var trimmed = fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // The exact root is allowed, for example for an empty subdirectory. Anything else must
             // begin with root plus a separator, so with root "C:\data" the path "C:\data2\f" is
