@@ -25,19 +25,19 @@ namespace RalmeNex.Tests.Transfer
     /// </summary>
     public class TransferTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
-        private static void RunInHost(CrossAppDomainDelegate step)
+        internal static void RunInHost(CrossAppDomainDelegate step, Func<string, string, string> edit = null)
         {
             string dir = ConfigDomain.NewTempDir();
             string config = File.ReadAllText(Path.Combine(Root, "010_RalmeNexTransfer", "App.config"))
                 .Replace("http://127.0.0.1:8001/", string.Format("http://127.0.0.1:{0}/", WebHostFixture.FreePort()))
                 .Replace("sourceFolder=\"PushedFiles\"", "sourceFolder=\"" + Path.Combine(dir, "in") + "\"");
-            ConfigDomain.Run(config, step, dir);
+            ConfigDomain.Run(edit == null ? config : edit(config, dir), step, dir);
         }
 
         /// <summary>Inside the step's domain: starts the listener, runs the test with its URL and folder, stops it.</summary>
-        private static void WithHost(Action<string, string> test)
+        internal static void WithHost(Action<string, string> test)
         {
             ListenerV2ConfigurationElement config = FileServerV2ConfigurationSection.GetSection().FileServerConfig.ListenerConfiguration;
             FileListenerAppHost host = FileListenerAppHost.Create(config);
