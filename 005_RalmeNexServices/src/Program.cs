@@ -40,8 +40,9 @@ namespace RalmeNex.Services {
 		static void Main(string[] args) {
 
 			// UserInteractive is false only when the service control manager starts the process;
-			// every console mode runs in this branch.
-			if (Environment.UserInteractive) {
+			// every console mode runs in this branch. Under Mono it is always false: mono-service
+			// runs Main in an AppDomain of its own, a console run in the default one.
+			if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && AppDomain.CurrentDomain.IsDefaultAppDomain())) {
 				// started from console or other
 				string processCode = "processing arguments";
 
