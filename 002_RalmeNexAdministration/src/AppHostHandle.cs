@@ -330,7 +330,7 @@ namespace RalmeNex.Administration
 
         public string RootSubdirectory
         {
-            get { throw new NotImplementedException(); }
+            get { return string.Empty; }
         }
 
         public static string ReplacePathTokens(string value)

@@ -33,6 +33,7 @@ namespace RalmeNex.Administration
                     var stderr = new StringBuilder();
                     using (var p = new Process())
                     {
+                        bool started = false;
                         try
                         {
                             p.StartInfo = new ProcessStartInfo(file, args);
@@ -63,7 +64,7 @@ namespace RalmeNex.Administration
                                 }
                             };
 
-                            p.Start();
+                            started = p.Start();
 
                             // these two calls MUST happen after Start() (See docs for BeginOutputReadLine)
                             p.BeginOutputReadLine();
@@ -80,8 +81,12 @@ namespace RalmeNex.Administration
                         }
                         finally
                         {
-                            result.StdErrClosed = errorWaitHandle.WaitOne(streamTimeoutMs);
-                            result.StdOutClosed = outputWaitHandle.WaitOne(streamTimeoutMs);
+                            // A process that failed to start has no streams to wait for.
+                            if (started)
+                            {
+                                result.StdErrClosed = errorWaitHandle.WaitOne(streamTimeoutMs);
+                                result.StdOutClosed = outputWaitHandle.WaitOne(streamTimeoutMs);
+                            }
                         }
                     }
 
