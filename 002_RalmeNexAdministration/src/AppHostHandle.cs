@@ -239,8 +239,13 @@ namespace RalmeNex.Administration
                             _iocContainer.Register(localIdResolverType, _localIdResolver);
                         }
                     }
-                    _log.DebugFormat("Starting heartbeat timer on [{0}] frequency.", _section.HeartbeatFrequency);
-                    _heartbeatTimer.Change(TimeSpan.FromSeconds(10), _section.HeartbeatFrequency);
+                    // Armed only when enabled: a zero frequency would still send one heartbeat, a
+                    // negative one fails the start, and no masterUrl leaves nothing to post to.
+                    if (_section.HeartbeatFrequency > TimeSpan.Zero && !_section.MasterUrl.IsNullOrEmpty())
+                    {
+                        _log.DebugFormat("Starting heartbeat timer on [{0}] frequency.", _section.HeartbeatFrequency);
+                        _heartbeatTimer.Change(TimeSpan.FromSeconds(10), _section.HeartbeatFrequency);
+                    }
                 }
 
                 if (_log.IsDebugEnabled)
