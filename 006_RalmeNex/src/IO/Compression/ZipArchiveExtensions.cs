@@ -11,7 +11,7 @@ namespace RalmeNex.IO.Compression
     /// An existing archive is opened in Update mode and keeps its entries. Otherwise a new archive
     /// is created.
     /// </summary>
-    public static void AddFiles(string archiveFile, IEnumerable<FileInfo> files)
+    public static void AddFiles(this string archiveFile, IEnumerable<FileInfo> files)
     {
       FileInfo file = new FileInfo(archiveFile);
 
@@ -52,7 +52,7 @@ namespace RalmeNex.IO.Compression
       }
     }
 
-    public static void AddFiles(string archiveFile, string directoryName, string fileMatch, bool includeSubdirectories)
+    public static void AddFiles(this string archiveFile, string directoryName, string fileMatch, bool includeSubdirectories)
     {
       FileInfo file = new FileInfo(archiveFile);
 
@@ -90,14 +90,14 @@ namespace RalmeNex.IO.Compression
     }
 
     /// <summary>
-    /// Case-insensitive match. With "C:\Out" and "C:\Out\a\b.txt" the result is "\a\b.txt". A file
+    /// Case-insensitive match. With "C:\Out" and "C:\Out\a\b.txt" the result is "a\b.txt". A file
     /// that does not match returns only its name.
     /// </summary>
     public static string GetRelativeEntryName(string entryNamesRelativeTo, FileInfo file)
     {
       if (file.FullName.ToLower().Contains(entryNamesRelativeTo.ToLower()))
       {
-        return file.FullName.Substring(entryNamesRelativeTo.Length);
+        return file.FullName.Substring(entryNamesRelativeTo.Length).TrimStart('\\', '/');
       }
       else
         return file.Name;
