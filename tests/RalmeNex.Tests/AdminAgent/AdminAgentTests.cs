@@ -172,8 +172,8 @@ namespace RalmeNex.Tests.AdminAgent
         {
             string services = Services("00:00:30", "");
             string exe = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(services), "Service")).FullName;
-            foreach (string file in new[] { "RalmeNex.AdministrationService.exe", "RalmeNex.AdministrationService.exe.config" })
-                File.Copy(Path.Combine(Build, "Service", file), Path.Combine(exe, file));
+            File.Copy(Path.Combine(Build, "Service", "RalmeNex.AdministrationService.exe"), Path.Combine(exe, "RalmeNex.AdministrationService.exe"));
+            File.Copy(Path.Combine(Build, "..", "..", "App.config"), Path.Combine(exe, "RalmeNex.AdministrationService.exe.config"));
 
             var start = new ProcessStartInfo("mono", "RalmeNex.AdministrationService.exe -p")
             {
@@ -203,11 +203,12 @@ namespace RalmeNex.Tests.AdminAgent
             Assert.Equal("http://master.example:9346/", section.Attributes["masterUrl"].Value);
             Assert.Equal("Administration Agent Services", section.Attributes["name"].Value);
             Assert.Equal("00:02:00", section.Attributes["heartbeatFrequency"].Value);
+            Directory.Delete(Path.GetDirectoryName(services), true);
         }
 
         /// <summary>
-        /// A copy of the build's HostedServices folder (with its sibling patches folder) whose
-        /// administration.config listens on a free loopback port, with the given heartbeat.
+        /// A copy of the build's HostedServices folder (with its sibling patches folder) with the shipped
+        /// administration.config on a free loopback port and the given heartbeat.
         /// </summary>
         private static string Services(string heartbeatFrequency, string masterUrl)
         {
@@ -216,8 +217,7 @@ namespace RalmeNex.Tests.AdminAgent
             Directory.CreateDirectory(services);
             foreach (string file in Directory.GetFiles(Path.Combine(Build, "HostedServices")))
                 File.Copy(file, Path.Combine(services, Path.GetFileName(file)));
-            string config = Path.Combine(services, "administration.config");
-            File.WriteAllText(config, File.ReadAllText(config)
+            File.WriteAllText(Path.Combine(services, "administration.config"), File.ReadAllText(Path.Combine(Build, "..", "..", "administration.config"))
                 .Replace("http://127.0.0.1:8082/", string.Format("http://127.0.0.1:{0}/", Web.WebHostFixture.FreePort()))
                 .Replace("http://127.0.0.1:8080/", masterUrl)
                 .Replace("00:00:30", heartbeatFrequency));
