@@ -24,6 +24,11 @@ namespace RalmeNex.Crypto.Monitor
         #region Fields
         private static ILog _log = LogManager.GetLogger(typeof(CryptoMonitor));
 
+        /// <summary>
+        /// Application setting holding the URL of the master that heartbeats go to.
+        /// </summary>
+        public const string HeartbeatUrlSettingName = "jaguar.cryptomonitor.heartbeaturl";
+
         private ExpectedRegistrations _expectedRegistrations = null;
         /// <summary>
         /// Keys compare by context (ignoring case) and state, so one context under two different
@@ -577,7 +582,7 @@ namespace RalmeNex.Crypto.Monitor
         /// <returns></returns>
         private async Task<HeartbeatResponse> SendHeartbeat(ActiveRegistration registration)
         {
-            var client = new JsonServiceClient("http://localhost:9001");
+            var client = new JsonServiceClient(System.Configuration.ConfigurationManager.AppSettings[HeartbeatUrlSettingName]);
 
             var tcs = new TaskCompletionSource<HeartbeatResponse>();
 
@@ -635,7 +640,7 @@ namespace RalmeNex.Crypto.Monitor
         /// </summary>
         private async Task<HeartbeatResponse> SendHeartbeat(RegistrationEventArgs args)
         {
-            var client = new JsonServiceClient("http://localhost:9001");
+            var client = new JsonServiceClient(System.Configuration.ConfigurationManager.AppSettings[HeartbeatUrlSettingName]);
 
             var tcs = new TaskCompletionSource<HeartbeatResponse>();
 
