@@ -22,11 +22,8 @@ namespace RalmeNex.Transfer {
         /// </summary>
         private static FileListenerAppHost _fileListenerAppHost = null;
         private static ConcurrentDictionary<string, FileSetBuilder> _fileSetBuilders = new ConcurrentDictionary<string, FileSetBuilder>(); 
-// FilePusher and FilePuller are not written yet; until they are, the host runs the listener only.
-#if PUSHERS_AND_PULLERS
         private static List<FilePusher> _filePushers = new List<FilePusher>();
         private static List<FilePuller> _filePullers = new List<FilePuller>();
-#endif
         private bool _running = false;
 
         private FileServerV2ConfigurationSection _fsConfiguration = null;
@@ -53,7 +50,6 @@ namespace RalmeNex.Transfer {
                     _fileListenerAppHost = FileListenerAppHost.Create(_fsConfiguration.FileServerConfig.ListenerConfiguration);
                     _fileListenerAppHost.Init();
                 }
-#if PUSHERS_AND_PULLERS
                 if (_fsConfiguration.FileServerConfig.PusherConfigurations != null) {
                     foreach (PusherV2ConfigurationElement pusherCfg in _fsConfiguration.FileServerConfig.PusherConfigurations) {
                         FilePusher filePusher = new FilePusher(_fsConfiguration.FileServerConfig, pusherCfg);
@@ -68,7 +64,6 @@ namespace RalmeNex.Transfer {
                         if (_log.IsInfoEnabled) _log.InfoFormat("Added puller named [{0}].", filePuller.Name);
                     }
                 }
-#endif
             }
         }
 
@@ -80,7 +75,6 @@ namespace RalmeNex.Transfer {
 					if (_log.IsInfoEnabled) _log.InfoFormat("Starting [{0}] on base URL [{1}]", "File Server Listener", _fsConfiguration.FileServerConfig.ListenerConfiguration.BaseUrl);
 					_fileListenerAppHost.Start(_fsConfiguration.FileServerConfig.ListenerConfiguration.BaseUrl);
 				}
-#if PUSHERS_AND_PULLERS
 				foreach (FilePusher filePusher in _filePushers) {
 					if (_log.IsInfoEnabled) _log.InfoFormat("Starting file pusher [{0}].", filePusher.Name);
 					filePusher.Start();
@@ -89,7 +83,6 @@ namespace RalmeNex.Transfer {
 					if (_log.IsInfoEnabled) _log.InfoFormat("Starting file puller [{0}].", filePuller.Name);
 					filePuller.Start();
 				}
-#endif
                 // The flag is set only after everything started. If any Start throws, it stays
                 // false and a later Start begins again from the listener.
                 _running = true;
@@ -101,7 +94,6 @@ namespace RalmeNex.Transfer {
 		/// including from the constructor. Order is pushers, pullers, then listener.
 		/// </summary>
 		public void Stop(Args args) {
-#if PUSHERS_AND_PULLERS
 			foreach (FilePusher filePusher in _filePushers) {
 				if (_log.IsDebugEnabled) {
 					_log.DebugFormat("Stopping file pusher [{0}]...", filePusher.Name);
@@ -112,7 +104,6 @@ namespace RalmeNex.Transfer {
 				if (_log.IsInfoEnabled) _log.InfoFormat("Stopping file puller [{0}].", filePuller.Name);
 				filePuller.Stop();
 			}
-#endif
 			if (_fileListenerAppHost != null) {
 				_fileListenerAppHost.Stop();
 			}
