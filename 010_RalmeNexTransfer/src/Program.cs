@@ -278,8 +278,8 @@ namespace RalmeNex.Transfer
 
                 if (fsConfig.PusherConfigurations.Count == 0)
                 {
-                    // A new pusher element made here is never added to PusherConfigurations, so
-                    // the values typed into it are not part of what Save writes.
+                    // A new pusher element made here is added to PusherConfigurations once it
+                    // has its name, the key of the collection.
                     pusherConfig = new PusherV2ConfigurationElement();
                 }
                 else
@@ -322,6 +322,7 @@ namespace RalmeNex.Transfer
                         Console.ReadKey();
                         return;
                     }
+                    if (fsConfig.PusherConfigurations.Count == 0) fsConfig.PusherConfigurations[pusherConfig.Name] = pusherConfig;
 
                     Console.Write("File Search Timer Interval: D.HH:MM:SS [{0}]", pusherConfig.TimerInterval);
                     input = Console.ReadLine();
@@ -580,8 +581,9 @@ namespace RalmeNex.Transfer
                 Console.WriteLine("Saving Configuration...");
 
                 // Every answer is written in this single Save, so a return taken earlier leaves
-                // the file exactly as it was.
-                cfg.Save();
+                // the file exactly as it was. The section is written in full: a save of the
+                // modified values alone leaves its unchanged inner elements out under Mono.
+                cfg.Save(ConfigurationSaveMode.Full);
 
                 Console.WriteLine("Configuration Saved.");
             }
