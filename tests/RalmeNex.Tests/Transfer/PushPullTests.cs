@@ -54,7 +54,7 @@ namespace RalmeNex.Tests.Transfer
         }
 
         [Fact]
-        public void ListenerRefusesAPusherOfNoContextOfItsAndItsFilesStay()
+        public void ListenerWithNoContextForAPusherRefusesItsRegistrationAndItsFilesStay()
         {
             string refused = Path.Combine(_agents.Dir, "out2", "refused.txt");
             Write(refused, 10);
