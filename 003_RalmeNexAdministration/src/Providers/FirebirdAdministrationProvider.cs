@@ -67,7 +67,9 @@ namespace RalmeNex.Administration.Providers
                                 SUSPEND;
                                 END", varBuilder.ToString(), setPropsBuilder.ToString());
 
-			AddParameter(cmd, ":uid", agent.UniversalId.ToByteArray(), DbType.Guid);
+			// FirebirdClient reads a CHAR(16) OCTETS column back as a Guid in RFC 4122 byte order (the
+			// order of its hex digits), so the universal id goes in in that order.
+			AddParameter(cmd, ":uid", System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(agent.UniversalId.ToString("N")).Value, DbType.Guid);
 			AddParameter(cmd, ":name", agent.Name, DbType.AnsiString);
 			AddParameter(cmd, ":descr", agent.Description, DbType.AnsiString);
 			AddParameter(cmd, ":created", agent.CreationDate, DbType.DateTime);
