@@ -260,6 +260,7 @@ namespace RalmeNex.Administration.Providers
                         }
                         else // this is a new action
                         {
+                            action.PackageId = package.Id;
                             using (DbCommand cmd = this.BuildCreateCmd(conn, action))
                             {
                                 object id = cmd.ExecuteScalar();
@@ -309,6 +310,7 @@ namespace RalmeNex.Administration.Providers
                         }
                         else // this is a new variable
                         {
+                            variable.PackageId = package.Id;
                             using (DbCommand cmd = this.BuildCreateCmd(conn, variable))
                             {
                                 object id = cmd.ExecuteScalar();
