@@ -25,7 +25,7 @@ namespace RalmeNex.Tests.AdministrationStore
             {
                 string password = File.ReadAllLines("/etc/firebird/3.0/SYSDBA.password")
                     .First(l => l.StartsWith("ISC_PASSWORD=")).Substring("ISC_PASSWORD=".Length).Trim('"');
-                db = "database=localhost:/var/lib/firebird/3.0/data/ralmenex-admin.fdb;user=SYSDBA;password=" + password + ";charset=ISO8859_1";
+                db = "database=localhost:/var/lib/firebird/3.0/data/ralmenex-admin.fdb;user=SYSDBA;password=" + password + ";charset=ISO8859_1;application name=RalmeNex.Administration";
             }
             return "<?xml version=\"1.0\"?><configuration><configSections>" +
                 "<section name=\"jaguar.modes\" type=\"RalmeNex.Configuration.SystemModeConfigurationSection, RalmeNex.Core\"/></configSections>" +
