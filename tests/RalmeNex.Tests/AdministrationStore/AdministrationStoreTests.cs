@@ -40,13 +40,15 @@ namespace RalmeNex.Tests.AdministrationStore
         }
 
         /// <summary>
-        /// Runs the step on the factory's store in a domain with that config. A store error comes
-        /// back as a plain exception with its text: an FbException thrown out of the domain brings
-        /// Mono down when the domain unloads.
+        /// Runs the step on the factory's store in a domain with that config (its file, which holds
+        /// the password, is removed afterwards). A store error comes back as a plain exception with
+        /// its text: an FbException thrown out of the domain brings Mono down when the domain unloads.
         /// </summary>
         static string Run(Func<IAdministrationDataProvider, string> step)
         {
-            return ConfigDomain.Run(Config(), new Step { Body = step }.Run);
+            string dir = ConfigDomain.NewTempDir();
+            try { return ConfigDomain.Run(Config(), new Step { Body = step }.Run, dir); }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Serializable]
