@@ -134,8 +134,8 @@ namespace RalmeNex.Services
 				else
 				{
 					_log.Error("Unable to restart isolated AppDomain; timeout occurred while waiting for listening port to close...trying again.");
-					// Re-arms the timer, so unloading and the port wait run again.
-					_handle_TriggerUnload(this, EventArgs.Empty);
+					// The domain is already unloaded, so only the port wait runs again.
+					method.BeginInvoke((Int32)result.AsyncState, 2000, portWatchComplete, result.AsyncState);
 				}
 			}
 			catch (Exception ex)
@@ -443,7 +443,7 @@ namespace RalmeNex.Services
 					port,
 					2000,
 					portWatchComplete,
-					null);
+					port);
 			}
 			catch (Exception ex)
 			{
