@@ -309,6 +309,7 @@ namespace RalmeNex.Administration
         public void Stop()
         {
             if(_heartbeatTimer != null) _heartbeatTimer.Dispose();
+            if(_host != null) _host.Stop();
         }
 
         private static RalmeNex.Web.Services.Common.Uri _uri = null;

@@ -85,7 +85,8 @@ namespace RalmeNex.Administration.Dto
             try
             {
                 request.AuditActivityAsync("Cycling the administration host.");
-                AppHostHandle.FireTriggerCycle();
+                // Fired after this reply has gone out: the cycle stops this listener, then unloads its domain.
+                System.Threading.Tasks.Task.Delay(250).ContinueWith(t => AppHostHandle.FireTriggerCycle());
                 response.End();
             }
             catch (Exception ex)
