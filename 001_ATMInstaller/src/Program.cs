@@ -201,7 +201,7 @@ namespace ATMInstaller
                 }
                 if(a.AdminHostedServicesConfigFileSupplied && string.IsNullOrEmpty(a.SuppliedAdminHostedServicesConfigFile))
                 {
-                    var msg = string.Format(Resources.Msg_SpecifiedConfigFileNotFound, "-ashcf", string.Empty);
+                    var msg = string.Format(Resources.Msg_SpecifiedConfigFileNotFound, "-ahscf", string.Empty);
                     throw new FileNotFoundException(msg);
                 }
             }
@@ -348,7 +348,7 @@ namespace ATMInstaller
                 // have been any changes to the config files or folder structure between when
                 // the backup was created and when the revert was performed
                 var svcConfigFileParam = string.Empty;
-                if (a.FileServerConfigFileSupplied) svcConfigFileParam = $"-cf:{a.SuppliedFileServerConfigFile}";
+                if (a.FileServerConfigFileSupplied) svcConfigFileParam = getNormalizedConfigFileParam("-cf", a.SuppliedFileServerConfigFile);
 
                 var exeFileName = Path.Combine(AtmAgentInstallPath, AtmAgentExeName);
                 writeInstallerMessage(Resources.Msg_InstallingService, false, false, true, AtmAgentServiceName);
@@ -361,8 +361,8 @@ namespace ATMInstaller
                     });
                 }
 
-                // With Provision set and -cf:x supplied this gives "-i -a -p -cf:x"; empty parts
-                // only leave extra spaces.
+                // With Provision set and -cf:x supplied this gives -i -a -p "-cf:<full path of x>",
+                // as install passes it; empty parts only leave extra spaces.
                 var svcInstallFlags = $"-i -a {(a.Provision ? "-p" : string.Empty)} {svcConfigFileParam}";
 
                 runProcess(exeFileName, svcInstallFlags);
