@@ -5,21 +5,5 @@ namespace RalmeNex.Administration
     /// </summary>
     public class ActionInputDescriptor
     {
-        public ActionInputDescriptor()
-        {
-        }
-
-        public ActionInputDescriptor(ActionInputAttribute attr)
-        {
-            Name = attr.Name;
-            Description = attr.Description;
-            Required = attr.Required;
-            DefaultValue = attr.DefaultValue;
-        }
-
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public bool Required { get; set; }
-        public string DefaultValue { get; set; }
     }
 }
