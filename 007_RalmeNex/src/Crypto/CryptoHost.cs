@@ -18,8 +18,6 @@ namespace RalmeNex.Crypto
 
         public CryptoHost(IRegistrationProvider registrator)
         {
-            if (registrator == null)
-                throw new ArgumentNullException("registrator");
             _registrator = registrator;
         }
 
