@@ -75,10 +75,6 @@ namespace RalmeNex.Administration.Dto
             return Post(request);
         }
 
-        /// <summary>
-        /// The host answers before it recycles: the administration service stops this AppDomain's
-        /// heartbeat at once, but unloads the AppDomain only after a short delay.
-        /// </summary>
         public object Post(CycleAdministrationHost request)
         {
             var response = RalmeNex.Rpc.Response.Start<CycleAdministrationHostResponse>(request, CycleAdministrationHostResponse.Create);
