@@ -15,15 +15,15 @@ namespace RalmeNex.Crypto
         }
 
         /// <summary>
-        /// The SHA-256 of the public key's XML, in hex: the same for the same key on every side, and
-        /// fit for a file name.
+        /// The first 8 bytes of the SHA-256 of the public key's XML, in hex: the same for the same key on
+        /// every side, fit for a file name and for the 16 characters the agent store keeps.
         /// </summary>
         public static string GetPublicKeyHash(RSA rsa)
         {
             using (SHA256 sha = SHA256.Create())
             {
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
-                return BitConverter.ToString(hash).Replace("-", string.Empty);
+                return BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty);
             }
         }
 
