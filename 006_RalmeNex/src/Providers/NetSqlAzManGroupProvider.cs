@@ -20,8 +20,8 @@ namespace RalmeNex.Providers
     /// are the store groups (global) and application groups that list the user as a member; the
     /// principal's roles are the Role items that one of those groups is allowed. Configuration:
     /// applicationName and storeName name the store and application, connectionStringName the
-    /// connection string of the storage. Like WindowsGroupProvider, it does not edit groups:
-    /// group maintenance throws NotImplementedException.
+    /// connection string of the storage. Like WindowsGroupProvider, it does not edit groups, and
+    /// it answers only the lookups that a principal needs: the others throw NotImplementedException.
     /// </summary>
     public class NetSqlAzManGroupProvider : GroupProvider
     {
@@ -81,12 +81,6 @@ namespace RalmeNex.Providers
 
         #region Group lookups
 
-        public override GroupInfo[] GetAllGroups()
-        {
-            CheckInitialized();
-            return _GetAllGroups(AzManConnection);
-        }
-
         /// <summary>
         /// Every store group (global) and every application group.
         /// </summary>
@@ -115,36 +109,6 @@ namespace RalmeNex.Providers
             groups.AddRange(connection.Application.GetApplicationGroups().Where(g => g.IsMember(username, sids))
                 .Select(g => new GroupInfo(g.Name, g.Description, false)));
             return groups.ToArray();
-        }
-
-        public override GroupInfo[] GetGroupsForCurrentUser()
-        {
-            CheckInitialized();
-            IJSDPrincipal principal = AuthNZ.GetCurrentPrincipal();
-            if (principal == null || principal.Identity == null || !principal.Identity.IsAuthenticated || principal.Identity.Name == String.Empty)
-            {
-                Log.Error(CommonErrors.SEC_NO_CURRENT_PRINCIPLE);
-                return new GroupInfo[0];
-            }
-            return GetGroupsForUser(principal.Identity.Name);
-        }
-
-        public override bool GroupExists(GroupInfo group)
-        {
-            CheckInitialized();
-            if (group == null)
-                throw new ArgumentNullException("group");
-            return GetAllGroups().Contains(group);
-        }
-
-        public override bool IsUserInGroup(string username, GroupInfo group)
-        {
-            CheckInitialized();
-            if (group == null)
-                throw new ArgumentNullException("group");
-            if (!GroupExists(group))
-                throw new ProviderException(string.Format(ProviderErrors.ERR_GROUP_DOES_NOT_EXIST, group.ToString()));
-            return GetGroupsForUser(username).Contains(group);
         }
 
         #endregion
@@ -208,8 +172,12 @@ namespace RalmeNex.Providers
                 claims.Add(item.Name);
         }
 
-        #region Group maintenance (not supported)
+        #region Group maintenance and the lookups no caller uses (not supported)
 
+        public override GroupInfo[] GetAllGroups() { CheckInitialized(); throw new NotImplementedException(); }
+        public override GroupInfo[] GetGroupsForCurrentUser() { CheckInitialized(); throw new NotImplementedException(); }
+        public override bool GroupExists(GroupInfo group) { CheckInitialized(); throw new NotImplementedException(); }
+        public override bool IsUserInGroup(string username, GroupInfo group) { CheckInitialized(); throw new NotImplementedException(); }
         public override void AddUserToGroup(string username, GroupInfo group) { CheckInitialized(); throw new NotImplementedException(); }
         public override void AddUsersToGroups(string[] usernames, GroupInfo[] groups) { CheckInitialized(); throw new NotImplementedException(); }
         public override void CreateGroup(GroupInfo group) { CheckInitialized(); throw new NotImplementedException(); }
