@@ -58,19 +58,16 @@ namespace RalmeNex.Remoting
     }
 
     /// <summary>
-    /// What a custom sink is built from: the provider's configuration (its attributes in
-    /// Properties, its child elements in Children) and the channel it serves.
+    /// What a custom sink is built from: the provider's configuration, its attributes in Properties.
     /// </summary>
     public class SinkCreationData
     {
-        public SinkCreationData(SinkProviderData configurationData, IChannelReceiver channel)
+        public SinkCreationData(SinkProviderData configurationData)
         {
             ConfigurationData = configurationData;
-            Channel = channel;
         }
 
         public SinkProviderData ConfigurationData { get; private set; }
-        public IChannelReceiver Channel { get; private set; }
     }
 
     /// <summary>
@@ -101,12 +98,9 @@ namespace RalmeNex.Remoting
             foreach (DictionaryEntry entry in properties)
                 _data.Properties[entry.Key] = entry.Value;
             foreach (SinkProviderData child in providerData)
-            {
-                _data.Children.Add(child);
                 if (child.Name == "customData")
                     foreach (DictionaryEntry entry in child.Properties)
                         _data.Properties[entry.Key] = entry.Value;
-            }
             string typeName = (string)properties["customSinkType"];
             if (string.IsNullOrEmpty(typeName))
                 throw new CustomSinkException("CustomServerSinkProvider requires a customSinkType attribute.");
@@ -117,7 +111,7 @@ namespace RalmeNex.Remoting
 
         public IServerChannelSink CreateSink(IChannelReceiver channel)
         {
-            CustomSinkBase sink = (CustomSinkBase)Activator.CreateInstance(_sinkType, new SinkCreationData(_data, channel));
+            CustomSinkBase sink = (CustomSinkBase)Activator.CreateInstance(_sinkType, new SinkCreationData(_data));
             sink.NextChannelSink = Next == null ? null : Next.CreateSink(channel);
             return sink;
         }
