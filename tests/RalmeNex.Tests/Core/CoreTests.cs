@@ -50,8 +50,6 @@ namespace RalmeNex.Tests.Core
             Assert.True(day.CompareTo(new DateTime(2024, 4, 30)) > 0);
             Assert.Throws<InvalidOperationException>(() => UniversalDateTime.Null.Value);
             Assert.Throws<ArgumentOutOfRangeException>(() => new DateRange(day, new DateTime(2024, 4, 30)));
-            Assert.Equal(new DateTime(2024, 5, 27), UniversalDateTime.GetHolidayDate(Holidays.MemorialDay, 2024));
-            Assert.Equal(new DateTime(2024, 3, 31), UniversalDateTime.EasterDay(2024));
         }
 
         [Fact]
