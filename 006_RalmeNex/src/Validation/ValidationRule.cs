@@ -16,8 +16,6 @@ namespace RalmeNex.Validation
 
 		public ValidationRule(ValidationHandler handler, ValidationArgs args)
 		{
-			if (handler == null) throw new ArgumentNullException("handler");
-			if (args == null) throw new ArgumentNullException("args");
 			_handler = handler;
 			_args = args;
 		}
@@ -62,11 +60,6 @@ namespace RalmeNex.Validation
 		public override int GetHashCode()
 		{
 			return Name.GetHashCode();
-		}
-
-		public override string ToString()
-		{
-			return Name;
 		}
 	}
 }
