@@ -18,8 +18,7 @@ namespace RalmeNex
 			LastWrite = fi.LastWriteTime;
 			Length = fi.Length;
 			FileVersion = FileVersionInfo.GetVersionInfo(fi.FullName);
-			try { AssemblyVersion = AssemblyName.GetAssemblyName(fi.FullName).Version; }
-			catch (BadImageFormatException) { }
+			AssemblyVersion = AssemblyName.GetAssemblyName(fi.FullName).Version;
 		}
 
 		public AssemblyData(string fileName, DateTime lastWrite, Version asmVersion, long length, FileVersionInfo fvi)
