@@ -101,10 +101,7 @@ namespace RalmeNex.Remoting
                 if (child.Name == "customData")
                     foreach (DictionaryEntry entry in child.Properties)
                         _data.Properties[entry.Key] = entry.Value;
-            string typeName = (string)properties["customSinkType"];
-            if (string.IsNullOrEmpty(typeName))
-                throw new CustomSinkException("CustomServerSinkProvider requires a customSinkType attribute.");
-            _sinkType = Type.GetType(typeName, true);
+            _sinkType = Type.GetType((string)properties["customSinkType"], true);
         }
 
         public IServerChannelSinkProvider Next { get; set; }
