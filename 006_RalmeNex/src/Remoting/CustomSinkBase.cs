@@ -58,19 +58,16 @@ namespace RalmeNex.Remoting
     }
 
     /// <summary>
-    /// What a custom sink is built from: the provider's configuration (its attributes in
-    /// Properties, its child elements in Children) and the channel it serves.
+    /// What a custom sink is built from: the provider's configuration, its attributes in Properties.
     /// </summary>
     public class SinkCreationData
     {
-        public SinkCreationData(SinkProviderData configurationData, IChannelReceiver channel)
+        public SinkCreationData(SinkProviderData configurationData)
         {
             ConfigurationData = configurationData;
-            Channel = channel;
         }
 
         public SinkProviderData ConfigurationData { get; private set; }
-        public IChannelReceiver Channel { get; private set; }
     }
 
     /// <summary>
@@ -101,23 +98,17 @@ namespace RalmeNex.Remoting
             foreach (DictionaryEntry entry in properties)
                 _data.Properties[entry.Key] = entry.Value;
             foreach (SinkProviderData child in providerData)
-            {
-                _data.Children.Add(child);
                 if (child.Name == "customData")
                     foreach (DictionaryEntry entry in child.Properties)
                         _data.Properties[entry.Key] = entry.Value;
-            }
-            string typeName = (string)properties["customSinkType"];
-            if (string.IsNullOrEmpty(typeName))
-                throw new CustomSinkException("CustomServerSinkProvider requires a customSinkType attribute.");
-            _sinkType = Type.GetType(typeName, true);
+            _sinkType = Type.GetType((string)properties["customSinkType"], true);
         }
 
         public IServerChannelSinkProvider Next { get; set; }
 
         public IServerChannelSink CreateSink(IChannelReceiver channel)
         {
-            CustomSinkBase sink = (CustomSinkBase)Activator.CreateInstance(_sinkType, new SinkCreationData(_data, channel));
+            CustomSinkBase sink = (CustomSinkBase)Activator.CreateInstance(_sinkType, new SinkCreationData(_data));
             sink.NextChannelSink = Next == null ? null : Next.CreateSink(channel);
             return sink;
         }
