@@ -1,6 +1,6 @@
 // Stand-in for ServiceStack v3 (written from this repository's callers): the response status types of
-// ServiceStack.ServiceInterface.ServiceModel. The data member order (ErrorCode, Message, StackTrace,
-// Errors; an error's Message is member 3) fixes their protobuf field numbers and their JSON order.
+// ServiceStack.ServiceInterface.ServiceModel. The data member order fixes their protobuf field numbers
+// and their JSON order.
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -43,8 +43,7 @@ namespace ServiceStack.ServiceInterface.ServiceModel
         [DataMember(Order = 1)]
         public string ErrorCode { get; set; }
 
-        // Member 2 is a field name, which nothing here uses.
-        [DataMember(Order = 3)]
+        [DataMember(Order = 2)]
         public string Message { get; set; }
     }
 
