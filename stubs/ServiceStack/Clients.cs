@@ -14,10 +14,9 @@ using ServiceStack.Text;
 namespace ServiceStack.ServiceClient.Web
 {
     /// <summary>
-    /// Sends a request DTO to the first [Route] of its type that allows the method and whose
-    /// {variables} all have a value, else to {BaseUri}/{format}/syncreply/{full type name}; GET and
-    /// DELETE carry the DTO in the query string, POST in the body. A failed call gives the
-    /// WebException, with the response DTO read from the error body where there is one.
+    /// Posts a request DTO to the first [Route] of its type that allows POST and whose {variables}
+    /// all have a value, else to {BaseUri}/{format}/syncreply/{full type name}. A failed call gives
+    /// the WebException, with the response DTO read from the error body where there is one.
     /// </summary>
     public abstract class ServiceClientBase
     {
@@ -44,23 +43,14 @@ namespace ServiceStack.ServiceClient.Web
         protected abstract object DeserializeFromStream(Type type, Stream stream);
 
         /// <summary>With TResponse HttpWebResponse, gives the response itself, unread.</summary>
-        public virtual TResponse Get<TResponse>(string relativeOrAbsoluteUrl)
+        public virtual TResponse Get<TResponse>(string relativeUrl)
         {
-            string url = relativeOrAbsoluteUrl.StartsWith("http:", StringComparison.OrdinalIgnoreCase)
-                || relativeOrAbsoluteUrl.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
-                ? relativeOrAbsoluteUrl
-                : BaseUri + "/" + relativeOrAbsoluteUrl.TrimStart('/');
-            return throwOnError(send<TResponse>("GET", url, null, null));
+            return throwOnError(send<TResponse>("GET", BaseUri + "/" + relativeUrl.TrimStart('/'), null, null));
         }
 
         public virtual TResponse Post<TResponse>(IReturn<TResponse> request)
         {
-            return throwOnError(send<TResponse>("POST", request));
-        }
-
-        public virtual TResponse Delete<TResponse>(IReturn<TResponse> request)
-        {
-            return throwOnError(send<TResponse>("DELETE", request));
+            return throwOnError(post<TResponse>(request));
         }
 
         /// <summary>Posts on a pool thread, then calls onSuccess, or onError with the error's response DTO (or default).</summary>
@@ -71,7 +61,7 @@ namespace ServiceStack.ServiceClient.Web
                 Tuple<TResponse, Exception> result;
                 try
                 {
-                    result = send<TResponse>("POST", request);
+                    result = post<TResponse>(request);
                 }
                 catch (Exception ex)
                 {
@@ -79,7 +69,7 @@ namespace ServiceStack.ServiceClient.Web
                 }
                 if (result.Item2 == null)
                     onSuccess(result.Item1);
-                else if (onError != null)
+                else
                     onError(result.Item1, result.Item2);
             });
         }
@@ -91,21 +81,18 @@ namespace ServiceStack.ServiceClient.Web
             return result.Item1;
         }
 
-        private Tuple<TResponse, Exception> send<TResponse>(string method, object request)
+        private Tuple<TResponse, Exception> post<TResponse>(object request)
         {
-            bool inBody = method == "POST";
-            string url = urlFor(method, request, !inBody);
-            return send<TResponse>(method, url, inBody ? request : null, request.GetType());
+            return send<TResponse>("POST", urlFor(request), request, request.GetType());
         }
 
-        private string urlFor(string method, object request, bool withQuery)
+        private string urlFor(object request)
         {
             Type type = request.GetType();
-            string query = withQuery ? QueryStringSerializer.SerializeToString(request) : null;
             foreach (RouteAttribute route in type.GetCustomAttributes(typeof(RouteAttribute), true))
             {
                 string[] verbs = (route.Verbs ?? string.Empty).ToUpperInvariant().Split(',').Select(v => v.Trim()).ToArray();
-                if (!verbs.Contains(method) && !verbs.Contains("ANY") && verbs.Any(v => v.Length > 0))
+                if (!verbs.Contains("POST") && !verbs.Contains("ANY") && verbs.Any(v => v.Length > 0))
                     continue;
                 bool complete = true;
                 string path = Regex.Replace(route.Path, @"\{(\w+)\*?\}", m =>
@@ -116,9 +103,9 @@ namespace ServiceStack.ServiceClient.Web
                     return value == null ? string.Empty : Uri.EscapeDataString(value.ToString());
                 });
                 if (complete)
-                    return BaseUri + "/" + path.TrimStart('/') + (string.IsNullOrEmpty(query) ? string.Empty : "?" + query);
+                    return BaseUri + "/" + path.TrimStart('/');
             }
-            return _syncReplyBaseUri + "/" + type.FullName + (string.IsNullOrEmpty(query) ? string.Empty : "?" + query);
+            return _syncReplyBaseUri + "/" + type.FullName;
         }
 
         private Tuple<TResponse, Exception> send<TResponse>(string method, string url, object body, Type requestType)
@@ -139,8 +126,6 @@ namespace ServiceStack.ServiceClient.Web
                     buffer.WriteTo(stream);
                 }
             }
-            else if (method != "GET")
-                webRequest.ContentLength = 0;
 
             HttpWebResponse webResponse;
             try
