@@ -43,14 +43,9 @@ namespace ServiceStack.ServiceInterface.Auth
         public ResponseStatus ResponseStatus { get; set; }
     }
 
+    /// <summary>An authentication provider; nothing here calls its members.</summary>
     public interface IAuthProvider
     {
-        string AuthRealm { get; set; }
-        string Provider { get; set; }
-        string CallbackUrl { get; set; }
-        object Authenticate(IServiceBase authService, IAuthSession session, Auth request);
-        bool IsAuthorized(IAuthSession session, IOAuthTokens tokens, Auth request = null);
-        object Logout(IServiceBase service, Auth request);
     }
 
     public class UserAuth
@@ -75,17 +70,6 @@ namespace ServiceStack.ServiceInterface.Auth
 
     public interface IUserAuthRepository
     {
-        UserAuth CreateUserAuth(UserAuth newUser, string password);
-        UserAuth UpdateUserAuth(UserAuth existingUser, UserAuth newUser, string password);
-        UserAuth GetUserAuthByUserName(string userNameOrEmail);
         bool TryAuthenticate(string userName, string password, out UserAuth userAuth);
-        bool TryAuthenticate(Dictionary<string, string> digestHeaders, string PrivateKey, int NonceTimeOut, string sequence, out UserAuth userAuth);
-        void LoadUserAuth(IAuthSession session, IOAuthTokens tokens);
-        UserAuth GetUserAuth(string userAuthId);
-        void SaveUserAuth(IAuthSession authSession);
-        void SaveUserAuth(UserAuth userAuth);
-        List<UserOAuthProvider> GetUserOAuthProviders(string userAuthId);
-        UserAuth GetUserAuth(IAuthSession authSession, IOAuthTokens tokens);
-        string CreateOrMergeAuthSession(IAuthSession authSession, IOAuthTokens tokens);
     }
 }

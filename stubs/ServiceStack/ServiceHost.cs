@@ -95,16 +95,8 @@ namespace ServiceStack.ServiceHost
         void Register(string contentType, Action<IRequestContext, object, Stream> streamSerializer, Func<Type, Stream, object> streamDeserializer);
     }
 
+    /// <summary>A request logger; this host calls none of its members.</summary>
     public interface IRequestLogger
     {
-        bool EnableSessionTracking { get; set; }
-        bool EnableRequestBodyTracking { get; set; }
-        bool EnableResponseTracking { get; set; }
-        bool EnableErrorTracking { get; set; }
-        string[] RequiredRoles { get; set; }
-        Type[] ExcludeRequestDtoTypes { get; set; }
-        Type[] HideRequestBodyForRequestDtoTypes { get; set; }
-        void Log(IRequestContext requestContext, object requestDto, object response, TimeSpan elapsed);
-        List<ServiceStack.ServiceInterface.ServiceModel.RequestLogEntry> GetLatestLogs(int? take);
     }
 }
