@@ -213,7 +213,8 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         /// <summary>
         /// The response DTO for a failed request (the operation's response type, else the action's
-        /// return type) with its ResponseStatus set to status.
+        /// return type) with its ResponseStatus set to status, or an ErrorResponse where that type
+        /// has no IHasResponseStatus.
         /// </summary>
         public static object CreateErrorResponse(Operation operation, MethodInfo action, ResponseStatus status)
         {
@@ -233,16 +234,9 @@ namespace ServiceStack.WebHost.Endpoints.Support
                 }
             }
             var hasStatus = dto as IHasResponseStatus;
-            if (hasStatus != null)
-                hasStatus.ResponseStatus = status;
-            else
-            {
-                PropertyInfo property = dto == null ? null : dto.GetType().GetProperty("ResponseStatus");
-                if (property != null && property.GetSetMethod() != null && property.PropertyType.IsAssignableFrom(typeof(ResponseStatus)))
-                    property.SetValue(dto, status, null);
-                else
-                    dto = new ErrorResponse { ResponseStatus = status };
-            }
+            if (hasStatus == null)
+                return new ErrorResponse { ResponseStatus = status };
+            hasStatus.ResponseStatus = status;
             return dto;
         }
     }
