@@ -1,7 +1,6 @@
 // Stand-in for ServiceStack v3 (written from this repository's callers): ServiceStack.ServiceInterface,
 // the base of the services, the request filter attributes and the per-client sessions.
 using System;
-using ServiceStack.CacheAccess;
 using ServiceStack.ServiceHost;
 using ServiceStack.ServiceInterface.Auth;
 using ServiceStack.WebHost.Endpoints;
@@ -96,24 +95,19 @@ namespace ServiceStack.ServiceInterface
         public static IAuthSession GetSession(this IHttpRequest httpReq, bool reload = false)
         {
             object cached;
-            if (!reload && httpReq.Items.TryGetValue(SessionItem, out cached) && cached is IAuthSession)
+            if (!reload && httpReq.Items.TryGetValue(SessionItem, out cached))
                 return (IAuthSession)cached;
 
-            var request = httpReq as ListenerRequest;
-            string id = request == null ? Guid.NewGuid().ToString("N") : request.SessionId;
-            ICacheClient cache = request == null ? null : request.Host.Cache;
-            IAuthSession session = cache == null ? null : cache.Get<IAuthSession>(sessionKey(id));
-            if (session == null)
-                session = new AuthUserSession { Id = id, CreatedAt = DateTime.UtcNow };
+            var request = (ListenerRequest)httpReq;
+            IAuthSession session = request.Host.Cache.Get<IAuthSession>(sessionKey(request.SessionId))
+                ?? new AuthUserSession { Id = request.SessionId, CreatedAt = DateTime.UtcNow };
             httpReq.Items[SessionItem] = session;
             return session;
         }
 
-        public static void SaveSession(this IHttpRequest httpReq, IAuthSession session, TimeSpan? expiresIn = null)
+        public static void SaveSession(this IHttpRequest httpReq, IAuthSession session, TimeSpan expiresIn)
         {
-            var request = httpReq as ListenerRequest;
-            if (request != null)
-                request.Host.Cache.Set(sessionKey(session.Id), session, expiresIn ?? TimeSpan.FromDays(14));
+            ((ListenerRequest)httpReq).Host.Cache.Set(sessionKey(session.Id), session, expiresIn);
             httpReq.Items[SessionItem] = session;
         }
 
