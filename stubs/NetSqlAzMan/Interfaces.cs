@@ -38,7 +38,6 @@ namespace NetSqlAzMan.Interfaces
     public interface IAzManStore
     {
         string Name { get; }
-        string Description { get; }
         IAzManApplication this[string applicationName] { get; }
         IAzManStoreGroup[] GetStoreGroups();
         IAzManStoreGroup GetStoreGroup(IAzManSid sid);
@@ -47,7 +46,6 @@ namespace NetSqlAzMan.Interfaces
     public interface IAzManApplication
     {
         string Name { get; }
-        IAzManStore Store { get; }
         IAzManItem[] GetItems(ItemType itemType);
         IAzManApplicationGroup[] GetApplicationGroups();
         IAzManApplicationGroup GetApplicationGroup(IAzManSid sid);

@@ -2,7 +2,7 @@
 // in a local XML file named by the connection string ("Data Source=<file>", or the path alone; a
 // relative path is taken from the program's folder):
 //   <storage>
-//     <store name="S" description="...">
+//     <store name="S">
 //       <storeGroup name="Admins" description="..." sid="(optional; the name by default)">
 //         <member name="DOMAIN\alice" /> <member sid="S-1-5-..." />
 //       </storeGroup>
@@ -133,13 +133,11 @@ namespace NetSqlAzMan
         public Store(XElement e)
         {
             Name = SqlAzManStorage.Attr(e, "name");
-            Description = SqlAzManStorage.Attr(e, "description");
             Groups = e.Elements("storeGroup").Select(g => new Group(g)).ToList();
             _apps = e.Elements("application").Select(a => (IAzManApplication)new Application(this, a)).ToDictionary(a => a.Name);
         }
 
         public string Name { get; private set; }
-        public string Description { get; private set; }
 
         public IAzManApplication this[string applicationName]
         {
@@ -166,7 +164,6 @@ namespace NetSqlAzMan
         }
 
         public string Name { get; private set; }
-        public IAzManStore Store { get { return _store; } }
 
         public IAzManItem[] GetItems(ItemType itemType) { return _items.Where(i => i.ItemType == itemType).ToArray(); }
 
