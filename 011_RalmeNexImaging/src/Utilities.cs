@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -14,9 +13,6 @@ namespace RalmeNex.Imaging
         /// </summary>
         public static MemoryStream ConvertBitmapToCCITT4MemoryStream(Bitmap bitmap)
         {
-            if (bitmap == null)
-                throw new ArgumentNullException("bitmap");
-
             ImageCodecInfo tiffCodec = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/tiff");
             using (EncoderParameters parameters = new EncoderParameters(1))
             {
