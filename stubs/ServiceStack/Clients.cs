@@ -45,7 +45,7 @@ namespace ServiceStack.ServiceClient.Web
         /// <summary>With TResponse HttpWebResponse, gives the response itself, unread.</summary>
         public virtual TResponse Get<TResponse>(string relativeUrl)
         {
-            return throwOnError(send<TResponse>("GET", BaseUri + "/" + relativeUrl.TrimStart('/'), null, null));
+            return throwOnError(send<TResponse>("GET", BaseUri + "/" + relativeUrl.TrimStart('/'), null));
         }
 
         public virtual TResponse Post<TResponse>(IReturn<TResponse> request)
@@ -83,7 +83,7 @@ namespace ServiceStack.ServiceClient.Web
 
         private Tuple<TResponse, Exception> post<TResponse>(object request)
         {
-            return send<TResponse>("POST", urlFor(request), request, request.GetType());
+            return send<TResponse>("POST", urlFor(request), request);
         }
 
         private string urlFor(object request)
@@ -108,13 +108,11 @@ namespace ServiceStack.ServiceClient.Web
             return _syncReplyBaseUri + "/" + type.FullName;
         }
 
-        private Tuple<TResponse, Exception> send<TResponse>(string method, string url, object body, Type requestType)
+        private Tuple<TResponse, Exception> send<TResponse>(string method, string url, object body)
         {
             var webRequest = (HttpWebRequest)WebRequest.Create(url);
             webRequest.Method = method;
             webRequest.Accept = ContentType;
-            if (requestType != null)
-                webRequest.Headers[ServiceStack.WebHost.Endpoints.Support.HttpListenerBase.RequestTypeHeader] = requestType.FullName;
             if (body != null)
             {
                 webRequest.ContentType = ContentType;

@@ -98,8 +98,8 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         /// <summary>
         /// The operation of a path: /{format}/syncreply/{DtoName}, else the [Route] paths. Where
-        /// routes of several DTOs match, the one named by the X-Request-Type header wins, else the
-        /// one with the most literal segments.
+        /// routes of several DTOs match, the one with the most literal segments wins, else the one
+        /// found first.
         /// </summary>
         public Operation Match(ListenerRequest req, string[] segments, out string format, out Dictionary<string, string> pathVariables)
         {
@@ -123,10 +123,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
             }
             if (matches.Count == 0)
                 return null;
-            string named = req.Headers[HttpListenerBase.RequestTypeHeader];
-            KeyValuePair<RestPath, Dictionary<string, string>> chosen = matches
-                .OrderByDescending(m => m.Key.Operation.RequestType.FullName == named)
-                .ThenByDescending(m => m.Key.LiteralCount).First();
+            KeyValuePair<RestPath, Dictionary<string, string>> chosen = matches.OrderByDescending(m => m.Key.LiteralCount).First();
             pathVariables = chosen.Value;
             return chosen.Key.Operation;
         }

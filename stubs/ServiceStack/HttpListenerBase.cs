@@ -35,12 +35,6 @@ namespace ServiceStack.WebHost.Endpoints.Support
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(HttpListenerBase));
 
-        /// <summary>
-        /// A client names its request DTO's type with this header; it decides between DTOs that
-        /// share a [Route] path.
-        /// </summary>
-        internal const string RequestTypeHeader = "X-Request-Type";
-
         private readonly Assembly[] _assembliesWithServices;
         private readonly ServiceController _controller;
         private readonly ContentTypes _contentTypes = new ContentTypes();
