@@ -172,8 +172,8 @@ namespace ServiceStack.ServiceClient.Web
     {
         static JsonServiceClient()
         {
-            // v3 read every "__type" that it wrote (a subtype in a property of its base type);
-            // ServiceStack.Text 10 reads only the types of its whitelist.
+            // Reads the "__type" of every subtype that the DTOs carry in a property of its base
+            // type, not only the types of ServiceStack.Text's whitelist.
             JsConfig.AllowRuntimeType = type => true;
         }
 

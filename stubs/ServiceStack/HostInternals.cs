@@ -303,7 +303,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         public ContentTypes()
         {
-            // As the JSON client: v3 read every "__type", ServiceStack.Text 10 only whitelisted ones.
+            // As the JSON client: reads every "__type", not only ServiceStack.Text's whitelisted ones.
             JsConfig.AllowRuntimeType = type => true;
             Register(Json, (context, dto, stream) => JsonSerializer.SerializeToStream(dto, dto.GetType(), stream),
                 (type, stream) => JsonSerializer.DeserializeFromStream(type, stream));
