@@ -1,6 +1,6 @@
 // Stand-in for NetSqlAzMan's SqlAzManStorage (a SQL Server authorization store). The store is kept
-// in a local XML file named by the connection string ("Data Source=<file>", or the path alone; a
-// relative path is taken from the program's folder):
+// in a local XML file named by the connection string ("Data Source=<file>"; a relative path is taken
+// from the program's folder):
 //   <storage>
 //     <store name="S">
 //       <storeGroup name="Admins" description="..." sid="(optional; the name by default)">
@@ -33,15 +33,8 @@ namespace NetSqlAzMan
 
         public SqlAzManStorage(string connectionString)
         {
-            DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
-            object file = null;
-            try
-            {
-                builder.ConnectionString = connectionString;
-                builder.TryGetValue("Data Source", out file);
-            }
-            catch (ArgumentException) { }
-            _file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file as string ?? connectionString);
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            _file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, (string)builder["Data Source"]);
             Load();
         }
 
