@@ -98,8 +98,8 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         /// <summary>
         /// The operation of a path: /{format}/syncreply/{DtoName}, else the [Route] paths. Where
-        /// routes of several DTOs match, the one named by the X-Request-Type header wins, else the
-        /// one with the most literal segments.
+        /// routes of several DTOs match, the one with the most literal segments wins, else the one
+        /// found first.
         /// </summary>
         public Operation Match(ListenerRequest req, string[] segments, out string format, out Dictionary<string, string> pathVariables)
         {
@@ -123,10 +123,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
             }
             if (matches.Count == 0)
                 return null;
-            string named = req.Headers[HttpListenerBase.RequestTypeHeader];
-            KeyValuePair<RestPath, Dictionary<string, string>> chosen = matches
-                .OrderByDescending(m => m.Key.Operation.RequestType.FullName == named)
-                .ThenByDescending(m => m.Key.LiteralCount).First();
+            KeyValuePair<RestPath, Dictionary<string, string>> chosen = matches.OrderByDescending(m => m.Key.LiteralCount).First();
             pathVariables = chosen.Value;
             return chosen.Key.Operation;
         }
@@ -213,7 +210,8 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         /// <summary>
         /// The response DTO for a failed request (the operation's response type, else the action's
-        /// return type) with its ResponseStatus set to status.
+        /// return type) with its ResponseStatus set to status, or an ErrorResponse where that type
+        /// has no IHasResponseStatus.
         /// </summary>
         public static object CreateErrorResponse(Operation operation, MethodInfo action, ResponseStatus status)
         {
@@ -233,16 +231,9 @@ namespace ServiceStack.WebHost.Endpoints.Support
                 }
             }
             var hasStatus = dto as IHasResponseStatus;
-            if (hasStatus != null)
-                hasStatus.ResponseStatus = status;
-            else
-            {
-                PropertyInfo property = dto == null ? null : dto.GetType().GetProperty("ResponseStatus");
-                if (property != null && property.GetSetMethod() != null && property.PropertyType.IsAssignableFrom(typeof(ResponseStatus)))
-                    property.SetValue(dto, status, null);
-                else
-                    dto = new ErrorResponse { ResponseStatus = status };
-            }
+            if (hasStatus == null)
+                return new ErrorResponse { ResponseStatus = status };
+            hasStatus.ResponseStatus = status;
             return dto;
         }
     }
@@ -312,7 +303,7 @@ namespace ServiceStack.WebHost.Endpoints.Support
 
         public ContentTypes()
         {
-            // As the JSON client: v3 read every "__type", ServiceStack.Text 10 only whitelisted ones.
+            // As the JSON client: reads every "__type", not only ServiceStack.Text's whitelisted ones.
             JsConfig.AllowRuntimeType = type => true;
             Register(Json, (context, dto, stream) => JsonSerializer.SerializeToStream(dto, dto.GetType(), stream),
                 (type, stream) => JsonSerializer.DeserializeFromStream(type, stream));
