@@ -8,8 +8,8 @@ using RalmeNex.Transfer.Chunky;
 namespace RalmeNex.Transfer
 {
     /// <summary>
-    /// Describes one file on either side of a transfer: its name, full path, size, last write time
-    /// and, when asked for, its checksum. Sent by the file services (JSON and protobuf) and used by
+    /// Describes one file on either side of a transfer: its name, full path, size and, when asked
+    /// for, its checksum. Sent by the file services (JSON and protobuf) and used by
     /// the transfer coordinators to compare the two sides of a transfer.
     /// </summary>
     [Serializable]
@@ -40,7 +40,6 @@ namespace RalmeNex.Transfer
                 if (fi.Exists)
                 {
                     Size = fi.Length;
-                    LastWriteTime = fi.LastWriteTime;
                 }
             }
             Checksum = checksum;
@@ -61,20 +60,12 @@ namespace RalmeNex.Transfer
         [ProtoMember(4)]
         public String Checksum { get; set; }
 
-        [ProtoMember(5)]
-        public DateTime LastWriteTime { get; set; }
-
         /// <summary>
         /// The checksum of the file's contents, the same value as <see cref="FileTransferBase.CalcFileHash"/>.
         /// </summary>
         public static String DetermineChecksum(FileInfo fi)
         {
             return FileTransferBase.CalcFileHash(fi.FullName);
-        }
-
-        public override string ToString()
-        {
-            return String.Format("{0} ({1} bytes)", Path, Size);
         }
     }
 }

@@ -13,10 +13,5 @@ namespace RalmeNex.Transfer
             : base(message)
         {
         }
-
-        public TransferException(String message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 }
