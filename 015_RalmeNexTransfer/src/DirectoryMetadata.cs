@@ -40,13 +40,8 @@ namespace RalmeNex.Transfer
         /// </summary>
         public static DirectoryMetadata GetDirectoryMetadata(String path, String fileSearchPattern, String dirSearchPattern, ref Int32 depth)
         {
-            var dir = new DirectoryInfo(path);
-            if (!dir.Exists)
-            {
-                throw new DirectoryNotFoundException(String.Format("Directory not found: {0}", path));
-            }
             var reached = 0;
-            var result = build(dir, String.IsNullOrEmpty(fileSearchPattern) ? "*" : fileSearchPattern,
+            var result = build(new DirectoryInfo(path), String.IsNullOrEmpty(fileSearchPattern) ? "*" : fileSearchPattern,
                 String.IsNullOrEmpty(dirSearchPattern) ? "*" : dirSearchPattern, depth, 0, ref reached);
             depth = reached;
             return result;

@@ -18,8 +18,6 @@ namespace RalmeNex.Transfer.FileServer
         /// </summary>
         public List<RalmeNex.Transfer.FileMetadata> FindFiles(FileSetBuilderConfig config, string basePath)
         {
-            if (config == null) { throw new ArgumentNullException("config"); }
-
             var result = new List<RalmeNex.Transfer.FileMetadata>();
             var dir = new DirectoryInfo(basePath);
             if (!dir.Exists)
@@ -29,14 +27,11 @@ namespace RalmeNex.Transfer.FileServer
             }
 
             var option = config.SearchSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-            var includes = (config.Includes == null || config.Includes.Count == 0) ? new List<string> { "*" } : config.Includes;
+            var includes = config.Includes.Count == 0 ? new List<string> { "*" } : config.Includes;
             var excluded = new HashSet<string>();
-            if (config.Excludes != null)
+            foreach (var pattern in config.Excludes)
             {
-                foreach (var pattern in config.Excludes)
-                {
-                    excluded.UnionWith(dir.GetFiles(pattern, option).Select(f => f.FullName));
-                }
+                excluded.UnionWith(dir.GetFiles(pattern, option).Select(f => f.FullName));
             }
 
             var youngest = DateTime.Now - config.FileInterval;

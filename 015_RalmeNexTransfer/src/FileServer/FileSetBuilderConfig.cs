@@ -27,19 +27,13 @@ namespace RalmeNex.Transfer.FileServer
         {
             SetName = config.SetName;
             FileInterval = config.FileInterval;
-            if (config.Includes != null)
+            foreach (QualifierV2ConfigurationElement item in config.Includes)
             {
-                foreach (QualifierV2ConfigurationElement item in config.Includes)
-                {
-                    Includes.Add(item.Name);
-                }
+                Includes.Add(item.Name);
             }
-            if (config.Excludes != null)
+            foreach (QualifierV2ConfigurationElement item in config.Excludes)
             {
-                foreach (QualifierV2ConfigurationElement item in config.Excludes)
-                {
-                    Excludes.Add(item.Name);
-                }
+                Excludes.Add(item.Name);
             }
         }
 
