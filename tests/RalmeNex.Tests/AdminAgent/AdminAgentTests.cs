@@ -175,23 +175,9 @@ namespace RalmeNex.Tests.AdminAgent
             File.Copy(Path.Combine(Build, "Service", "RalmeNex.AdministrationService.exe"), Path.Combine(exe, "RalmeNex.AdministrationService.exe"));
             File.Copy(Path.Combine(Build, "..", "..", "App.config"), Path.Combine(exe, "RalmeNex.AdministrationService.exe.config"));
 
-            var start = new ProcessStartInfo("mono", "RalmeNex.AdministrationService.exe -p")
-            {
-                WorkingDirectory = exe,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MONO_PATH"] = Path.Combine(Build, "Service");
             string output;
-            using (Process configure = Process.Start(start))
-            {
-                configure.StandardInput.Write("\n9345\nmaster.example\n9346\n00:02:00\n");
-                configure.StandardInput.Close();
-                output = configure.StandardOutput.ReadToEnd();
-                Assert.True(configure.WaitForExit(60000));
-            }
+            using (Process configure = Processes.Start(exe, "mono RalmeNex.AdministrationService.exe -p", Path.Combine(Build, "Service")))
+                output = Processes.Finish(configure, "\n9345\nmaster.example\n9346\n00:02:00\n");
 
             Assert.Contains("Configurations updated", output);
             var config = new XmlDocument();

@@ -134,20 +134,9 @@ namespace RalmeNex.Tests.Installer
 
         private static string Run(string exe, string args, string dir, string input)
         {
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            using (Process process = Processes.Start(dir, "mono \"" + exe + "\" " + args))
             {
-                WorkingDirectory = dir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process process = Process.Start(start))
-            {
-                process.StandardInput.Write(input);
-                process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
+                string output = Processes.Finish(process, input);
                 Assert.Equal(0, process.ExitCode);
                 return output;
             }

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Text;
 using System.Threading;
@@ -24,7 +22,7 @@ namespace RalmeNex.Tests.RemoteDeposit
         [Fact]
         public void AllowedClientObtainsTheObject()
         {
-            int port = FreePort();
+            int port = Web.WebHostFixture.FreePort();
             string dir = ProgramDir(ShippedConfig(port, "127.0.0.1"));
 
             RunConsole(dir, port, url =>
@@ -37,7 +35,7 @@ namespace RalmeNex.Tests.RemoteDeposit
         [Fact]
         public void ClientWhoseAddressIsNotAllowedIsRefused()
         {
-            int port = FreePort();
+            int port = Web.WebHostFixture.FreePort();
             string dir = ProgramDir(ShippedConfig(port, "127.0.0.2"));
 
             RunConsole(dir, port, url =>
@@ -57,13 +55,8 @@ namespace RalmeNex.Tests.RemoteDeposit
             string files = Directory.CreateDirectory(Path.Combine(dir, "files")).FullName;
 
             string output;
-            using (Process rdfs = Start(dir, "mono RemoteDepositFileServer.exe -i -p"))
-            {
-                rdfs.StandardInput.Write("127.0.0.1\n9345\n" + Path.Combine(dir, "missing") + "\n" + files + "\n5\n");
-                rdfs.StandardInput.Close();
-                output = rdfs.StandardOutput.ReadToEnd();
-                Assert.True(rdfs.WaitForExit(60000));
-            }
+            using (Process rdfs = Processes.Start(dir, "mono RemoteDepositFileServer.exe -i -p", Bin))
+                output = Processes.Finish(rdfs, "127.0.0.1\n9345\n" + Path.Combine(dir, "missing") + "\n" + files + "\n5\n");
 
             Assert.Contains("Invalid path!", output);
             Assert.Contains("An unexpected error occurred while installing service.", output);
@@ -78,14 +71,14 @@ namespace RalmeNex.Tests.RemoteDeposit
         }
 
         /// <summary>
-        /// Starts "-c" in a terminal (Console.ReadKey under Mono returns at once on a pipe), calls
-        /// the client once it listens, then presses a key and waits for the program to stop.
+        /// Starts "-c" in a terminal, calls the client once it listens, then presses a key and waits for the
+        /// program to stop.
         /// </summary>
         private static void RunConsole(string dir, int port, Action<string> client)
         {
             string url = string.Format("tcp://127.0.0.1:{0}/RDFS", port);
             var output = new StringBuilder();
-            using (Process rdfs = Start(dir, "script -qfc \"mono RemoteDepositFileServer.exe -c\" /dev/null"))
+            using (Process rdfs = Processes.StartConsole(dir, "RemoteDepositFileServer.exe", Bin))
             {
                 try
                 {
@@ -115,20 +108,6 @@ namespace RalmeNex.Tests.RemoteDeposit
             lock (output) return output.ToString();
         }
 
-        private static Process Start(string dir, string command)
-        {
-            var start = new ProcessStartInfo("sh", "-c '" + command + "'")
-            {
-                WorkingDirectory = dir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MONO_PATH"] = Bin;
-            return Process.Start(start);
-        }
-
         private static string ProgramDir(string config)
         {
             string dir = ConfigDomain.NewTempDir();
@@ -145,15 +124,6 @@ namespace RalmeNex.Tests.RemoteDeposit
                 .Replace("port=\"8001\"", "port=\"" + port + "\"")
                 .Replace("AllowedIPAddresses=\"127.0.0.1\"", "AllowedIPAddresses=\"" + allowed + "\"")
                 .Replace("<level value=\"INFO\" />", "<level value=\"DEBUG\" />");
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

@@ -95,14 +95,9 @@ namespace RalmeNex.Tests.Transfer
             File.Copy(Path.Combine(Bin, "defaultconfigs.zip"), Path.Combine(dir, "defaultconfigs.zip"));
 
             string output;
-            using (Process agent = Agents.Start(dir, "mono RalmeNex.FileServerService.exe -i -p"))
-            {
+            using (Process agent = Processes.Start(dir, "mono RalmeNex.FileServerService.exe -i -p", Bin))
                 // FI code, pusher (enabled, name, timers, set, folder, subfolders, age, listener), then the defaults.
-                agent.StandardInput.Write("FI02\ntrue\natm-7\n0.00:00:10\n0.01:00:00\nout\n" + dir + "\ntrue\n0.00:00:05\nhttp://127.0.0.1:8002/\n\n\n\n\n\n\n");
-                agent.StandardInput.Close();
-                output = agent.StandardOutput.ReadToEnd();
-                Assert.True(agent.WaitForExit(60000));
-            }
+                output = Processes.Finish(agent, "FI02\ntrue\natm-7\n0.00:00:10\n0.01:00:00\nout\n" + dir + "\ntrue\n0.00:00:05\nhttp://127.0.0.1:8002/\n\n\n\n\n\n\n");
 
             Assert.Contains("Configuration Saved.", output);
             Assert.Contains("An unexpected error occurred while installing service.", output);
@@ -171,10 +166,10 @@ namespace RalmeNex.Tests.Transfer
                     + "<puller name=\"keep\" " + job + " downloadDir=\"" + Path.Combine(Dir, "kept") + "\" checkHash=\"false\" deleteRemoteFiles=\"false\">" + Crypto + "<fileSet setName=\"keep\" /></puller>"
                     + "</pullerConfigurations>");
 
-                using (Process service = Start(ListenerDir, "mono-service -d:. -l:service.lock RalmeNex.FileServerService.exe"))
+                using (Process service = Processes.Start(ListenerDir, "mono-service -d:. -l:service.lock RalmeNex.FileServerService.exe", Bin))
                     service.WaitForExit();
                 WaitFor(() => Log(ListenerDir).Contains("Starting [File Server Listener] on base URL [" + ListenerUrl + "]"));
-                _console = Start(ConsoleDir, "script -qfc \"mono RalmeNex.FileServerService.exe -c\" /dev/null");
+                _console = Processes.StartConsole(ConsoleDir, "RalmeNex.FileServerService.exe", Bin);
                 _console.OutputDataReceived += (s, e) => { };
                 _console.BeginOutputReadLine();
                 WaitFor(() => Log(ConsoleDir).Contains("Starting file puller [keep]."));
@@ -231,20 +226,6 @@ namespace RalmeNex.Tests.Transfer
                     return string.Empty;
                 using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     return reader.ReadToEnd();
-            }
-
-            public static Process Start(string dir, string command)
-            {
-                var start = new ProcessStartInfo("sh", "-c '" + command + "'")
-                {
-                    WorkingDirectory = dir,
-                    UseShellExecute = false,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                };
-                start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                start.EnvironmentVariables["MONO_PATH"] = Bin;
-                return Process.Start(start);
             }
 
             /// <summary>A key press stops the console agent, SIGTERM the service (OnStop).</summary>
