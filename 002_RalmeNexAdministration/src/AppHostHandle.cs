@@ -322,6 +322,8 @@ namespace RalmeNex.Administration
         public void InjectDependencies(Funq.Container container)
         {
             RalmeNex.Rpc.AuditableRequest.AuditPath = _servicesAuditPath.FullName;
+            container.Register<KeySet>(RalmeNex.Crypto.ServiceLocator.KeySet);
+            _iocContainer.Register<KeySet>(RalmeNex.Crypto.ServiceLocator.KeySet);
         }
 
         public string ModulesSubdirectory

@@ -115,6 +115,7 @@ namespace RalmeNex.Transfer.FileServer
 
             // add the peer set it is used in the authenticate attribute
             container.Register<PeerSet>(new PeerSet());
+            container.Register<KeySet>(RalmeNex.Crypto.ServiceLocator.KeySet);
 
             // we need to add the CryptoHostService for each key in the config 
             bool result = false;

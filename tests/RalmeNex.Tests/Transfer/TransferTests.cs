@@ -159,6 +159,21 @@ namespace RalmeNex.Tests.Transfer
         }
 
         [Fact]
+        public void PublicKeyV2AnswersWithTheKeyWhoseHashRegistrationGives()
+        {
+            RunInHost(() => WithHost((url, dir) =>
+            {
+                var crypto = new AsyncProtobufCryptoClient(url);
+                Assert.True(crypto.Register("atm-1", "atm1.local", TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1)).Result);
+                string registered = RalmeNex.Crypto.ServiceLocator.KeySet.PeerKeys.Keys.Single();
+
+                var rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
+                rsa.FromXmlString(crypto.Post(new RalmeNex.CryptoV2.Dto.PublicKey()).PublicKey);
+                Assert.Equal(registered, RalmeNex.Crypto.RsaUtils.GetPublicKeyHash(rsa));
+            }));
+        }
+
+        [Fact]
         public void ListenerReportsEachChunkStateOfAnAppend()
         {
             RunInHost(() => WithHost((url, dir) =>
