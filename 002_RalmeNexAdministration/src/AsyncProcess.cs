@@ -38,12 +38,17 @@ namespace RalmeNex.Administration
                         {
                             p.StartInfo = new ProcessStartInfo(file, args);
                             p.StartInfo.UseShellExecute = false;
+                            if (userName != null)
+                            {
+                                p.StartInfo.UserName = userName;
+                                p.StartInfo.Password = password;
+                            }
                             p.StartInfo.WorkingDirectory = Path.GetDirectoryName(file);
                             p.StartInfo.RedirectStandardError = true;
                             p.StartInfo.RedirectStandardOutput = true;
                             p.OutputDataReceived += (sender, e) =>
                             {
-                                if (string.IsNullOrEmpty(e.Data))
+                                if (e.Data == null)
                                 {
                                     outputWaitHandle.Set();
                                 }
@@ -54,7 +59,7 @@ namespace RalmeNex.Administration
                             };
                             p.ErrorDataReceived += (sender, e) =>
                             {
-                                if (string.IsNullOrEmpty(e.Data))
+                                if (e.Data == null)
                                 {
                                     errorWaitHandle.Set();
                                 }
@@ -77,6 +82,13 @@ namespace RalmeNex.Administration
                             else
                             {
                                 result.TimedOut = true;
+                                try
+                                {
+                                    p.Kill();
+                                }
+                                catch (InvalidOperationException)
+                                {
+                                }
                             }
                         }
                         finally
