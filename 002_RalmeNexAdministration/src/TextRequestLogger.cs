@@ -53,10 +53,7 @@ namespace RalmeNex.Administration
                 w.WriteLine(httpReq.GetRawBody());
                 w.WriteLine();
 
-                using (var s = new StreamReader(httpRes.OutputStream))
-                {
-                    w.WriteLine(s.ReadToEnd());
-                }
+                w.WriteLine(ServiceStack.Text.JsonSerializer.SerializeToString(response));
             }
        }
 
