@@ -231,9 +231,12 @@ namespace RalmeNex.Administration.Model
             {
                 const string defaultFmt = "yyyyMMddHHmmss";
                 string fmt = defaultFmt;
-                // The '(' search is not bounded by the closing ']', so a later parenthesis
-                // elsewhere in the string can be taken as this token's format.
+                // A '(' found after the token's closing ']' belongs to other text, not to this
+                // token's format.
                 int tsFmtStart = s.IndexOf('(', tsStart);
+                int tsClose = s.IndexOf(']', tsStart);
+                if (tsClose >= 0 && tsFmtStart > tsClose)
+                    tsFmtStart = -1;
                 // Without a format the ']' search starts at the token itself, e.g. "[timestamp]"
                 // becomes "20240102030405" in the default format.
                 int tsFmtEnd = tsStart;
@@ -242,6 +245,8 @@ namespace RalmeNex.Administration.Model
                     tsFmtEnd = s.IndexOf(')', tsFmtStart);
                     if (tsFmtEnd > tsFmtStart)
                         fmt = s.Substring(tsFmtStart + 1, tsFmtEnd - tsFmtStart - 1);
+                    else
+                        tsFmtEnd = tsStart;
                 }
                 // If no ']' follows, tsEnd is -1 and the Substring below throws.
                 int tsEnd = s.IndexOf(']', tsFmtEnd);
