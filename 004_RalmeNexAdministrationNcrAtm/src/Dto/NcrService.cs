@@ -239,6 +239,8 @@ ECHO Unlocking script done.
                 {
                     var result = rebootTask.Result;
                     response.ExitCode = result.ExitCode;
+                    response.StdOut = result.StdOut;
+                    response.StdErr = result.StdErr;
                     ((RalmeNex.Rpc.Response)response).ProcessStatus.Code = response.ExitCode;
                     // A timeout takes precedence over the exit code when choosing the status
                     // message. Otherwise exit code 0 reports stdout, and any other code reports
@@ -326,6 +328,7 @@ ECHO Unlocking script done.
 
                 foreach (ManagementObject queryObj in queryObjs)
                 {
+                    uiApp = queryObj["ApplicationId"].ToString();
                     ManagementBaseObject inParams = queryObj.GetMethodParameters("QueryStateTable");
                     var outParams = queryObj.InvokeMethod("QueryStateTable", inParams, null);
                     object outNames = outParams["Names"];
