@@ -144,7 +144,7 @@ namespace RalmeNex.Services
 			{
 				if (arg.ToLower().StartsWith("-scf:"))
 					tmp = arg.Substring(5);
-				else if (arg.ToLower().StartsWith("-serviceConfigfile:"))
+				else if (arg.ToLower().StartsWith("-serviceconfigfile:"))
 					tmp = arg.Substring(19);
 
                 // The flag records that the switch appeared; the path is kept only when the file
@@ -169,7 +169,7 @@ namespace RalmeNex.Services
 			{
 				if (arg.ToLower().StartsWith("-hscf:"))
 					tmp = arg.Substring(6);
-				else if (arg.ToLower().StartsWith("-hostedServicesConfigfile:"))
+				else if (arg.ToLower().StartsWith("-hostedservicesconfigfile:"))
 					tmp = arg.Substring(26);
 
                 _hostedServicesConfigFileSupplied = (tmp != null);
