@@ -92,45 +92,48 @@ namespace RalmeNex
 				// end up trying to load less often for no reason because we check
 				// the interval first.
 
-				// This is a lazy constructor and its job is to load the cache
-				// on demand the first time someone tries to reference the cache.
-				if(_cachedItems != null)
-				{	// Cache has been loaded... check to see if we should
-					// see if it should be refreshed?
-					if(this.shouldCheck())
-					{	// If it's time to check, take a snapshot of the database
-						// timestamp and compare it to the locally stored snapshot.
-						// If they differ, reload the cache with data from the
-						// database.
-						if(this.Log.IsDebugEnabled)
-							this.Log.Debug("shouldCheck returned TRUE.");
-						// _lastCheck is set only after the check and reload, so a slow stamp call
-						// or load does not shorten the next interval.
-						this.checkAndReload();
-						_lastCheck = DateTime.Now;
+				lock(this.SyncLock)
+				{
+					// This is a lazy constructor and its job is to load the cache
+					// on demand the first time someone tries to reference the cache.
+					if(_cachedItems != null)
+					{	// Cache has been loaded... check to see if we should
+						// see if it should be refreshed?
+						if(this.shouldCheck())
+						{	// If it's time to check, take a snapshot of the database
+							// timestamp and compare it to the locally stored snapshot.
+							// If they differ, reload the cache with data from the
+							// database.
+							if(this.Log.IsDebugEnabled)
+								this.Log.Debug("shouldCheck returned TRUE.");
+							// _lastCheck is set only after the check and reload, so a slow stamp call
+							// or load does not shorten the next interval.
+							this.checkAndReload();
+							_lastCheck = DateTime.Now;
+						}
+						else
+						{
+							if(this.Log.IsDebugEnabled)
+								this.Log.DebugFormat(
+									"shouldCheck returned FALSE." +
+									"  Last check = [{0}], check interval = [{1}]",
+									_lastCheck, _checkInterval);
+						}
 					}
-					else
-					{
-						if(this.Log.IsDebugEnabled)
-							this.Log.DebugFormat(
-								"shouldCheck returned FALSE." +
-								"  Last check = [{0}], check interval = [{1}]",
-								_lastCheck, _checkInterval);
+					else if(this.shouldCheck())
+					{	// Cache not loaded
+						// Load sets _lastCheck even when it fails, so the retry interval applies from
+						// this point.
+						this.Load();
 					}
-				}
-				else
-				{	// Cache not loaded
-					// Load sets _lastCheck even when it fails, so the retry interval applies from
-					// this point.
-					this.Load();
-				}
 
-				// Throws on every access while the last load failed, even though an empty list is
-				// held; callers see the stored reason until a retry succeeds.
-				this.checkLoaded();
+					// Throws on every access while the last load failed, even though an empty list is
+					// held; callers see the stored reason until a retry succeeds.
+					this.checkLoaded();
 
-				this.Log.Debug(GlobalResources.Logging.LOG_METHOD_STOP);
-				return _cachedItems;
+					this.Log.Debug(GlobalResources.Logging.LOG_METHOD_STOP);
+					return _cachedItems;
+				}
 			}
 		}
 
@@ -162,6 +165,7 @@ namespace RalmeNex
 		{
 			DateTime currentStamp = _stamp;
 			bool overrideSet = false;
+			WhyBool wasLoaded = _loaded;
 
 			// Set this to be true to avoid endless recursiveness.  This is an
 			// override flag.
@@ -170,6 +174,9 @@ namespace RalmeNex
 			// Required at the start since we will need this on this check
 			// and we want to avoid recursion in GetCacheStamp()
 			_preloadedStamp = this.GetCacheStamp();
+			// Restore the previous state unless the stamp lookup recorded a failure.
+			if(_loaded.Value)
+				_loaded = wasLoaded;
 
 			if(this.Log.IsDebugEnabled)
 				this.Log.DebugFormat("Reload is{0} required -> [{1}{3} > {2}].",
@@ -206,10 +213,14 @@ namespace RalmeNex
 			{
 				Log.Debug(GlobalResources.Logging.LOG_METHOD_START);
 
-				this.OnReload(config);
-				this.reinit();
-				this.Load();
-				this.OnReloaded();
+				// Under the same lock as reads, so a reader waits for the new list rather than finding none.
+				lock(this.SyncLock)
+				{
+					this.OnReload(config);
+					this.reinit();
+					this.Load();
+					this.OnReloaded();
+				}
 
 				Log.Debug(GlobalResources.Logging.LOG_METHOD_STOP);
 			}
@@ -464,11 +475,11 @@ namespace RalmeNex
 		/// </summary>
 		void checkAndReload()
 		{
-			// If we haven't loaded and the stamp is DateTime.MaxValue, we need
-			// to set it to a more reasonable value to reject the cache while
-			// still allowing for an error state.
-			if(!_loaded.Value && _stamp == DateTime.MaxValue)
-				_stamp = DateTime.Now;
+			// If we haven't loaded, clear the stored stamp so that any stamp
+			// that can be read triggers a retry load, while a failed stamp
+			// lookup still leaves the error state.
+			if(!_loaded.Value)
+				_stamp = DateTime.MinValue;
 
 			// Save the current timestamp so we could see if
 			// this method has been run again.
