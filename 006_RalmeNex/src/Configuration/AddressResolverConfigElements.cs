@@ -13,7 +13,7 @@ namespace RalmeNex.Configuration
 	public class AddressResolverConfigElements : ConfigurationElementCollection
 	{
 		/// <summary>
-		/// Static, so the default is shared by every instance and is not reset between loads.
+		/// Static, so the default is shared by every instance; it is reset on each load.
 		/// </summary>
 		static AddressResolverConfigElement _default = null;
 		static ConfigurationPropertyCollection _props = new ConfigurationPropertyCollection();
@@ -101,12 +101,13 @@ namespace RalmeNex.Configuration
 			}
 			else
 			{
+				_default = null;
 				foreach (AddressResolverConfigElement address in this)
 				{
 					if (address.IsDefault)
 					{
-						// Checks the static field, so a default found by an earlier load also
-						// counts here.
+						// The field is cleared before this loop, so only defaults in this load
+						// count here.
 						if (_default != null) throw new ConfigurationErrorsException("There can be only one default address resolver.");
 						_default = address;
 					}
