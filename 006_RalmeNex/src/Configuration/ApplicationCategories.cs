@@ -112,7 +112,9 @@ namespace RalmeNex.Configuration
 					}
 				}
 				if (existing != null) {
-					existing = value;
+					int index = this.IndexOf(existing);
+					this.RemoveAt(index);
+					this.Insert(index, value);
 				}
 				else {
 					this.Add(value);
@@ -240,7 +242,7 @@ namespace RalmeNex.Configuration
 
 				System.Diagnostics.Debug.Unindent();
 
-				if (!config.SuppressValidation)
+				if (config == null || !config.SuppressValidation)
 					copy.SuppressValidation = false;
 				ts.SetMark("copy.Commit() complete.");
 
