@@ -229,8 +229,9 @@ namespace RalmeNex.Configuration
             get
             {
                 List<ValidationRule> rules = new List<ValidationRule>();
+                rules.AddRange(base.BrokenRules);
 
-                // Reports the broken rules of every setting in this category.
+                // Reports this category's own broken rules and those of every setting in it.
                 foreach (ConfigurationSetting setting in _settings)
                 {
                     rules.AddRange(setting.BrokenRules);
@@ -410,7 +411,7 @@ namespace RalmeNex.Configuration
 
                 // Validation is turned back on only when the target configuration has not
                 // suppressed it; otherwise the copy stays suppressed.
-                if (!config.SuppressValidation)
+                if (config == null || !config.SuppressValidation)
                     copy.SuppressValidation = false;
 
                 return copy;
