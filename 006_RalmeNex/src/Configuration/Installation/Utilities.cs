@@ -78,7 +78,25 @@ namespace RalmeNex.Configuration.Installation
                         Console.WriteLine("{0} not found and no default config file present to bootstrap; extracting from defaultconfigs.zip.", configFilePath);
                         // Extracts into the executable's folder. Success is judged only by whether
                         // the expected config file exists afterwards.
-                        System.IO.Compression.ZipFile.ExtractToDirectory(defaultConfigZip, processFolder);
+                        var extractRoot = Path.GetFullPath(processFolder + Path.DirectorySeparatorChar);
+                        using (var archive = System.IO.Compression.ZipFile.OpenRead(defaultConfigZip))
+                        {
+                            foreach (var entry in archive.Entries)
+                            {
+                                var target = Path.GetFullPath(Path.Combine(extractRoot, entry.FullName));
+                                if (!target.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                                    throw new IOException(entry.FullName);
+                                if (string.IsNullOrEmpty(entry.Name))
+                                {
+                                    Directory.CreateDirectory(target);
+                                    continue;
+                                }
+                                if (File.Exists(target))
+                                    continue;
+                                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                                System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, target);
+                            }
+                        }
                         if (File.Exists(configFilePath))
                         {
                             ResetAppConfig.Change(configFilePath);
