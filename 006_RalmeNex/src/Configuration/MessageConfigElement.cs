@@ -100,6 +100,8 @@ namespace RalmeNex.Configuration
             string msgType = reader.ReadElementString("MessageType");
             _messageTypeValue = getMessageTypeVal(msgType);
             this.MessageType = _messageTypeValue.ToString();
+            reader.MoveToContent();
+            bool emptyRefs = reader.IsEmptyElement;
             reader.ReadStartElement(); // <ProtocolRefs>
             ProtocolRefConfigElement prElem = null;
             // Each ProtocolRef's ReadXml must consume its whole element, or this loop will not
@@ -110,7 +112,7 @@ namespace RalmeNex.Configuration
                 // Refs are keyed by Protocol, so a repeated protocol replaces the earlier one.
                 this.ProtocolRefs[prElem.Protocol] = prElem;
             }
-            reader.ReadEndElement();
+            if (!emptyRefs) reader.ReadEndElement();
             reader.ReadEndElement();  // </MessageConfig>
         }
         /// <summary>
