@@ -58,14 +58,15 @@ namespace RalmeNex.Configuration
                 }
                 return null;
             }
-            // The key is lowercased here, but GetElementKey returns the canonical enum name. A
-            // mixed-case type therefore may not be found, and then the value is added.
+            // The existing element is found case-insensitively and removed by its stored key;
+            // if none is found, the value is added.
             set {
-                if (BaseGet(type.ToLower()) == null) {
+                MessageConfigElement existing = this[type];
+                if (existing == null) {
                     BaseAdd(value, false);
                 }
                 else {
-                    BaseRemove(type.ToLower());
+                    BaseRemove(GetElementKey(existing));
                     if (value != null) BaseAdd(value, false);
                 }
             }
