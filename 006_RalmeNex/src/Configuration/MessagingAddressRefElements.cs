@@ -59,7 +59,7 @@ namespace RalmeNex.Configuration
 			get { return BaseGet(idx) as MessagingAddressRefElement; }
 			set
 			{
-				if (BaseGet(idx) != null)
+				if (idx < Count && BaseGet(idx) != null)
 				{
 					BaseRemoveAt(idx);
 				}
