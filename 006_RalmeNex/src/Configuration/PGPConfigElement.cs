@@ -117,9 +117,9 @@ namespace RalmeNex.Configuration
 
 		public void WriteXml(XmlWriter writer)
 		{
-			// Boolean.ToString writes "True" or "False", and XML boolean parsing is
-			// case-sensitive, so ReadXml does not accept what this writes back.
-			writer.WriteElementString("Encrypt", this.Encrypt.ToString());
+			// XmlConvert writes "true" or "false", the lowercase form that the
+			// case-sensitive XML boolean parsing in ReadXml accepts.
+			writer.WriteElementString("Encrypt", XmlConvert.ToString(this.Encrypt));
 			writer.WriteElementString("KeyFile", this.KeyFile);
 			writer.WriteElementString("Password", this.Password);
 		}
