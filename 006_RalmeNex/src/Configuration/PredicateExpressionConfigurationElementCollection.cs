@@ -70,7 +70,7 @@ namespace RalmeNex.Configuration
 
 		/// <summary>
 		/// The key is the element's current position, found by reference; an element not yet in the
-		/// collection gets -1, so every new element shares that key until it is placed.
+		/// collection gets the next free position, Count, so each new element gets its own key.
 		/// </summary>
 		protected override object GetElementKey(ConfigurationElement element)
 		{
@@ -79,7 +79,7 @@ namespace RalmeNex.Configuration
 				if (element == this[i]) return (i);
 			}
 
-			return (-1);
+			return (this.Count);
 		}
 
 		public override string ToString()
