@@ -137,8 +137,9 @@ namespace RalmeNex.Configuration
                 QueueType = reader.ReadElementString("QueueType");
             }
 
-            // Enters <MessageConfigs>. The container is assumed to be non-empty, since there is no
-            // IsEmptyElement check here.
+            // Enters <MessageConfigs>. An empty container has no end element of its own to read.
+            reader.MoveToContent();
+            bool emptyMsgs = reader.IsEmptyElement;
             reader.ReadStartElement();
             MessageConfigElement mce = null;
             while ((reader.Name != "MessageConfigs") && (reader.NodeType != System.Xml.XmlNodeType.EndElement))
@@ -149,7 +150,8 @@ namespace RalmeNex.Configuration
                 MessageConfigs[mce.MessageType] = mce;
             }
 
-            reader.ReadEndElement();
+            if (!emptyMsgs)
+                reader.ReadEndElement();
 
             reader.ReadEndElement();  //End config root
         }
