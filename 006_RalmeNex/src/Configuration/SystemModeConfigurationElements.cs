@@ -104,8 +104,7 @@ namespace RalmeNex.Configuration
         }
 
         /// <summary>
-        /// The getter ignores case, but the setter looks up the lowercased name. A key stored in
-        /// mixed case may therefore not be found and removed by the setter.
+        /// The getter and the setter both match the name ignoring case.
         /// </summary>
         public new SystemModeConfigurationElement this[string name]
         {
@@ -120,11 +119,12 @@ namespace RalmeNex.Configuration
             }
             set
             {
-                if (BaseGet(name.ToLower()) == null)
+                SystemModeConfigurationElement existing = this[name];
+                if (existing == null)
                     base.BaseAdd(value, false);
                 else
                 {
-                    base.BaseRemove(name.ToLower());
+                    base.BaseRemove(GetElementKey(existing));
                     if (value != null)
                         base.BaseAdd(value, false);
                 }
