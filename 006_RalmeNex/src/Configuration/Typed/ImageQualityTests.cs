@@ -222,7 +222,7 @@ namespace RalmeNex.Configuration.Typed {
             SettingName name;
             // When the name is not a SettingName member, name stays None, so the setMask call
             // below changes no bit even though the stored value is updated.
-            Enum.TryParse<SettingName>(setting.Name, out name);
+            Enum.TryParse<SettingName>(setting.Name, true, out name);
             if (state != null) {
                 bool val;
                 // Only text that bool.TryParse accepts ("True" or "False" in any case, with
