@@ -295,13 +295,13 @@ namespace RalmeNex.Configuration.Typed
 
         protected override void OnLoadSetting(ConfigurationSetting setting)
         {
-            // This lookup ignores case, but the Enum.TryParse below is case-sensitive.
+            // This lookup ignores case, and so does the Enum.TryParse below.
             WELROZOAttributeState att = Attributes.GetElement(setting.Name, StringComparison.OrdinalIgnoreCase);
             SettingName settingName;
 
             // If parsing fails, settingName is None. setMask with None changes no bit, so the
             // value is stored but the mask stays as it was.
-            Enum.TryParse(setting.Name, out settingName);
+            Enum.TryParse(setting.Name, true, out settingName);
 
             if (att != null)
             {
