@@ -15,9 +15,7 @@ namespace RalmeNex.FileHandler
         public static Int32 ReadInt(Stream stream, bool littleEndian)
         {
             byte[] buffer = new byte[4];
-            // The return value of Read is ignored, so a short read near the end of the stream
-            // leaves trailing zero bytes in the buffer instead of failing.
-            stream.Read(buffer, 0, buffer.Length);
+            ReadFully(stream, buffer);
             // The bytes must be put in machine order before BitConverter runs, because
             // BitConverter always uses the native byte order.
             OrderByEndianness(buffer, littleEndian);
@@ -27,7 +25,7 @@ namespace RalmeNex.FileHandler
         public static uint ReadUInt(Stream stream, bool littleEndian)
         {
             byte[] buffer = new byte[4];
-            stream.Read(buffer, 0, buffer.Length);
+            ReadFully(stream, buffer);
             OrderByEndianness(buffer, littleEndian);
             return (uint)BitConverter.ToUInt32(buffer, 0);
         }
@@ -35,7 +33,7 @@ namespace RalmeNex.FileHandler
         public static short ReadShort(Stream stream, bool littleEndian)
         {
             byte[] buffer = new byte[2];
-            stream.Read(buffer, 0, buffer.Length);
+            ReadFully(stream, buffer);
             OrderByEndianness(buffer, littleEndian);
             return (short)BitConverter.ToInt16(buffer, 0);
         }
@@ -43,7 +41,7 @@ namespace RalmeNex.FileHandler
         public static ushort ReadUShort(Stream stream, bool littleEndian)
         {
             byte[] buffer = new byte[2];
-            stream.Read(buffer, 0, buffer.Length);
+            ReadFully(stream, buffer);
             OrderByEndianness(buffer, littleEndian);
             return (ushort)BitConverter.ToUInt16(buffer, 0);
         }
@@ -55,12 +53,28 @@ namespace RalmeNex.FileHandler
         public static byte[] ReadBytes(Stream stream, int length, bool? littleEndian)
         {
             byte[] buffer = new byte[length];
-            stream.Read(buffer, 0, buffer.Length);
+            ReadFully(stream, buffer);
 
             if (littleEndian != null)
                 OrderByEndianness(buffer, (bool)littleEndian);
 
             return buffer;
+        }
+
+        /// <summary>
+        /// Read may return fewer bytes than asked for, so it is repeated until the buffer is
+        /// full; reaching the end of the stream before that fails.
+        /// </summary>
+        private static void ReadFully(Stream stream, byte[] buffer)
+        {
+            int total = 0;
+            while (total < buffer.Length)
+            {
+                int count = stream.Read(buffer, total, buffer.Length - total);
+                if (count == 0)
+                    throw new EndOfStreamException();
+                total += count;
+            }
         }
         #endregion
 
