@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 
 namespace RalmeNex.IO.Compression
 {
@@ -46,7 +47,8 @@ namespace RalmeNex.IO.Compression
           if (directory.Exists)
           {
             // Entry names are relative to the archive's folder, not to the folder being searched.
-            AddFiles(archive, file.DirectoryName, directory.GetFiles(fileMatch, searchOption));
+            AddFiles(archive, file.DirectoryName, directory.GetFiles(fileMatch, searchOption)
+              .Where(f => !String.Equals(f.FullName, file.FullName, StringComparison.OrdinalIgnoreCase)));
           }
         }
       }
@@ -72,7 +74,8 @@ namespace RalmeNex.IO.Compression
       if (directory.Exists)
       {
         using (ZipArchive archive = ZipFile.Open(file.FullName, mode))
-          AddFiles(archive, file.DirectoryName, directory.GetFiles(fileMatch, searchOption));
+          AddFiles(archive, file.DirectoryName, directory.GetFiles(fileMatch, searchOption)
+            .Where(f => !String.Equals(f.FullName, file.FullName, StringComparison.OrdinalIgnoreCase)));
       }
     }
 
