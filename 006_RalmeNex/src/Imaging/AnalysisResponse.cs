@@ -13,6 +13,7 @@ namespace RalmeNex.Imaging {
 		}
 
 		public void AddResponse(IAnalysisResponse response) {
+			if (response == null) return;
 			if (response != null) {
 				// A single failing reply marks the whole set failed and clears its reasons. A
 				// passing reply never sets Status back to true.
