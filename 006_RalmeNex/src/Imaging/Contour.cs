@@ -61,6 +61,7 @@ namespace RalmeNex.Imaging
       set
       {
         base.Rectangle = value;
+        _center = Point.Empty;
         this.Width = value.Width;
         this.Height = value.Height;
       }
