@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using RalmeNex.Diagnostics.Timing;
 using log4net;
 
@@ -63,6 +64,13 @@ namespace RalmeNex.Imaging
             // timing trail before the lookup ID is set.
             _lookupID = lookupID;
         }
+
+        [OnDeserialized]
+        private void OnDeserializedRequest(StreamingContext context)
+        {
+            if (_timingTrail == null)
+                _timingTrail = new TimingTrail(true);
+        }
         #endregion
 
         #region properties
@@ -82,8 +90,8 @@ namespace RalmeNex.Imaging
         /// </summary>
         public string Duration
         {
-            // The timing trail is marked NonSerialized, so after binary deserialization it is null
-            // and this getter throws until the trail is recreated; Duration is the form in which
+            // The timing trail is marked NonSerialized, so after binary deserialization it is
+            // recreated as a new trail; Duration is the form in which
             // the timing data can travel.
             get
             {
