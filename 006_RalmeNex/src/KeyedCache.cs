@@ -160,8 +160,8 @@ namespace RalmeNex
 				if (_cachedItems == null)
 				{
 					// Smart place to lock data. This allows us to fake/mock the cache and put
-					// array lists directly in. 
-					Load();
+					// array lists directly in. After a failed load the retry interval applies.
+					if (_loading || shouldCheck()) Load();
 				}
 				else
 				{
@@ -176,10 +176,19 @@ namespace RalmeNex
 				// Throws InvalidOperationException when loading failed, so callers never receive a
 				// list that only partly loaded.
 				checkLoaded();
+				// A reinit on another thread may clear the list after the check, so the list is
+				// read once and loaded again if it has gone.
+				List<T> items = _cachedItems;
+				while (items == null)
+				{
+					Load();
+					checkLoaded();
+					items = _cachedItems;
+				}
 				#region logging
 				Log.Debug(GlobalResources.Logging.LOG_METHOD_STOP);
 				#endregion
-				return _cachedItems;
+				return items;
 			}
 		}
 
@@ -328,9 +337,6 @@ namespace RalmeNex
 								// checkLoaded.
 								_loaded = OnLoad(tmpCachedItems);
 
-								_numericIndex = null;
-								_stringIndex = null;
-
 								DateTime loadTime = DateTime.Now;
 								BuildIndices(tmpCachedItems);
 								// The list is published only after the indices are built, so a
@@ -360,6 +366,7 @@ namespace RalmeNex
 					_loaded.Reason.Append(exc.Message);
 					Log.Error(String.Format("Failed to load {0} cache.", Name), exc);
 					_lastCheck = DateTime.Now;
+					_loading = false;
 				}
 				#region logging
 				Log.Debug(GlobalResources.Logging.LOG_METHOD_STOP);
@@ -425,15 +432,10 @@ namespace RalmeNex
 		{
 			Stopwatch timer = new Stopwatch();
 			timer.Start();
-			// The dictionaries are cleared rather than reallocated when present, but Load nulls
-			// them first, so a full load always builds fresh ones.
-			if (_numericIndex == null) _numericIndex = new Dictionary<U, T>();
-			// optimize memory allocation/cleanup due to numerous remappings
-			else _numericIndex.Clear();
-
-			if (_stringIndex == null) _stringIndex = new Dictionary<string, T>();
-			// optimize memory allocation/cleanup due to numerous remappings
-			else _stringIndex.Clear();
+			// Fresh dictionaries are filled privately and published only when complete, so
+			// readers never see a partly built index.
+			Dictionary<U, T> numericIndex = new Dictionary<U, T>();
+			Dictionary<string, T> stringIndex = new Dictionary<string, T>();
 
 			long mgid0 = 0, mgid1 = 0, mic1 = 0, mis1 = 0, mgk0 = 0, mgk1 = 0, mio1 = 0;
 			long mgidt = 0, micit = 0, mist = 0, mgkt = 0, miot = 0;
@@ -444,13 +446,13 @@ namespace RalmeNex
 				U id = GetId(item);
 				mgid1 = timer.ElapsedMilliseconds;
 
-				bool containsKey = _numericIndex.ContainsKey(id);
+				bool containsKey = numericIndex.ContainsKey(id);
 				mic1 = timer.ElapsedMilliseconds;
 				// On a duplicate id or key the first item in list order wins, and later duplicates
 				// can be found only by scanning the list.
 				if (!containsKey)
 				{
-					_numericIndex.Add(id, item);
+					numericIndex.Add(id, item);
 				}
 				mis1 = timer.ElapsedMilliseconds;
 
@@ -459,14 +461,16 @@ namespace RalmeNex
 				mgk0 = timer.ElapsedMilliseconds;
 				string key = GetKey(item);
 				mgk1 = timer.ElapsedMilliseconds;
-				if (!_stringIndex.ContainsKey(key))
-					_stringIndex.Add(key, item);
+				if (!stringIndex.ContainsKey(key))
+					stringIndex.Add(key, item);
 				mio1 = timer.ElapsedMilliseconds;
 				// Each mark is taken in whole milliseconds, so with many fast items these sums
 				// mostly read zero and are rough figures only.
 				mgidt += mgid1 - mgid0; micit += mic1 - mgid1; mist += mis1 - mic1; mgkt += mgk1 - mgk0; miot += mio1 - mgk1;
 			}
 			
+			_numericIndex = numericIndex;
+			_stringIndex = stringIndex;
 			TimeSpan baseTime = timer.Elapsed;
 			OnBuildIndicesComplete(cachedItems);
 			timer.Stop();
@@ -572,17 +576,16 @@ namespace RalmeNex
 
 		private void checkAndReload()
 		{
-			// Only when unloaded: a MaxValue stamp would never be exceeded and would block every
-			// retry, so it is reset to now.
-			if (!_loaded.Value && _stamp == DateTime.MaxValue)
-				_stamp = DateTime.Now;
+			// Only when unloaded: the stamp is cleared so that any stamp that can be read brings a
+			// retry load, while a failed stamp lookup leaves the error state.
+			if (!_loaded.Value)
+				_stamp = DateTime.MinValue;
 			if (IsReloadRequired())
 			{
-				// Reaching here means _log was already created by an earlier access through Log,
-				// for example in Load.
-				if (_log.IsDebugEnabled)
+				// The Log property creates the logger if no earlier access has done so.
+				if (Log.IsDebugEnabled)
 				{
-					_log.DebugFormat("Loading the {0} cache for a {1}.",
+					Log.DebugFormat("Loading the {0} cache for a {1}.",
 						Name, (_loaded ? "normal refresh" : "retry load")
 					);
 				}
