@@ -426,8 +426,8 @@ namespace RalmeNex.Logic
                     BooleanExpression sub = new BooleanExpression((bool)exp1, op, (bool)value);
                     sub.Reduce();
 
-                    // The reduced sub expression replaces the last value
-                    _set[_set.Count - 1] = sub;
+                    // The reduced value replaces the last value and keeps its operator
+                    _set[_set.Count - 1] = new BooleanExpression(sub.Value, exp1.Operator);
                 }
                 else
                 {
