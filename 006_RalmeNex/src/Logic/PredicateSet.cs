@@ -160,6 +160,14 @@ namespace RalmeNex.Logic
                     _expressions.RemoveAt(pos);
                 }
             }
+            else if (pos > 0 && _expressions[pos - 1].IsBeginPrecedence)
+            {
+                _expressions.RemoveAt(pos);
+                if (pos < _expressions.Count && (_expressions[pos].IsAnd || _expressions[pos].IsOr))
+                {
+                    _expressions.RemoveAt(pos);
+                }
+            }
             else
             {
                 // A missing expression gives pos -1, so this call gets a negative index and
@@ -320,7 +328,9 @@ namespace RalmeNex.Logic
         {
             // If the attribute is missing or unreadable, TryParse sets the level to 0.
             int.TryParse(reader.GetAttribute("precedenceLevel"), out _precedenceLevel);
+            bool isEmpty = reader.IsEmptyElement;
             reader.ReadStartElement();
+            if (isEmpty) return;
             // Marker elements are empty, so a single Read moves past them. Any other element is
             // passed whole to PredicateExpression.ReadXml, which must consume it fully or this
             // loop will not advance.
