@@ -76,16 +76,16 @@ namespace RalmeNex.Logic
         public override bool Equals(object obj)
         {
             // Any object that is not a WhyBool, including null and a plain bool passed as object,
-            // throws here instead of returning false.
-            if (!(obj is WhyBool)) throw new ArgumentException();
+            // gives false.
+            if (!(obj is WhyBool)) return false;
             return ((WhyBool)obj).Value == _value;
         }
 
         public override int GetHashCode()
         {
-            // Hashing uses object identity, so two WhyBool objects with the same value can be
-            // equal yet have different hash codes.
-            return base.GetHashCode();
+            // Hashing uses only the value, so two WhyBool objects with the same value have the
+            // same hash code.
+            return _value.GetHashCode();
         }
         #endregion
 
@@ -103,8 +103,8 @@ namespace RalmeNex.Logic
         // WhyBool to WhyBool operator overloading
         public static bool operator ==(WhyBool rhs, WhyBool lhs)
         {
-            // A null left operand throws NullReferenceException here; a null right operand gives
-            // false.
+            // Two null operands are equal; a single null operand gives false.
+            if (isNull(rhs)) return isNull(lhs);
             return rhs.Equals(lhs);
         }
 
@@ -121,7 +121,7 @@ namespace RalmeNex.Logic
 
         public static bool operator !=(WhyBool rhs, WhyBool lhs)
         {
-            return !rhs.Equals(lhs);
+            return !(rhs == lhs);
         }
 
         // WhyBool to bool operator overloading
