@@ -69,9 +69,13 @@ namespace RalmeNex.Messaging.Handlers
             // The lookup uses the exact runtime type, so a registration for a base type does not
             // receive subclasses. A type whose URLs were all unregistered keeps an empty entry and
             // reports delivered without sending anything.
-            if (_distributionList.ContainsKey(msgType))
+            List<string> remoteUrls = null;
+            lock (SyncLock)
             {
-                List<string> remoteUrls = _distributionList[msgType];
+                if (_distributionList.ContainsKey(msgType)) remoteUrls = new List<string>(_distributionList[msgType]);
+            }
+            if (remoteUrls != null)
+            {
                 foreach (string url in remoteUrls)
                 {
                     try
@@ -109,6 +113,7 @@ namespace RalmeNex.Messaging.Handlers
         {
             //send all remote message controllers a shutdown notification for graceful termination
             List<string> remoteUrls = new List<string>(); 
+            lock (SyncLock)
             foreach (Type msgType in _distributionList.Keys)
             {
                 foreach (string url in _distributionList[msgType])
@@ -217,6 +222,7 @@ namespace RalmeNex.Messaging.Handlers
         {
             Dictionary<Type, List<string>> registrations = new Dictionary<Type, List<string>>(); 
 
+            lock (SyncLock)
             foreach (Type t in _distributionList.Keys)
             {
                 List<string> lststr = new List<string>(); 
@@ -236,6 +242,7 @@ namespace RalmeNex.Messaging.Handlers
             // Types that are not messages and types with no registration both give an empty list.
             if (AllTypes.IsAssignableFrom(t))
             {
+                lock (SyncLock)
                 if (_distributionList.ContainsKey(t))
                 {
                     foreach (string remote in _distributionList[t])
