@@ -118,16 +118,23 @@ namespace RalmeNex.Messaging.Handlers
             if (message is DistributorShutdownMessage)
             {
                 // Distributor is going away, we need to discard all handlers with a failed status.
-                resetAllHandlers();
+                lock (_lock)
+                    resetAllHandlers();
             }
             else
             {
                 Type key = message.GetType();
-                if (_eventHandlers.ContainsKey(key))
+                List<Delegate> snapshot = null;
+                lock (_lock)
+                {
+                    if (_eventHandlers.ContainsKey(key))
+                        snapshot = new List<Delegate>(_eventHandlers[key]);
+                }
+                if (snapshot != null)
                 {
                     // Handlers run in registration order. One handler throwing is only logged, and
                     // the remaining handlers still receive the message.
-                    foreach (Delegate eventDelegate in _eventHandlers[key])
+                    foreach (Delegate eventDelegate in snapshot)
                     {
                         try
                         {
@@ -409,7 +416,7 @@ namespace RalmeNex.Messaging.Handlers
                     if (_activeHandlers == 0)
                     {
                         // A due time of -1 stops the timer. Registering again restarts it.
-                        _retryTimer.Change(TimeSpan.FromSeconds(-1), _retryResolution);
+                        _retryTimer.Change(TimeSpan.FromMilliseconds(-1), _retryResolution);
                         if (_log.IsDebugEnabled) _log.Debug("Multipurpose timer stopped; no registrations to manage.");
                     }
                 }
@@ -631,6 +638,8 @@ namespace RalmeNex.Messaging.Handlers
                 _retrying = true;
                 try
                 {
+                    lock (_lock)
+                    {
                     int retryCount = 0;
                     // Due entries are copied out first, because register may remove entries from
                     // _failedRegistrations while it runs.
@@ -669,6 +678,7 @@ namespace RalmeNex.Messaging.Handlers
                     {
                         if (_log.IsDebugEnabled) _log.Debug("Timer check for registration verification with distributor.");
                         checkRegistrations();
+                    }
                     }
                 }
                 finally
