@@ -502,7 +502,7 @@ namespace RalmeNex.Messaging
                         {
                             _log.DebugFormat(string.Format(@"Message controller checking queue: {0}", q.Name));
                             OnMessageControllerStatus(String.Format(@"Message controller checking queue: {0}", q.Name));
-                            handler = new CheckQueueHandler(checkQueue);
+                            handler = new CheckQueueHandler(checkQueueExclusive);
                             handler.BeginInvoke(q, new AsyncCallback(checkQueueComplete), handler);
                         }
                         if (_lastCleanup <= DateTime.Today.Subtract(TimeSpan.FromDays(1)))
@@ -556,7 +556,7 @@ namespace RalmeNex.Messaging
                                 _log.DebugFormat(string.Format(@"Message controller checking app queue: {0}", q.Name));
                                 OnMessageControllerStatus(String.Format(@"Message controller checking app queue: {0}", q.Name));
 
-                                handler = new CheckQueueHandler(checkAppQueue);
+                                handler = new CheckQueueHandler(checkAppQueueExclusive);
                                 handler.BeginInvoke(q, new AsyncCallback(checkQueueComplete), handler);
                             }
                         }
@@ -649,6 +649,22 @@ namespace RalmeNex.Messaging
                 }
             }
         }
+        private void checkQueueExclusive(QueueConfigElement queue)
+        {
+            lock (queue)
+            {
+                checkQueue(queue);
+            }
+        }
+
+        private void checkAppQueueExclusive(QueueConfigElement queue)
+        {
+            lock (queue)
+            {
+                checkAppQueue(queue);
+            }
+        }
+
         private void checkQueue(QueueConfigElement queue)
         {
             string qDir = getQueuePath(queue.Name);
@@ -750,7 +766,7 @@ namespace RalmeNex.Messaging
                             foreach (ProtocolRefConfigElement protRef in typeConfig.ProtocolRefs)
                             {
                                 protConfig = _config.Protocols[protRef.Protocol];
-                                if (isProtocolInProgress(msg, queue, protConfig.Protocol)) continue;
+                                if (isProtocolInProgress(msg, queue, protConfig.Protocol)) { allDelivered = false; continue; }
                                 alreadySent = hasProtocolDelivered(msg, queue, protConfig.Protocol);
                                 alreadyErrored = hasProtocolErrored(msg, queue, protConfig.Protocol);
                                 _log.DebugFormat(@"Processing protocol [{0}] for msg [{1}]; found sent = {2}, errored = {3}", protRef.Protocol, msg.Id.ToString(), alreadySent, alreadyErrored);
@@ -780,11 +796,11 @@ namespace RalmeNex.Messaging
                                             new AsyncCallback(invokeHandlerComplete), new AsyncMessageState(msg, queue, protConfig.Protocol));
                                     }
                                 }
+                            }
 
-                                if (allDelivered)
-                                {
-                                    moveFromPending(msg, queue);
-                                }
+                            if (allDelivered)
+                            {
+                                moveFromPending(msg, queue);
                             }
                         }
                     }
@@ -835,8 +851,18 @@ namespace RalmeNex.Messaging
 
                     FileInfo message = appMsgs[0];
 
-                    msg = readAppMsg(message);
-                    if (msg == null) throw new MessagingException(String.Format(Resources.ERR_MESSAGING_MESSAGE_DESERIALIZATION, message.FullName));
+                    try
+                    {
+                        msg = readAppMsg(message);
+                        if (msg == null) throw new MessagingException(String.Format(Resources.ERR_MESSAGING_MESSAGE_DESERIALIZATION, message.FullName));
+                    }
+                    catch (Exception e)
+                    {
+                        _log.Error(String.Format(@"An error occurred while deserializing message [{0}]", message.FullName), e);
+                        Directory.CreateDirectory(getErrorPath(appQDir));
+                        message.MoveTo(Path.Combine(getErrorPath(appQDir), message.Name));
+                        continue;
+                    }
 
                     // no need to requeue resync messages.  they will be regenerated if the queue depth
                     // is exceeded again.
@@ -910,6 +936,7 @@ namespace RalmeNex.Messaging
 
                             if (hasError)
                             {
+                                Directory.CreateDirectory(getErrorPath(appQDir));
                                 message2.MoveTo(Path.Combine(getErrorPath(appQDir), message2.Name));
                                 continue;
                             }
@@ -958,6 +985,7 @@ namespace RalmeNex.Messaging
                                 status.Delivered.Reason.AppendFormat(Resources.ERR_MESSAGING_TYPE_UNDEFINED, msg.Id.ToString());
                                 msg.DeliveryHistory.Add(status);
                                 FileInfo errorfile = getMessageErrorFile(appQDir, msg);
+                                Directory.CreateDirectory(getErrorPath(appQDir));
                                 writeMessage(errorfile, msg);
                                 message2.Delete();
                                 _log.Warn(status.Delivered.Reason.ToString());
@@ -1081,6 +1109,7 @@ namespace RalmeNex.Messaging
                     // specified an implementation to use to resolve the requested configured address to an implementation-specific address.
                     // throw.
                     
+                    targetResolver = null;
                     if (isResolverRefValid(recip.ResolverRef))
                         targetResolver = getResolver(config, recip.ResolverRef);
                     if (targetResolver == null) targetResolver = typeSpecificResolver;
@@ -1356,7 +1385,7 @@ namespace RalmeNex.Messaging
             {
                 if (!msgFile.Exists | overwrite)
                 {
-                    FileMode writeMode = (overwrite ? FileMode.Truncate : FileMode.CreateNew);
+                    FileMode writeMode = (overwrite ? FileMode.Create : FileMode.CreateNew);
                     if (msgFile.Extension.Equals(String.Format(@".{0}", XmlExt)))
                     {
                         stream = msgFile.Open(writeMode, FileAccess.Write, FileShare.None);
@@ -1592,7 +1621,12 @@ namespace RalmeNex.Messaging
                     {
                         status = new DeliveryStatus(MessagingProtocols.Application, new RalmeNex.Logic.WhyBool(false, e.Message));
                         msg.DeliveryHistory.Add(status);
-                        _controller.EnqueueMessage(msg);
+                        if (_controller != null) _controller.EnqueueMessage(msg);
+                        else
+                        {
+                            stageMessage(subqueuepath, msg);
+                            if (msg is ResyncMessage) markQInResync(getQueuePath(subqueuepath));
+                        }
                     }
                 }
             }
@@ -1933,8 +1967,11 @@ namespace RalmeNex.Messaging
                             }
                         }
                     }
-                    Directory.Delete(orphandir, true);
-                    if (_log.IsDebugEnabled) _log.DebugFormat("Moved [{0}] orphans into queue [{1}] and removed the orphans path [{2}].", orphans.Length.ToString(), qname, orphandir);
+                    if (Directory.GetFiles(orphandir, "*", SearchOption.AllDirectories).Length == 0)
+                    {
+                        Directory.Delete(orphandir, true);
+                        if (_log.IsDebugEnabled) _log.DebugFormat("Moved [{0}] orphans into queue [{1}] and removed the orphans path [{2}].", orphans.Length.ToString(), qname, orphandir);
+                    }
                 }
             }
         }
