@@ -6,6 +6,7 @@ namespace RalmeNex.Messaging.Messages
 	/// <summary>
 	/// Reports that an object has come into or gone out of balance.
 	/// </summary>
+	[Serializable]
 	public class BalancedMessage : ApplicationMessage, ISerializable
 	{
 		#region property keys...
@@ -32,14 +33,14 @@ namespace RalmeNex.Messaging.Messages
 		#region Message Properties...
 
 		/// <summary>
-		/// Parses the stored value as a string, so this throws if the property holds no string,
-		/// since Enum.Parse rejects null.
+		/// Parses the stored value's text form, so this throws if the property is missing,
+		/// since Enum.Parse rejects an empty string.
 		/// </summary>
 		public ObjectClasses ObjectClass
 		{
 			get 
 			{ 
-				string val = GetProperty(_objectClass) as string;
+				string val = Convert.ToString(GetProperty(_objectClass));
 				return (ObjectClasses)Enum.Parse(typeof(ObjectClasses), val); 
 			}
 		}
