@@ -42,13 +42,13 @@ namespace RalmeNex.Messaging.Messages
 		#region Message Properties...
 
 		/// <summary>
-		/// Expects the stored value to be a string; Enum.Parse throws when the cast yields null.
+		/// Accepts the stored value either as the enum itself or as its string form.
 		/// </summary>
 		public FileTypes Filetype
 		{
 			get 
 			{
-        string val = GetProperty(_fileType) as string;
+        string val = Convert.ToString(GetProperty(_fileType));
 				return (FileTypes)Enum.Parse(typeof(FileTypes), val); 
 			}
 		}
@@ -71,13 +71,13 @@ namespace RalmeNex.Messaging.Messages
 		}
 
 		/// <summary>
-		/// Throws the same way as Filetype when the stored value is not a string.
+		/// Reads the stored value the same way as Filetype.
 		/// </summary>
 		public ObjectClasses ObjectClass
 		{
 			get
 			{
-				string val = GetProperty(_objectClass) as string;
+				string val = Convert.ToString(GetProperty(_objectClass));
 				return (ObjectClasses)Enum.Parse(typeof(ObjectClasses), val);
 			}
 		}
