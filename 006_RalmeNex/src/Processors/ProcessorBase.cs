@@ -236,6 +236,7 @@ namespace RalmeNex.Processors
 					// creating and disposing the scope, which is where an aborted ambient
 					// transaction surfaces as TransactionAbortedException.
 					using ( System.Transactions.TransactionScope _tX = new System.Transactions.TransactionScope(this._TransactionScopeOption) ) {
+						bool completeScope = false;
 
 						try {
 							// clear existing failures before processing...
@@ -272,6 +273,7 @@ namespace RalmeNex.Processors
 							// perform post-processing
 							retVal &= this.OnAfterProcessing(target, args);
 							timed.SetMark("Post-processing complete.");
+							completeScope = retVal;
 
 							return retVal;
 						}
@@ -281,9 +283,10 @@ namespace RalmeNex.Processors
 							return false;
 						}
 						finally {
-							// Complete runs on every exit, including false returns and caught
-							// exceptions. A false result by itself does not roll back the scope.
-							_tX.Complete();
+							// Complete runs only when every stage succeeded; false returns and
+							// caught exceptions roll back the scope.
+							if ( completeScope )
+								_tX.Complete();
 						}
 					}
 				}
