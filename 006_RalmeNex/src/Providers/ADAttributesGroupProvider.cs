@@ -92,6 +92,8 @@ namespace RalmeNex.Providers
                         {
                             foreach (var app_a in app_i.GetAuthorizations())
                             {
+                                gInfo = null;
+                                gauth = null;
                                 // Only groups defined at application or store level are turned
                                 // into GroupInfo; database, LDAP and local SIDs leave gInfo null,
                                 // so that authorization is skipped.
@@ -279,6 +281,7 @@ namespace RalmeNex.Providers
             //Allow for supported username formats.
             string foo = userName;
             string[] tokens = foo.Split(new string[] { @"\", "@" }, StringSplitOptions.None);
+            bool upnForm = foo.Contains("@");
 
             if (tokens.Count() != 2)
             {
@@ -287,18 +290,19 @@ namespace RalmeNex.Providers
                 winId = AuthNZ.GetWindowsIdentity(userName);
 
                 tokens = winId.Name.Split(new string[] { @"\", "@" }, StringSplitOptions.None);
+                upnForm = winId.Name.Contains("@");
                 if (tokens.Count() != 2)
                     throw new System.DirectoryServices.AccountManagement.PrincipalOperationException(
                         string.Format("Active Directory could not be determined for user [{0}] or windows identity [{1}]",
                                         foo, winId.Name));
             }
 
-            // The domain context is built from the first token, and the lookup then uses the full
+            // The domain context is built from the domain token, and the lookup then uses the full
             // user name as supplied.
             System.DirectoryServices.AccountManagement.PrincipalContext ctx = new
                     System.DirectoryServices.AccountManagement.PrincipalContext(
                                 System.DirectoryServices.AccountManagement.ContextType.Domain,
-                                tokens[0]);
+                                upnForm ? tokens[1] : tokens[0]);
 
             WELROZOUserPrincipal userPrincipal =
                                        WELROZOUserPrincipal.FindByIdentity(ctx, userName);
