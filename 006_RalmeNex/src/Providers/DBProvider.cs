@@ -266,7 +266,7 @@ namespace RalmeNex.Providers
                             for (int a = 0; a < qualOneOf.Length; a ++ )
                             {
                                 DbParameter param = cmd.CreateParameter();
-                                param.ParameterName = string.Format("{0}{1}", expr.Variable, a);
+                                param.ParameterName = string.Format("{0}{1}_{2}", expr.Variable, i, a);
                                 param.Value = qualOneOf[a];
                                 param.DbType = TranslateDataType(expr.VariableType);
                                 cmd.Parameters.Add(param);
@@ -328,15 +328,15 @@ namespace RalmeNex.Providers
                         {
                             if( expr.Operator == PredicateOperators.BeginsIn )
                             {
-                                sb.AppendFormat("{2}{0} LIKE {1}%", expr.Variable, expr.Qualifier, tableAlias);
+                                sb.AppendFormat("{2}{0} LIKE '{1}%'", expr.Variable, expr.Qualifier, tableAlias);
                             }
                             else if (expr.Operator == PredicateOperators.EndsIn)
                             {
-                                sb.AppendFormat("{2}{0} LIKE %{1}", expr.Variable, expr.Qualifier, tableAlias);
+                                sb.AppendFormat("{2}{0} LIKE '%{1}'", expr.Variable, expr.Qualifier, tableAlias);
                             }
                             else if (expr.Operator == PredicateOperators.Like)
                             {
-                                sb.AppendFormat("{2}{0} LIKE %{1}%", expr.Variable, expr.Qualifier, tableAlias);
+                                sb.AppendFormat("{2}{0} LIKE '%{1}%'", expr.Variable, expr.Qualifier, tableAlias);
                             }
                             else
                             {
@@ -351,7 +351,15 @@ namespace RalmeNex.Providers
 
             if( !includeDeleted )
             {
-                sb.AppendFormat(" AND {0}deleted IS NULL", tableAlias);
+                if (sb.Length > 0)
+                {
+                    sb.Insert(0, "(");
+                    sb.AppendFormat(") AND {0}deleted IS NULL", tableAlias);
+                }
+                else
+                {
+                    sb.AppendFormat("{0}deleted IS NULL", tableAlias);
+                }
             }
 
             return sb.ToString();
@@ -578,9 +586,9 @@ namespace RalmeNex.Providers
                     OR 
                     {0}.{2} in (/*Check for membership in All groups by virtue of Super Users*/ 
                     select a.Name from netsqlazman_ApplicationGroupsTable as a where exists (select sgt.Name from netsqlazman_StoreGroupMembersTable sgmt JOIN 
-                    netsqlazman_StoreGroupsTable sgt on sgt.StoreGroupId = sgmt.StoreGroupId WHERE sgmt.objectSid = @USERSID or sgmt.objectSid IN (SELECT objectSid from @USERGROUPS) and sgt.Name = '{1}')
+                    netsqlazman_StoreGroupsTable sgt on sgt.StoreGroupId = sgmt.StoreGroupId WHERE (sgmt.objectSid = @USERSID or sgmt.objectSid IN (SELECT objectSid from @USERGROUPS)) and sgt.Name = '{1}')
 	                union select s.Name from netsqlazman_StoreGroupsTable s where exists (select sgt.Name from netsqlazman_StoreGroupMembersTable sgmt JOIN netsqlazman_StoreGroupsTable sgt on sgt.StoreGroupId = sgmt.StoreGroupId 
-					WHERE sgmt.objectSid = @USERSID or sgmt.objectSid IN (SELECT objectSid from @USERGROUPS) and sgt.Name = '{1}')", "{0}", Constants.RootGroup.Name, columnName);
+					WHERE (sgmt.objectSid = @USERSID or sgmt.objectSid IN (SELECT objectSid from @USERGROUPS)) and sgt.Name = '{1}')", "{0}", Constants.RootGroup.Name, columnName);
 
             addParameter(cmd, "@TOKEN", goofFestivalTransNT.ToArray(), System.Data.DbType.Binary, ParameterDirection.Input);
             addParameter(cmd, "@USERGROUPSCOUNT", groupMemberCnt, System.Data.DbType.Int32, ParameterDirection.Input);
