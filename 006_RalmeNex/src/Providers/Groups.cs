@@ -627,17 +627,17 @@ namespace RalmeNex.Providers
                         // make sure the data provider has been enabled in the configuration file
                         CheckEnabled();
 
-                        // _providers must be assigned before Provider is read below. Provider
-                        // calls LoadProviders again, and this assignment makes that nested call
-                        // return at once instead of recursing. The lock is reentrant, so the same
-                        // thread does not block on it.
-                        _providers = new WELROZOProviderCollection<GroupProvider>();
-                        ProvidersHelper.InstantiateProviders(_config.Providers, _providers, typeof(GroupProvider));
+                        // The collection is filled and checked in a local first, and _providers is
+                        // assigned only once it is complete, so other threads never see a partial
+                        // collection and a failed check runs again on the next call.
+                        WELROZOProviderCollection<GroupProvider> providers = new WELROZOProviderCollection<GroupProvider>();
+                        ProvidersHelper.InstantiateProviders(_config.Providers, providers, typeof(GroupProvider));
                         // A null here means defaultProvider names no entry in the configured
                         // providers collection.
-                        if (Provider == null)
+                        if (providers[_config.DefaultProvider] == null)
                             throw new ProviderException(
                             string.Format(ProviderErrors.ERR_DEFAULT_PROVIDER_UNAVAILABLE, "Group"));
+                        _providers = providers;
                     }
                 }
             }
