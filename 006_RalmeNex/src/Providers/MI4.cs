@@ -59,11 +59,11 @@ namespace RalmeNex.Providers
                         p.DbType = DbType.AnsiString;
 
                         // Strings are sized in two steps: up to 256 characters gets 256, and
-                        // anything longer gets 1024. For example, a 300-character string is sent
-                        // with Size 1024.
+                        // anything longer gets 1024, or the string's own length when that is larger.
+                        // For example, a 300-character string is sent with Size 1024.
                         if (str.Length > 256)
                         {
-                            p.Size = 1024;
+                            p.Size = Math.Max(str.Length, 1024);
                         }
                         else
                         {
