@@ -560,7 +560,7 @@ namespace RalmeNex.Providers
                 {
                     string q_key = Guid.NewGuid().ToString();
                     command.CommandType = CommandType.Text;
-                    command.CommandText = @"INSERT INTO MultiformAuthVariables (ApplicationId, Key, Value, Type) VALUES (@appid, @key, @val, @type)";
+                    command.CommandText = @"INSERT INTO MultiformAuthVariables (ApplicationId, [Key], Value, Type) VALUES (@appid, @key, @val, @type)";
 
                     this.AddParameter(command, "@appid", this._appId, DbType.Guid);
                     this.AddParameter(command, "@key", q_key, DbType.AnsiString);
