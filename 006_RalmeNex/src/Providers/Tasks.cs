@@ -213,18 +213,19 @@ namespace RalmeNex.Providers
                         CheckEnabled();
 
                         // Create the provider collection object.
-                        _providers = new WELROZOProviderCollection<TaskProvider>();
+                        WELROZOProviderCollection<TaskProvider> providers = new WELROZOProviderCollection<TaskProvider>();
 
-                        // The collection is assigned before it is filled. That lets the Provider
-                        // check below re-enter LoadProviders and skip loading, instead of
-                        // recursing.
+                        // The collection is filled and checked before it is assigned, so other
+                        // threads never see a partial or broken collection.
                         System.Web.Configuration.ProvidersHelper.InstantiateProviders(
-                            _config.Providers, _providers, typeof(TaskProvider));
+                            _config.Providers, providers, typeof(TaskProvider));
 
                         // Check to see if the default task provider has been properly defined.
-                        if (Provider == null)
+                        if (providers[_config.DefaultProvider] == null)
                             throw new ProviderException(
                                 String.Format(ProviderErrors.ERR_DEFAULT_PROVIDER_UNAVAILABLE, "Task"));
+
+                        _providers = providers;
                     }
                 }
             }
