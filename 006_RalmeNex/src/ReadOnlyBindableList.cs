@@ -15,7 +15,16 @@ namespace RalmeNex
         #region Constructors/Destructors
         public ReadOnlyBindableList(IList<T> list)
             : base(list)
-        { }
+        {
+            // Same muted set-up of the Allow flags as in the default constructor.
+            RaiseListChangedEvents = false;
+
+            AllowEdit = false;
+            AllowRemove = false;
+            AllowNew    = false;
+
+            RaiseListChangedEvents = true;
+        }
 
         protected ReadOnlyBindableList()
         {
