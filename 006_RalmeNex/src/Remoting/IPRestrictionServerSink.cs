@@ -100,7 +100,7 @@ namespace RalmeNex.Remoting
             IPAddress clientAddress = headers[CommonTransportKeys.IPAddress] as IPAddress;
             bool allowed = false;
 
-            // With no client address the request is let through, and only a debug line is logged.
+            // With no client address the request is rejected.
             if (clientAddress != null)
             {
                 if (Log.IsDebugEnabled)
@@ -153,6 +153,9 @@ namespace RalmeNex.Remoting
                 {
                     Log.Debug("Client Address Is Null. Shouldn't be.");
                 }
+
+                throw new CustomSinkException(
+                    "The client ip address could not be determined; the request is not authorized.");
             }
         }
 
