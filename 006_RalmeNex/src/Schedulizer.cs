@@ -609,7 +609,7 @@ namespace RalmeNex
 			{
 				//no explicitly defined operational day, so continue with holiday calculations
 				HolidayDefinition holidayDef;
-				bool holidayResult = _definedHolidays.IsHoliday(date, _holidaySchedule, date.Year, out holidayDef);
+				bool holidayResult = _definedHolidays.IsHoliday(date, _holidaySchedule, date.Year, out holidayDef) || _holidaySchedule.Contains(date.ToString("MM/dd/yyyy"));
 				if (isTrackingReport) report.AppendFormat("[{0}] is {1}a configured holiday ({2})\n", date.ToString(DayDateTimeFmt), (holidayResult ? string.Empty : "NOT "), string.Join(",", _holidaySchedule));
 				weekDayResult &= !holidayResult;
 
@@ -664,7 +664,7 @@ namespace RalmeNex
 					// The Sunday check is skipped only when Sunday is Easter and the current
 					// holidayDef does not opt into Monday observance. This keeps Easter from
 					// moving to Easter Monday in the usual case.
-					if (((holidayDef != null) && (holidayDef.ObserveOnMonday)) || ((date.AddDays(-1)) != desiredEasterDay))
+					if (((holidayDef != null) && (holidayDef.ObserveOnMonday)) || (date.AddDays(-1).Date != desiredEasterDay.Date))
 					{
 						DateTime previousDate = date.AddDays(-1);
 						holidayResult = _definedHolidays.IsHoliday(previousDate, _holidaySchedule, previousDate.Year, out holidayDef);
@@ -753,10 +753,9 @@ namespace RalmeNex
 			}
 			else
 			{
-				// When the start is a Sunday, the loop begins on Tuesday and Monday is never
-				// tested. For example, a Sunday start with Monday as a normal business day still
-				// returns Tuesday.
-				if (businessDay.DayOfWeek == DayOfWeek.Sunday)
+				// When the start is a Sunday that is itself an observed holiday, the loop begins
+				// on Tuesday and Monday is never tested.
+				if ((businessDay.DayOfWeek == DayOfWeek.Sunday) && _definedHolidays.IsHoliday(businessDay, _holidaySchedule, businessDay.Year))
 				{
 					businessDay = businessDay.AddDays(1);
 				}
@@ -911,7 +910,7 @@ namespace RalmeNex
 					compare = compares[i].Trim();
 
 					// Dates are stored in MM/dd/yyyy form. These strings do not match any
-					// HolidayDefinition name, so they are not found by the holiday lookup by name.
+					// HolidayDefinition name, so they are matched against the date directly.
 					if (compare.Contains("/")) //definitely a specific date holiday notation
 					{
 						DateTime parsedDate;
