@@ -169,6 +169,9 @@ namespace RalmeNex.Security.Permissions
         internal WELROZOPrincipalPermission(List<PrincipalInfo> principals)
         {
             this.principals = new List<PrincipalInfo>(principals);
+            foreach (PrincipalInfo pri in principals)
+                if (pri.IsEnhanced)
+                    _isEnhanced = true;
         }
 
         //
@@ -254,6 +257,7 @@ namespace RalmeNex.Security.Permissions
             // * Unrestricted == no children == RolePermission.all not set
             // * otherwise create a new PrincipalPermission for each child present
             principals.Clear(); // can be called multiple times (even if unlikely)
+            _isEnhanced = false;
 
             if (esd.Children != null)
             {
@@ -280,6 +284,8 @@ namespace RalmeNex.Security.Permissions
 
                     PrincipalInfo pri = new PrincipalInfo(name, role, task, operation, authenticated);
                     principals.Add(pri);
+                    if (pri.IsEnhanced)
+                        _isEnhanced = true;
                 }
             }
         }
@@ -325,30 +331,40 @@ namespace RalmeNex.Security.Permissions
                             newName = pri1.Name;
                         else if (pri1.Name == null)
                             newName = pri2.Name;
+                        else
+                            continue;
 
                         string newRole = null;
                         if ((pri1.Role == pri2.Role) || (pri2.Role == null))
                             newRole = pri1.Role;
                         else if (pri1.Role == null)
                             newRole = pri2.Role;
+                        else
+                            continue;
 
                         string newTask = null;
                         if ((pri1.Task == pri2.Task) || (pri2.Task == null))
                             newTask = pri1.Task;
                         else if (pri1.Task == null)
                             newTask = pri2.Task;
+                        else
+                            continue;
 
                         string newOperation = null;
                         if ((pri1.Operation == pri2.Operation) || (pri2.Operation == null))
                             newOperation = pri1.Operation;
                         else if (pri1.Operation == null)
                             newOperation = pri2.Operation;
+                        else
+                            continue;
 
                         // do not insert anthing in the union if everything are 'all' (e.g. IsUnrestricted)
                         if ((newName != null) || (newRole != null) || (newTask != null) || (newOperation != null))
                         {
                             PrincipalInfo np = new PrincipalInfo(newName, newRole, newTask, newOperation, pri1.IsAuthenticated);
                             newPrincPerm.principals.Add(np);
+                            if (np.IsEnhanced)
+                                newPrincPerm._isEnhanced = true;
                         }
                     }
                 }
@@ -497,7 +513,11 @@ namespace RalmeNex.Security.Permissions
 
             WELROZOPrincipalPermission resPermission = new WELROZOPrincipalPermission(this.principals);
             foreach (PrincipalInfo ma in jpp.principals)
+            {
                 resPermission.principals.Add(ma);
+                if (ma.IsEnhanced)
+                    resPermission._isEnhanced = true;
+            }
             return resPermission;
         }
 
