@@ -98,9 +98,9 @@ namespace RalmeNex.Security.Principal {
                      // Back fill accounts by location into location authorization
                     SecurityAccess secacc = null;
                     foreach (int ekey in accountsbylocation.Keys) {
-                        secacc = new SecurityAccess(ekey, ekey.ToString(), AccessTypes.Account, AuthorizationAccess.Allowed);
+                        lauth = _locationAuths.FindByLocation(ekey);
                         foreach (int valkey in accountsbylocation[ekey]) {
-                            lauth = _locationAuths.FindByLocation(valkey);
+                            secacc = new SecurityAccess(valkey, valkey.ToString(), AccessTypes.Account, AuthorizationAccess.Allowed);
                             if (lauth != null) {
                                 lauth.AccountSecurityAccess.Add(secacc);
                             }
