@@ -149,7 +149,7 @@ namespace RalmeNex.Security {
         public override int GetHashCode() {
             // Equal instances share Name and AccessType, so this agrees with Equals even though
             // the key is left out.
-            return Name.GetHashCode() + AccessType.GetHashCode();
+            return (Name == null ? 0 : Name.GetHashCode()) + AccessType.GetHashCode();
         }
 
         /// <summary>
