@@ -201,9 +201,7 @@ namespace RalmeNex.Serialization
             // an object is filtered, it stays excluded for the formatter's lifetime.
             if (_filters != null) {
                 object filtered = _filteredObjects.Find(delegate(object ob) {
-                    // Equals is used rather than reference identity, so distinct but equal objects
-                    // are treated as already seen and skipped.
-                    if (ob.Equals(obj))
+                    if (object.ReferenceEquals(ob, obj))
                         return true;
                     else
                         return false;
@@ -228,7 +226,7 @@ namespace RalmeNex.Serialization
             // check for serializing object X in the list of objects
             // we've already checked...
             object index = _serializedObjects.Find(delegate(object ob) {
-                if (ob.Equals(obj))
+                if (object.ReferenceEquals(ob, obj))
                     return true;
                 else
                     return false;
