@@ -118,7 +118,7 @@ namespace RalmeNex.Text.Formulas
 
                 // Restarts before adding when the step would overflow int. With increment 5 and
                 // _value at int.MaxValue - 3, the result is _start.
-                if ((_increment > 0 && (int.MaxValue - _value < _increment)) ||
+                if ((_increment > 0 && (_value > int.MaxValue - _increment)) ||
                     (_increment < 0 && (int.MinValue - _increment > _value))) {                
                         _value = _start;
                         ret = _value.ToString();
@@ -255,7 +255,7 @@ namespace RalmeNex.Text.Formulas
 
         /// <summary>
         /// Mutates state. When it returns true, _lastTimeReset has moved forward by whole hours,
-        /// days or one month. Call it once per evaluation.
+        /// days or months. Call it once per evaluation.
         /// </summary>
         public bool ShouldTimeRollover(DateTime now) {
             bool result = false;
@@ -290,8 +290,9 @@ namespace RalmeNex.Text.Formulas
                     _lastTimeReset = _lastTimeReset.AddDays(multiplier);
                     result = true;
                 }
-                else if (_timeLimitType == "M" && now.Day == 1) {
-                    _lastTimeReset = _lastTimeReset.AddMonths(1);
+                else if (_timeLimitType == "M"
+                    && (now.Month != _lastTimeReset.Month || now.Year != _lastTimeReset.Year)) {
+                    _lastTimeReset = new DateTime(now.Year, now.Month, 1, 0, 0, 0);
                     result = true;
                 }
             }
