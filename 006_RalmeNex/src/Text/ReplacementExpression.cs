@@ -179,8 +179,8 @@ namespace RalmeNex.Text
 		/// <summary>
 		/// Finds tokens in several passes: bracketed tokens, then "Date (...)", then each fixed
 		/// phrase. Each pass rescans the whole text from the start, and addToken keeps the list
-		/// sorted by start position. Overlaps are not removed, so a phrase inside brackets, such as
-		/// "[Item ID]", also gets its own phrase token.
+		/// sorted by start position. A token overlapping one already found is dropped, so a phrase
+		/// inside brackets, such as "[Item ID]", gets no phrase token of its own.
 		/// </summary>
 		private LinkedList<ReplacementToken> parseTokens(string expression)
 		{
@@ -341,6 +341,9 @@ namespace RalmeNex.Text
 		/// <param name="token"></param>
 		private void addToken(LinkedList<ReplacementToken> tokens, ReplacementToken token)
 		{
+			foreach (ReplacementToken existing in tokens)
+				if (token.Start <= existing.End && token.End >= existing.Start)
+					return;
 			bool added = false;
 			for (LinkedListNode<ReplacementToken> node = tokens.First; node != null; node = node.Next)
 			{
@@ -572,7 +575,7 @@ namespace RalmeNex.Text
 										IJSDClass itemType = getProperty(bos[token.BOClass], "ItemType");
 										if (itemType != null)
 											break;
-										sb.Append(token.TokenValue);
+										attributeValue = token.TokenValue;
 										break;
 									case "SERIALORAUX1":
 										if (!bos.ContainsKey(token.BOClass))
