@@ -137,6 +137,10 @@ namespace RalmeNex.Text
 		{
 			_boClass = string.Empty;
 			_boAttribute = string.Empty;
+			_boClassAsIs = string.Empty;
+			_boAttributeAsIs = string.Empty;
+			_formula = null;
+			_stringFormat = null;
 
 			if (_token.StartsWith("["))
 			{
@@ -182,7 +186,7 @@ namespace RalmeNex.Text
 						// fields.
 						for (int i = 0; i < bits.Length - 1; i++)
 						{
-							_boClassAsIs = string.Format("{0}{1}{2}", _boClass, (_boClass.Length > 0 ? "." : string.Empty), bits[i]);
+							_boClassAsIs = string.Format("{0}{1}{2}", _boClassAsIs, (_boClassAsIs.Length > 0 ? "." : string.Empty), bits[i]);
 							_boClass = _boClassAsIs.ToUpper();
 						}
 
