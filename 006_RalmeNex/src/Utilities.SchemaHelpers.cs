@@ -81,7 +81,7 @@ namespace RalmeNex
 								// nothing.
 								XmlSchemaExternal extSchema = (XmlSchemaExternal)includeObject;
 								XmlSchemaImport impSchema = extSchema as XmlSchemaImport;
-								if (impSchema != null)
+								if (impSchema != null && !set.Contains(impSchema.Namespace))
 								{
 									try
 									{
