@@ -789,7 +789,7 @@ namespace RalmeNex
 				{
 					if (_providerFactoryCache == null)
 					{
-						_providerFactoryCache = new Dictionary<string, DbProviderFactory>();
+						Dictionary<string, DbProviderFactory> cache = new Dictionary<string, DbProviderFactory>();
 
 						DbProviderFactory factory = null;
 						DataTable dt = DbProviderFactories.GetFactoryClasses();
@@ -821,7 +821,7 @@ namespace RalmeNex
 									}
 
 									// Dictionary.Add throws when two rows share an InvariantName.
-									_providerFactoryCache.Add(row["InvariantName"].ToString(), factory);
+									cache.Add(row["InvariantName"].ToString(), factory);
 
 									if (_providerFactoryList.Length > 0)
 										_providerFactoryList.Append("; ");
@@ -837,6 +837,8 @@ namespace RalmeNex
 						{
 							_log.Error("DbFactories.GetFactoryClasses() returned zero (0) rows!");
 						}
+
+						_providerFactoryCache = cache;
 					}
 				}
 			}
@@ -964,9 +966,9 @@ namespace RalmeNex
 
 			foreach (MemberInfo mi in memberInfo)
 			{
-				// A match on the plain member name returns true even when requireSetter is set, so
-				// a property with no setter still passes.
-				if (mi.Name == memberName) return true;
+				// When requireSetter is set, a property matches only through its set_ accessor, so
+				// a property with no setter does not pass.
+				if (mi.Name == memberName && (!requireSetter || mi.MemberType != MemberTypes.Property)) return true;
 				if (mi.Name == setterName) return true;
 			}
 
