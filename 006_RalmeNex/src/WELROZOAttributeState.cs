@@ -134,7 +134,7 @@ namespace RalmeNex
                                 oldvalue = _PreviousValue;
                             }
                             // set the new value
-                            _PreviousValue = _NewValue;
+                            _PreviousValue = wasdirty ? _NewValue : _OrigValue;
                             _NewValue = value;
                             _IsDirty = true;
                             OnAttributeDirty(new AttributeStateChangeEventArgs(_name, oldvalue, _NewValue, wasdirty != _IsDirty));
@@ -389,8 +389,18 @@ namespace RalmeNex
                 else if (Type.GetTypeCode(valType) != TypeCode.Object || valType == typeof(DateTimeOffset) || valType == typeof(TimeSpan))
                 {
                     string content = reader.ReadElementContentAsString();
-                    // Calls the type's public static Parse(string) through reflection, so only
+                    if (valType == typeof(TimeSpan))
+                    {
+                        return XmlConvert.ToTimeSpan(content);
+                    }
+                    // Calls the type's public static Parse(string, IFormatProvider) with the
+                    // invariant culture, or else Parse(string), through reflection, so only
                     // types that have one can be read back.
+                    MethodInfo parse = valType.GetMethod("Parse", BindingFlags.Static | BindingFlags.Public, null, new Type[] { typeof(string), typeof(IFormatProvider) }, null);
+                    if (parse != null)
+                    {
+                        return parse.Invoke(null, new object[] { content, CultureInfo.InvariantCulture });
+                    }
                     return valType.InvokeMember("Parse", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { content });
                 }
                 else
