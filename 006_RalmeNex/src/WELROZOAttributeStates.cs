@@ -19,8 +19,8 @@ namespace RalmeNex
     public class WELROZOAttributeStates : Dictionary<string, WELROZOAttributeState>, IJSDState, ISerializable, IXmlSerializable, INotifyPropertyChanged, IComparable, IComparable<WELROZOAttributeStates>
     {
         /// <summary>
-        /// Number of dirty members. It changes only on events whose IsDirtyChanged is set, and on
-        /// every commit.
+        /// Number of dirty members. It changes on events whose IsDirtyChanged is set, on every
+        /// commit, and when a dirty member is added or removed.
         /// </summary>
         int _dirtyCnt = 0;
 
@@ -198,6 +198,7 @@ namespace RalmeNex
                 // ArgumentException instead of replacing it. Handlers are attached only after Add
                 // succeeds, so a failed set leaves no subscription.
                 base.Add(index, value);
+                if (value.IsDirty) _dirtyCnt++;
                 value.AttributeDirty += new AttributeDirtyHandler(attr_AttributeDirty);
                 value.AttributeClean += new AttributeCleanHandler(attr_AttributeClean);
                 value.AttributeNotChanged += new AttributeNotChangedHandler(attr_AttributeNotChanged);
@@ -238,6 +239,7 @@ namespace RalmeNex
             }
 
             base.Add(key, attributeState);
+            if (attributeState.IsDirty) _dirtyCnt++;
             attributeState.AttributeDirty += new AttributeDirtyHandler(attr_AttributeDirty);
             attributeState.AttributeClean += new AttributeCleanHandler(attr_AttributeClean);
             attributeState.AttributeNotChanged += new AttributeNotChangedHandler(attr_AttributeNotChanged);
@@ -257,7 +259,11 @@ namespace RalmeNex
                 attr.AttributeClean -= new AttributeCleanHandler(attr_AttributeClean);
                 attr.AttributeNotChanged -= new AttributeNotChangedHandler(attr_AttributeNotChanged);
                 attr.AttributeCommitted -= new AttributeCommittedHandler(attr_AttributeCommitted);
-                return base.Remove(key);
+                bool wasDirty = this.IsDirty;
+                if (attr.IsDirty) _dirtyCnt--;
+                bool removed = base.Remove(key);
+                if (wasDirty != this.IsDirty) OnPropertyChanged(new PropertyChangedEventArgs("IsDirty"));
+                return removed;
             }
             else
             {
