@@ -841,6 +841,8 @@ namespace RalmeNex
         [OnDeserialized()]
         private void OnDeserializedHandler(StreamingContext context)
         {
+            _validatorSyncLock = new object();
+
             // The subclass hook runs before the rules check.
             OnDeserialized(context);
 
@@ -994,6 +996,7 @@ namespace RalmeNex
 
     #region UpdateCommitted event
 
+        [field: NonSerialized]
         public event UpdateCommittedHandler UpdateCommitted;
 
         public void CopyUpdateItemCommittedHandlers(WELROZOClassBase copyTo)
