@@ -27,7 +27,7 @@ namespace RalmeNex.Crypto.Dto
         public object ToRequestDto(KeySet ks)
         {
             object returnValue = null;
-            Type msgType = Type.GetType(string.Format("{0}.{1}", typeof(SignedRequest).Namespace, Type));
+            Type msgType = Type.GetType(string.Format("{0}.{1}", typeof(SignedRequest).Namespace, Type.Name));
             if (msgType == null)
             {
                 throw new InvalidOperationException(string.Format("Type not found: [{0}]", Type.Name));
@@ -40,7 +40,7 @@ namespace RalmeNex.Crypto.Dto
 
             if (verify)
             {
-                returnValue = ServiceStack.Text.JsonSerializer.DeserializeFromString(Body, msgType);
+                returnValue = ServiceStack.Text.JsonSerializer.DeserializeFromString(System.Text.Encoding.UTF8.GetString(bodyData), msgType);
             }
             return returnValue;
         }
