@@ -82,6 +82,7 @@ namespace RalmeNex.Crypto
         public void Rekey()
         {
             _asymKey = RsaUtils.CreateRsa(RsaKeyLengths.Bit2048);
+            _asymPublicKeyHash = RsaUtils.GetPublicKeyHash(_asymKey);
         }
 
         /// <summary>
