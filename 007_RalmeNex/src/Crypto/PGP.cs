@@ -108,8 +108,8 @@ namespace RalmeNex.Crypto
 
         /// <summary>
         /// Writes fileName plus ".pgp" holding a one-pass signature header, the file as literal
-        /// data and the SHA1 signature. The path is returned even when signing failed and was only
-        /// logged.
+        /// data and the signature, by the digest that digestName names (SHA1 when it names none).
+        /// The path is returned even when signing failed and was only logged.
         /// </summary>
         public string SignFile(string fileName, string digestName, string PGPKeyFile, string PGPPassword)
         {
@@ -123,7 +123,12 @@ namespace RalmeNex.Crypto
                 PgpSecretKey pgpSec = ReadSecretKey(keyIn);
                 PgpPrivateKey pgpPrivKey = pgpSec.ExtractPrivateKey(passPhrase);
 
-                PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(pgpSec.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                HashAlgorithmTag digest;
+                if (!Enum.TryParse(digestName, true, out digest))
+                {
+                    digest = HashAlgorithmTag.Sha1;
+                }
+                PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(pgpSec.PublicKey.Algorithm, digest);
                 sigGenerator.InitSign(PgpSignature.BinaryDocument, pgpPrivKey);
 
                 // Only the first user id goes into the hashed subpackets; the loop breaks after
