@@ -42,7 +42,7 @@ namespace RalmeNex.Crypto.Registrators {
         
         protected virtual bool OnRegister(RegistrationRequest registration, string source) {
             RegisteredEndPoint endPoint = new RegisteredEndPoint(registration, source);
-            RegisteredEndPoint registered = _registered.GetOrAdd(registration.RegistrationContext, endPoint);
+            RegisteredEndPoint registered = _registered.AddOrUpdate(registration.RegistrationContext, endPoint, (k, existing) => endPoint);
             return true;
         }
         
