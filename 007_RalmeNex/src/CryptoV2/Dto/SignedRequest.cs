@@ -61,7 +61,7 @@ namespace RalmeNex.CryptoV2.Dto
             object result = null;
 
             // first, marshal the request namespace using the signed object's Namespace
-            Type returnType = Type.GetType(string.Format("{0}.{1}", typeof(SignedRequest).Namespace, Type));
+            Type returnType = Type.GetType(string.Format("{0}.{1}", typeof(SignedRequest).Namespace, Type.Name));
             if (returnType == null) throw new InvalidOperationException(string.Format("Type not found: [{0}]", Type.Name));
 
             // need to ensure that the data is authentic before marshalling, or just leave it unmarshalled...
@@ -71,7 +71,7 @@ namespace RalmeNex.CryptoV2.Dto
 
             if (verified)
             {
-                result = JsonSerializer.DeserializeFromString(Body, returnType);
+                result = JsonSerializer.DeserializeFromString(System.Text.Encoding.UTF8.GetString(bodyBytes), returnType);
             }
 
             return result;
