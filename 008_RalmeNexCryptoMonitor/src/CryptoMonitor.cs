@@ -181,9 +181,9 @@ namespace RalmeNex.Crypto.Monitor
                     if (shouldPersist) { Persist(MonitorConfig.ActiveRegistrationsFile); }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw;
+                if (_log.IsErrorEnabled) { _log.ErrorFormat("[{0}] Error checking registration state... [{1}]", RegistrationContext, e); }
             }
         }
 
