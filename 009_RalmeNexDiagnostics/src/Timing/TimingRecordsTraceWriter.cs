@@ -28,7 +28,8 @@ namespace RalmeNex.Diagnostics.Timing
                     Trace.WriteLine(string.Format("Timing records from {0}:", context));
 
                 int level = 0;
-                outputRecords(records, level);
+                if(records != null)
+                    outputRecords(records, level);
             }
         }
 
