@@ -257,8 +257,14 @@ namespace RalmeNex.Transfer
             {
                 System.Configuration.Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 FileServerV2ConfigurationSection section = cfg.GetSection(FileServerV2ConfigurationSection.DefaultConfigSectionName) as FileServerV2ConfigurationSection;
-                // This assumes the V2 section exists; setup run on a file that still holds only
-                // the V1 section would fail here with a null reference.
+                if (section == null)
+                {
+                    UpgradeConfig(false, false);
+                    cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    section = cfg.GetSection(FileServerV2ConfigurationSection.DefaultConfigSectionName) as FileServerV2ConfigurationSection;
+                }
+                // A file that still holds only the V1 section is upgraded above before the V2
+                // section is read.
                 var fsConfig = section.FileServerConfig;
 
                 Console.WriteLine();
