@@ -343,6 +343,10 @@ namespace RalmeNex.Injection
 							_log.Error(compiles);
 							throw new Exception(string.Format("Compiler failed on file [{0}] with [{1}] errors.", script.FullName, result.Errors.Count));
 						}
+						else
+						{
+							_log.Error(compiles);
+						}
 					}
 					else
 					{
@@ -381,8 +385,14 @@ namespace RalmeNex.Injection
 
 		private string[] getScriptFiles(FileInfo script)
 		{
+			return getScriptFiles(script, new List<string>());
+		}
+
+		private string[] getScriptFiles(FileInfo script, List<string> seen)
+		{
 			List<string> retVal = new List<string>();
 			retVal.Add(script.FullName);
+			seen.Add(script.FullName);
 			using (StreamReader sr = script.OpenText())
 			{
 				bool eof = false;
@@ -401,9 +411,9 @@ namespace RalmeNex.Injection
 
 						FileInfo f = new FileInfo(incFile);
 						// call recursively to get references referenced by our scripts
-						if (f.Exists)
+						if (f.Exists && !seen.Exists(delegate(string s) { return s.Equals(f.FullName, StringComparison.OrdinalIgnoreCase); }))
 						{
-							retVal.AddRange(getScriptFiles(f));
+							retVal.AddRange(getScriptFiles(f, seen));
 						}
 					}
 				}
