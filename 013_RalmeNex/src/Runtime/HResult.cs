@@ -12,11 +12,11 @@ namespace RalmeNex.Runtime
         E_NOTIMPL                       = unchecked((int)0x80004001),
         E_NOINTERFACE                   = unchecked((int)0x80004002),
         /// <summary>
-        /// E_POINTER and E_FAIL are written without the leading 8 bit, so they are positive and do
-        /// not equal the usual negative HRESULTs.
+        /// E_POINTER and E_FAIL are written with the leading 8 bit, so they are negative and
+        /// equal the usual negative HRESULTs.
         /// </summary>
-        E_POINTER                       = 0x08004003,
-        E_FAIL                          = 0x08004005,
+        E_POINTER                       = unchecked((int)0x80004003),
+        E_FAIL                          = unchecked((int)0x80004005),
         E_INVALIDARG                    = unchecked((int)0x80070057),
         ERROR_INSUFFICIENT_BUFFER       = unchecked((int)0x8007007A),
         CLR_E_SHIM_RUNTIMELOAD          = unchecked((int)0x80131700),
