@@ -20,6 +20,7 @@ namespace RalmeNex.Rpc
 		static private ILog _log = LogManager.GetLogger(typeof (AuditableRequest));
 		static private string _auditPath = "audits";
 		static private bool _enabled = true;
+		static private readonly System.Threading.SemaphoreSlim _auditLock = new System.Threading.SemaphoreSlim(1, 1);
 
 		[ProtoMember(1)]
 		public string Context { get; set; }
@@ -69,9 +70,16 @@ namespace RalmeNex.Rpc
 		/// <param name="args">The additional elements to insert into the audit entry.</param>
 		public static async Task AuditActivityAsync(AuditableRequest request, string format, params Object[] args)
 		{
-			// string.Format throws on a null format or on a placeholder index beyond args, and
-			// that is thrown before the guarded write is reached.
-			await AuditActivityAsync(request, string.Format(format, args));
+			string entry;
+			try { entry = string.Format(format, args); }
+			catch (FormatException e)
+			{
+				_log.ErrorFormat(
+					"Unable to format {0} audit entry for context [{1}], action [{2}]; {3}",
+					request.GetType().FullName, request.CallingContext, request.ActionId, e);
+				return;
+			}
+			await AuditActivityAsync(request, entry);
 		}
 		/// <summary>
 		/// This method is used to generate an audit entry using the attributes of this request
@@ -95,12 +103,18 @@ namespace RalmeNex.Rpc
 				{
 					// Each entry opens the file, appends one line and closes it again, so the file
 					// is never held open between entries.
-					using (var writer = getWriter(request.Context))
+					// _auditLock lets only one call hold an audit file open at a time.
+					await _auditLock.WaitAsync();
+					try
 					{
-						// TextWriter.Synchronized wraps a writer that is local to this call, so it
-						// does not serialise two audits of the same context; each call opens its
-						// own append handle to the file.
-						await System.IO.TextWriter.Synchronized(writer).WriteLineAsync(formatAuditEntry(request, entry));
+						using (var writer = getWriter(request.Context))
+						{
+							await System.IO.TextWriter.Synchronized(writer).WriteLineAsync(formatAuditEntry(request, entry));
+						}
+					}
+					finally
+					{
+						_auditLock.Release();
 					}
 				}
 			} catch(Exception e) {
