@@ -241,7 +241,7 @@ namespace RalmeNex.Transfer.Chunky
 
         /// <summary>
         /// Runs when a worker ends. Without an error, the reported status is the worker's Result,
-        /// set to Canceled if the worker was cancelled. With an error, the worker's own status is
+        /// or its own status set to Canceled if the worker was cancelled. With an error, the worker's own status is
         /// marked TransferFailed and given the error text. An exception from the handler is logged
         /// and swallowed, so cleanup and dequeuing still happen.
         /// </summary>
@@ -253,7 +253,8 @@ namespace RalmeNex.Transfer.Chunky
                 var transferResult = fileTransfer.TransferStatus;
                 if (e.Error == null)
                 {
-                    transferResult = e.Result as TransferStatus;
+                    if (!e.Cancelled)
+                        transferResult = e.Result as TransferStatus;
                     if (e.Cancelled)
                     {
                         transferResult.State = TransferState.Canceled;
