@@ -331,7 +331,7 @@ namespace RalmeNex.Transfer.Chunky
                     // After sending, mismatched hashes turn a completed transfer into
                     // TransferFailed. Without verification, HashcodeResults is true and the report
                     // is empty.
-                    String remoteCs = remoteFileHashTask.Result.Checksum;
+                    String remoteCs = (remoteFileHashTask.Result != null ? remoteFileHashTask.Result.Checksum : "METADATA NOT RETURNED");
 
                     if (localCs == remoteCs)
                     {
@@ -393,7 +393,7 @@ namespace RalmeNex.Transfer.Chunky
             // when overwrite is set and otherwise causes InvalidOperationException. At a nonzero
             // offset, the existing file is kept and writing resumes there.
             string localDir = Path.GetDirectoryName(localFile);
-            if (!Directory.Exists(localDir))
+            if (!string.IsNullOrEmpty(localDir) && !Directory.Exists(localDir))
             {
                 Directory.CreateDirectory(localDir);
                 if (_log.IsDebugEnabled) _log.Debug(String.Format("Created directory: [{0}]", localDir));
