@@ -113,7 +113,7 @@ namespace RalmeNex.Transfer.Clients
 
             // If the peer key is not in the key set, publicKeyHash stays null and that null is
             // passed to SecureRequest.
-            if (RalmeNex.Crypto.ServiceLocator.KeySet.PeerKeys.TryGetValue(_peerKey, out peer))
+            if (_peerKey != null && RalmeNex.Crypto.ServiceLocator.KeySet.PeerKeys.TryGetValue(_peerKey, out peer))
             {
                 publicKeyHash = peer.PublicKeyHash;
             }
@@ -157,6 +157,8 @@ namespace RalmeNex.Transfer.Clients
                     {
                         _log.Error("PostAsync Failed:", e);
                     }
+
+                    tcs.TrySetException(e);
                 }
 
                 if (tcs.Task.IsFaulted)
