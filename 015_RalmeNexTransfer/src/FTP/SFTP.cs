@@ -227,6 +227,14 @@ namespace RalmeNex.Transfer.FTP
 
                     allresults.AddResult(result);
                 }
+                finally
+                {
+                    if (localFS != null)
+                    {
+                        localFS.Close();
+                        localFS = null;
+                    }
+                }
             }
 
             return allresults;
