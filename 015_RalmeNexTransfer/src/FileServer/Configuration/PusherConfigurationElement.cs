@@ -9,6 +9,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
     /// Configuration element for one pusher; it also implements ISerializable so a configured
     /// instance can be written out and rebuilt field by field without a config file.
     /// </summary>
+    [Serializable]
     public class PusherConfigurationElement : ConfigurationElement, ISerializable
     {
         private const string EnabledAttr = "enabled";
