@@ -10,7 +10,7 @@ namespace RalmeNex.Transfer.FileServer.ListenerTransferStatusHandlers
 {
     public class ControlFileTransferStatus : ListenerTransferStatusBase
     {
-        private static bool _createControlFile = false;
+        private bool _createControlFile = false;
 
         public ControlFileTransferStatus(ContextV2ConfigurationElement config) : base(config)
         {
