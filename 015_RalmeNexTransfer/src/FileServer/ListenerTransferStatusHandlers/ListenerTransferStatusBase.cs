@@ -30,7 +30,7 @@ namespace RalmeNex.Transfer.FileServer.ListenerTransferStatusHandlers
             }
         }
 
-        private static ContextV2ConfigurationElement _config = null;
+        private ContextV2ConfigurationElement _config = null;
         protected ContextV2ConfigurationElement Config
         {
             get { return (_config); }
