@@ -316,7 +316,9 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                 {
                     if (_log.IsInfoEnabled)
                         _log.InfoFormat("Unable to load configuration section [{0}]; defaulting MaxRequestLength to 4096.", sectionName);
-                    return 4096;
+                    response.MaxRequestLength = 4096;
+                    response.End();
+                    return response;
                 }
                 response.MaxRequestLength = section.MaxRequestLength;
                 response.End();
