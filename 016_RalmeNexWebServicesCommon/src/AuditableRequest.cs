@@ -50,6 +50,7 @@ namespace RalmeNex.Web.Services.Common
 
         private static string _auditPath = "audits";
         private static bool _enabled = true;
+        private static readonly System.Threading.SemaphoreSlim _writeLock = new System.Threading.SemaphoreSlim(1, 1);
 
         //----------------------------------------------------------------
         public async void AuditActivityAsync(string format, params object[] args)
@@ -62,7 +63,18 @@ namespace RalmeNex.Web.Services.Common
         //----------------------------------------------------------------
         public static async System.Threading.Tasks.Task AuditActivityAsync(AuditableRequest request, string format, params object[] args)
         {
-            await AuditActivityAsync(request, string.Format(format, args));
+            string entry;
+            try
+            {
+                entry = string.Format(format, args);
+            }
+            catch (FormatException e)
+            {
+                _log.ErrorFormat("Unable to format {0} audit entry for context [{1}], action [{2}]; {3}",
+                    request.GetType().FullName, request.Context, request.ActionId, e);
+                return;
+            }
+            await AuditActivityAsync(request, entry);
         }
 
         //----------------------------------------------------------------
@@ -81,8 +93,16 @@ namespace RalmeNex.Web.Services.Common
                 if (AuditableRequest.Enabled) {
                     // The Context value is the file name, so each context gets one audit file. A
                     // new writer is opened and disposed for every entry.
-                    using (StreamWriter writer = getWriter(request.Context)) {
-                        await TextWriter.Synchronized(writer).WriteLineAsync(formatAuditEntry(request, entry));
+                    await _writeLock.WaitAsync();
+                    try
+                    {
+                        using (StreamWriter writer = getWriter(request.Context)) {
+                            await TextWriter.Synchronized(writer).WriteLineAsync(formatAuditEntry(request, entry));
+                        }
+                    }
+                    finally
+                    {
+                        _writeLock.Release();
                     }
                 }
             }
