@@ -128,7 +128,8 @@ namespace RalmeNex.Web.Services.Common
             bool success;
 
             _log.Debug(string.Format("Using API token. Priority = {0}", Priority));
-            success = Utilities.LocateApiToken(req.Items, req.Headers, out var username, out var password);
+            success = Utilities.LocateApiToken(req.Items, req.Headers, out var username, out var password)
+                && Membership.ValidateUser(username, password);
             if ( success )
             {
                 IJSDPrincipal principal = AuthNZ.PeekPrincipal(username);
