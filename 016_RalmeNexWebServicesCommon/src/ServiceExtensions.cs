@@ -17,7 +17,14 @@ namespace RalmeNex.Web.Services.Common
 
         public static T Resolve<T>(this Service service)
         {
-            return AppHostBase.Instance.Container.Resolve<T>();
+            IAppHost appHost = service.GetAppHost();
+            var listener = appHost as AppHostHttpListenerBase;
+            if ( listener != null )
+            {
+                return listener.Container.Resolve<T>();
+            }
+            var host = appHost as AppHostBase ?? AppHostBase.Instance;
+            return host.Container.Resolve<T>();
         }
 
         public static void Register<T>(this Service service, T obj)
