@@ -59,6 +59,32 @@ namespace RalmeNex.Tests.Administration
         }
 
         /// <summary>
+        /// AsyncProcess keeps an empty line of the output and what follows it, and kills a process
+        /// that outlives its timeout, so its streams close at once.
+        /// </summary>
+        [Fact]
+        public void AsyncProcessKeepsEmptyLinesAndKillsAProcessThatTimesOut()
+        {
+            var run = AsyncProcess.Invoke("/bin/sh", "-c \"echo a; echo; echo b\"").Result;
+            var slow = AsyncProcess.Invoke("/bin/sleep", "30", null, null, 500, 5000).Result;
+
+            Assert.Equal("a\n\nb\n", run.StdOut);
+            Assert.True(slow.TimedOut);
+            Assert.True(slow.StdOutClosed && slow.StdErrClosed);
+        }
+
+        /// <summary>
+        /// A "(" after the timestamp token's "]" is other text, not the token's format.
+        /// </summary>
+        [Fact]
+        public void TimestampTokenTakesNoFormatFromTextAfterIt()
+        {
+            var input = RalmeNex.Administration.Model.PackageAction.CreateAndExpandInput("log[timestamp]-(1).txt", null, null, null, null);
+
+            Assert.Matches(@"^log\d{14}-\(1\)\.txt$", input.Value);
+        }
+
+        /// <summary>
         /// The administration service's way in: a domain named AdministrationDomain-n whose base is
         /// the services folder, AppHostHandle made there and started. A folder without 015's push
         /// file DTO (RalmeNex.Transfer) is refused, after the manifest of what it holds is written.

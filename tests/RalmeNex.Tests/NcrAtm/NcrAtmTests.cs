@@ -67,5 +67,37 @@ namespace RalmeNex.Tests.NcrAtm
                 Directory.Delete(dir, true);
             }
         }
+
+        /// <summary>
+        /// The reboot answers with what the NCR reboot script (an existing one is kept) wrote.
+        /// </summary>
+        [Fact]
+        public void RebootAnswersWithTheScriptsOutput()
+        {
+            string dir = ConfigDomain.NewTempDir();
+            string result = ConfigDomain.Run(ConfigDomain.AppSettings(), () =>
+            {
+                string services = Directory.CreateDirectory(Path.Combine(ConfigDomain.Dir, "HostedServices")).FullName;
+                File.WriteAllText(Path.Combine(services, "ncrreboot.bat"), "#!/bin/sh\necho rebooting\necho slow 1>&2\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(services, "ncrreboot.bat")).WaitForExit();
+                RalmeNex.Administration.AppHostHandle.SetServicesPaths(services);
+                RalmeNex.Rpc.AuditableRequest.AuditPath = Path.Combine(ConfigDomain.Dir, "audits");
+                string url = string.Format("http://127.0.0.1:{0}/", Web.WebHostFixture.FreePort());
+                var host = DynamicLongRunningAppHostHttpListener.Create("ncr", false, new[] { typeof(NcrService).Assembly });
+                host.Start(url);
+                try
+                {
+                    var response = new JsonServiceClient(url).Post(new RebootAtm { Context = "ncr" });
+                    ConfigDomain.Return(string.Join("|", response.IsSuccessful, response.StdOut, response.StdErr));
+                }
+                finally
+                {
+                    host.Stop();
+                }
+            }, dir);
+            Directory.Delete(dir, true);
+
+            Assert.Equal("True|rebooting\n|slow\n", result);
+        }
     }
 }

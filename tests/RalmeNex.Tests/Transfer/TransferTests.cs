@@ -276,5 +276,31 @@ namespace RalmeNex.Tests.Transfer
                 Assert.Equal(new[] { "a.txt", "c.log", "skip.txt" }, names(null));
             }));
         }
+
+        /// <summary>
+        /// The agent's configure prompt (-p) on a config that still holds only the V1 section upgrades it
+        /// to the V2 one and saves the answers there.
+        /// </summary>
+        [Fact]
+        public void ConfigurePromptUpgradesAV1OnlyConfig()
+        {
+            string bin = Path.Combine(Root, "010_RalmeNexTransfer", "bin", "Debug");
+            string dir = ConfigDomain.NewTempDir();
+            File.Copy(Path.Combine(bin, "RalmeNex.FileServerService.exe"), Path.Combine(dir, "RalmeNex.FileServerService.exe"));
+            string config = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(Root, "010_RalmeNexTransfer", "App.config")),
+                "<ralmenex.fileserverV2>.*</ralmenex.fileserverV2>", "<ralmenex.fileserver><fileServer name=\"FI01\">" +
+                "<pusherConfiguration enabled=\"false\" name=\"atm-1\" listenerUrl=\"http://127.0.0.1:8002/\" timerInterval=\"00:00:10\"><fileSet setName=\"out\" /></pusherConfiguration>" +
+                "<cryptoConfiguration registrator=\"UNSET\" /></fileServer></ralmenex.fileserver>", System.Text.RegularExpressions.RegexOptions.Singleline)
+                .Replace("fileserverV2\" type=\"RalmeNex.Transfer.FileServer.Configuration.FileServerV2", "fileserver\" type=\"RalmeNex.Transfer.FileServer.Configuration.FileServer");
+            File.WriteAllText(Path.Combine(dir, "RalmeNex.FileServerService.exe.config"), config);
+
+            string output;
+            using (var agent = Processes.Start(dir, "mono RalmeNex.FileServerService.exe -p", bin))
+                output = Processes.Finish(agent, "FI02\n\n\n\n\n\n\n\n");
+
+            Assert.Contains("Configuration Saved.", output);
+            Assert.Contains("<fileServer name=\"FI02\">", File.ReadAllText(Path.Combine(dir, "RalmeNex.FileServerService.exe.config")));
+            Directory.Delete(dir, true);
+        }
     }
 }
