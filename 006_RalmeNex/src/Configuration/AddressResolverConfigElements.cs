@@ -27,7 +27,7 @@ namespace RalmeNex.Configuration
 			get { return BaseGet(idx) as AddressResolverConfigElement; }
 			set
 			{
-				if (BaseGet(idx) != null)
+				if (idx < Count && BaseGet(idx) != null)
 				{
 					BaseRemoveAt(idx);
 				}
