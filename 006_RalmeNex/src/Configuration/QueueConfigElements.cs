@@ -27,8 +27,9 @@ namespace RalmeNex.Configuration
 			get { return (QueueConfigElement)BaseGet(idx); }
 			set 
 			{
-				// BaseGet(int) throws when idx is out of range, so this setter cannot append.
-				if (BaseGet(idx) != null)
+				// BaseGet(int) throws when idx is out of range, so it is asked only below Count;
+				// idx equal to Count appends.
+				if (idx < Count && BaseGet(idx) != null)
 				{
 					BaseRemoveAt(idx);
 				}
