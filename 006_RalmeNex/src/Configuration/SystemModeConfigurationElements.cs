@@ -59,7 +59,7 @@ namespace RalmeNex.Configuration
             set
             {
 
-                if (BaseGet(idx) != null)
+                if (idx < Count && BaseGet(idx) != null)
                 {
                     BaseRemoveAt(idx);
                 }
