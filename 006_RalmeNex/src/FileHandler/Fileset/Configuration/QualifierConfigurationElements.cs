@@ -57,7 +57,7 @@ namespace RalmeNex.FileHandler.Fileset.Configuration
             }
             set
             {
-                if (BaseGet(index) != null)
+                if (index < Count && BaseGet(index) != null)
                 { BaseRemoveAt(index); }
 
                 BaseAdd(index, value);
