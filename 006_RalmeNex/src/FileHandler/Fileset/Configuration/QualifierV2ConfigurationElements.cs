@@ -75,7 +75,7 @@ namespace RalmeNex.FileHandler.Fileset.Configuration
             {
                 // Removing first and then inserting keeps the same index, so the indexer replaces
                 // rather than shifts an existing item.
-                if (base.BaseGet(index) != null)
+                if (index < Count && base.BaseGet(index) != null)
                 {
                     base.BaseRemoveAt(index);
                 }
