@@ -44,7 +44,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
             get { return (ContextV2ConfigurationElement)base.BaseGet(index); }
             set
             {
-                if (base.BaseGet(index) != null)
+                if (index < Count && base.BaseGet(index) != null)
                 {
                     base.BaseRemoveAt(index);
                 }
