@@ -52,7 +52,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
             }
             set
             {
-                if (base.BaseGet(index) != null)
+                if (index < Count && base.BaseGet(index) != null)
                 {
                     base.BaseRemoveAt(index);
                 }
