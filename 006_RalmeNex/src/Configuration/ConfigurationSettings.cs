@@ -564,9 +564,8 @@ namespace RalmeNex.Configuration
 				// Indent above in that case.
 				Debug.Unindent();
         
-				// config is dereferenced here, so a null config throws even though the debug trace
-				// allows for it.
-				if(!config.SuppressValidation)
+				// Without an owner, validation is turned back on.
+				if(config == null || !config.SuppressValidation)
 					newSettings.SuppressValidation = false;
 
 				// Commit runs after validation may have been re-enabled.
