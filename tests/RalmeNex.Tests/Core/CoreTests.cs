@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
+using System.Xml;
 using RalmeNex.Configuration;
+using RalmeNex.Logic;
 using RalmeNex.FileHandler.Fileset.Configuration;
 using RalmeNex.Text;
 using Xunit;
@@ -72,5 +76,142 @@ namespace RalmeNex.Tests.Core
             });
             Assert.Equal("reports|00:05:00|*.pdf;|*.tmp;", result);
         }
+    
+
+        #region Caches, business schedule and config elements
+
+        // Each call takes the next letter of its plan, the last one repeating: for loads
+        // t = loaded, f = not loaded, x = throws; for stamps x = throws, any other = one fixed stamp.
+        class PlanCache : Cache<int>
+        {
+            public string Loads = "t", Stamps = "o";
+            public int LoadCount, StampCount;
+            public override CacheName Name { get { return CacheName.ItemType; } }
+            protected override WhyBool OnLoad(List<int> listToFill) { listToFill.Add(++LoadCount); return Next(Loads, LoadCount); }
+            protected override long OnGetCacheStamp() { return Stamp(Stamps, ++StampCount); }
+            protected override void OnReload(NameValueCollection config) { }
+            internal static WhyBool Next(string plan, int call)
+            {
+                char c = plan[Math.Min(call, plan.Length) - 1];
+                if (c == 'x') throw new IOException("store down");
+                return c == 't';
+            }
+            internal static long Stamp(string plan, int call)
+            {
+                if (plan[Math.Min(call, plan.Length) - 1] == 'x') throw new IOException("store down");
+                return new DateTime(2024, 1, 1).ToBinary();
+            }
+        }
+
+        class PlanKeyedCache : KeyedCache<int, int>
+        {
+            public string Loads = "t", Stamps = "o";
+            public int LoadCount, StampCount;
+            public override CacheName Name { get { return CacheName.ItemType; } }
+            public Dictionary<int, int> Index { get { return NumericIndex; } }
+            protected override int OnGetId(int cachedItem) { return cachedItem; }
+            protected override string OnGetKey(int cachedItem) { return cachedItem.ToString(); }
+            protected override WhyBool OnLoad(List<int> listToFill) { listToFill.Add(++LoadCount); return PlanCache.Next(Loads, LoadCount); }
+            protected override long OnGetCacheStamp() { return PlanCache.Stamp(Stamps, ++StampCount); }
+            protected override void OnReload(NameValueCollection config) { }
+        }
+
+        [Fact]
+        public void FailedCacheLoadWaitsForTheRetryIntervalAndStaysFailed()
+        {
+            var thrown = new PlanCache { Loads = "x" };
+            Assert.Throws<InvalidOperationException>(() => thrown.ReadOnlyItems);
+            Assert.Throws<InvalidOperationException>(() => thrown.ReadOnlyItems);
+            Assert.Equal(1, thrown.LoadCount);
+
+            var failed = new PlanCache { Loads = "f" };
+            Assert.Throws<InvalidOperationException>(() => failed.ReadOnlyItems);
+            failed.IsReloadRequired();
+            Assert.False(failed.IsLoaded.Value);
+        }
+
+        [Fact]
+        public void CachesRetryAFailedLoadWhenTheStampHasNotMoved()
+        {
+            string result = ConfigDomain.Run(ConfigDomain.AppSettings("jaguar.cache.checkinterval", "0", "jaguar.cache.retryinterval", "0"), () =>
+            {
+                // The first read polls through the index, before anything made the logger.
+                int indexed = new PlanKeyedCache().Index.Count;
+
+                var cache = new PlanCache { Loads = "ft" };
+                Assert.Throws<InvalidOperationException>(() => cache.ReadOnlyItems);
+                int retried = cache.ReadOnlyItems[0];
+
+                var keyed = new PlanKeyedCache { Stamps = "oxo" };
+                int first = keyed.ReadOnlyItems[0];
+                Record.Exception(() => keyed.ReadOnlyItems);
+                ConfigDomain.Return(indexed + "|" + retried + "|" + first + ":" + keyed.ReadOnlyItems.Count);
+            });
+            Assert.Equal("1|2|1:1", result);
+        }
+
+        [Fact]
+        public void BusinessDaysHonourEasterMondayDatedHolidaysAndSundayStarts()
+        {
+            var schedule = new BusinessSchedule("Monday,Tuesday,Wednesday,Thursday,Friday", "EasterDay,12/24/2024", TimeSpan.Zero);
+            Assert.True(schedule.IsABusinessDay(new DateTime(2024, 4, 1, 10, 0, 0)));
+            Assert.False(schedule.IsABusinessDay(new DateTime(2024, 12, 24)));
+            Assert.Equal(new DateTime(2024, 6, 3), schedule.GetBusinessDayFrom(new DateTime(2024, 6, 2)));
+        }
+
+        [Fact]
+        public void MessagingElementsReadEmptyContainersAndPgpReadsWhatItWrites()
+        {
+            XmlReader reader = XmlReader.Create(new StringReader(
+                "<a><MessageConfig><MessageType>SystemStatus</MessageType><ProtocolRefs/></MessageConfig>" +
+                "<QueueConfig><Name>q</Name><MessageConfigs/></QueueConfig><b/></a>"));
+            reader.ReadStartElement("a");
+            new MessageConfigElement().ReadXml(reader);
+            new QueueConfigElement().ReadXml(reader);
+            Assert.Equal("b", reader.Name);
+
+            var written = new System.Text.StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(written))
+            {
+                writer.WriteStartElement("pgp");
+                new PGPConfigElement { Encrypt = true, KeyFile = "k", Password = "p" }.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            var pgp = new PGPConfigElement();
+            pgp.ReadXml(XmlReader.Create(new StringReader(written.ToString())));
+            Assert.True(pgp.Encrypt);
+        }
+
+        [Fact]
+        public void ConfigCollectionsRemoveByNameAndAppendByIndex()
+        {
+            var modes = new SystemModeConfigurationElements();
+            modes.Add(new SystemModeConfigurationElement { Name = "Live" });
+            modes["Live"] = null;
+            var messages = new MessageConfigElements();
+            messages["SystemStatus"] = new MessageConfigElement { MessageType = "SystemStatus" };
+            messages["SystemStatus"] = null;
+            var refs = new MessagingAddressRefElements();
+            refs["ops"] = new MessagingAddressRefElement { Name = "ops" };
+            refs[1] = new MessagingAddressRefElement { Name = "audit" };
+            Assert.Equal("0|0|2", modes.Count + "|" + messages.Count + "|" + refs.Count);
+        }
+
+        [Fact]
+        public void CategoriesAreReplacedByNameAndReportTheirOwnBrokenRules()
+        {
+            var categories = new ApplicationCategories(null);
+            categories.Add(new ApplicationCategory("App", "Cat"));
+            var replacement = new ApplicationCategory("App", "Cat");
+            categories["App", "Cat"] = replacement;
+            Assert.Same(replacement, categories["App", "Cat"]);
+
+            var unnamed = new ApplicationCategory("App", "");
+            Assert.False(unnamed.IsValid);
+            Assert.NotEmpty(unnamed.BrokenRules);
+            Assert.NotNull(ApplicationCategories.Copy(categories, null));
+        }
+
+        #endregion
     }
 }
