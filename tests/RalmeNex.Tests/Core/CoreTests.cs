@@ -1,12 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Xml;
 using RalmeNex.Configuration;
-using RalmeNex.Logic;
 using RalmeNex.FileHandler.Fileset.Configuration;
+using RalmeNex.IO.Compression;
+using RalmeNex.Logic;
 using RalmeNex.Text;
+using RalmeNex.Text.Formulas;
 using Xunit;
 
 namespace RalmeNex.Tests.Core
@@ -213,5 +220,125 @@ namespace RalmeNex.Tests.Core
         }
 
         #endregion
+
+        [Fact]
+        public void ZippingAFolderIntoAnArchiveInsideItLeavesTheArchiveOut()
+        {
+            string dir = ConfigDomain.NewTempDir();
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            string zip = Path.Combine(dir, "out.zip");
+            zip.AddFiles(dir, "*.*", false);
+            using (ZipArchive archive = ZipFile.OpenRead(zip))
+                Assert.Equal(new[] { "a.txt" }, archive.Entries.Select(e => e.FullName));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void AttributeStatesTrackThePreviousValueAndForgetARemovedDirtyMember()
+        {
+            var states = new WELROZOAttributeStates();
+            states.Add("Qty", 5);
+            states["Qty"].Value = 7;
+            Assert.Equal(5, states["Qty"].PreviousValue);
+            Assert.True(states.IsDirty);
+            states.Remove("Qty");
+            Assert.False(states.IsDirty);
+        }
+
+        [Fact]
+        public void AttributeStatesReadBackTimeSpansAndNumbersUnderAnyCulture()
+        {
+            var written = new WELROZOAttributeStates();
+            written.Add("Wait", TimeSpan.FromMinutes(90));
+            written.Add("Rate", 1.5);
+            var xml = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(xml)) written.WriteXml(writer);
+            var read = new WELROZOAttributeStates();
+            read.Add("Wait", TimeSpan.Zero);
+            read.Add("Rate", 0.0);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (XmlReader reader = XmlReader.Create(new StringReader(xml.ToString())))
+                {
+                    reader.MoveToContent();
+                    read.ReadXml(reader);
+                }
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(TimeSpan.FromMinutes(90), read["Wait"].Value);
+            Assert.Equal(1.5, read["Rate"].Value);
+        }
+
+        [Fact]
+        public void SettingStillValidatesAfterABinaryRoundTrip()
+        {
+            string result = ConfigDomain.Run(ConfigDomain.AppSettings(), () =>
+            {
+                var setting = new ConfigurationSetting();
+                setting.Name = "PollInterval";
+                var formatter = new BinaryFormatter();
+                var stream = new MemoryStream();
+                formatter.Serialize(stream, setting);
+                stream.Position = 0;
+                var copy = (ConfigurationSetting)formatter.Deserialize(stream);
+                ConfigDomain.Return(copy.Name + ":" + copy.IsValid);
+            });
+            Assert.Equal("PollInterval:True", result);
+        }
+
+        [Fact]
+        public void WhyBoolComparesByValueWithAnyObjectAndNull()
+        {
+            WhyBool none = null;
+            Assert.False(new WhyBool(true).Equals("True"));
+            Assert.Single(new HashSet<WhyBool> { new WhyBool(true, "a"), new WhyBool(true, "b") });
+            Assert.True(none == null);
+            Assert.True(none != new WhyBool(false));
+        }
+
+        [Fact]
+        public void OrFirstSetKeepsTheAndBeforeAFoldedOr()
+        {
+            var set = new BooleanExpressionSet(BooleanExpressionSet.EvaluationPrecedent.OrFirst);
+            set.AddExpression(true);
+            set.And(new BooleanExpression(false));
+            set.Or(new BooleanExpression(false));
+            Assert.False(set.Value);
+        }
+
+        [Fact]
+        public void RemovingTheFirstMemberOfAGroupKeepsTheGroupOpen()
+        {
+            var a = new PredicateExpression("A", PredicateOperators.EqualTo, "1", TypeOfData.AlphaNumeric);
+            var b = new PredicateExpression("B", PredicateOperators.EqualTo, "2", TypeOfData.AlphaNumeric);
+            var c = new PredicateExpression("C", PredicateOperators.EqualTo, "3", TypeOfData.AlphaNumeric);
+            var set = new PredicateSet(a);
+            set.BeginPrecedence(PredicateSet.PredicateConnective.And, b);
+            set.Or(c);
+            set.EndPrecedence();
+            set.Remove(b);
+            Assert.Equal(5, set.Count);
+            Assert.Same(PredicateExpression.BeginPrecedence, set[2]);
+            Assert.Same(c, set[3]);
+        }
+
+        [Fact]
+        public void NumericCounterStepsFromANegativeStartAndRestartsInANewMonth()
+        {
+            var counter = (NumericFormula)ReplacementFormula.Create("num(3,0,N,1,-5)");
+            Assert.Equal("-5", counter.Evaluate());
+            Assert.Equal("-4", counter.Evaluate());
+            var monthly = (NumericFormula)ReplacementFormula.Create("num(3,0,N,1,1,100,M)");
+            DateTime next = DateTime.Now.AddMonths(1);
+            Assert.True(monthly.ShouldTimeRollover(new DateTime(next.Year, next.Month, 15)));
+        }
+
+        [Fact]
+        public void DateTokenWithASpaceIsReplacedOnce()
+        {
+            Assert.Equal(DateTime.Now.ToString("yyyy"), new ReplacementExpression("[Date (yyyy)]").Process(new object()));
+        }
     }
 }
