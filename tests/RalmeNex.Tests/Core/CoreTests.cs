@@ -1,17 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Data.Common;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security;
+using System.Security.Principal;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using RalmeNex.Configuration;
 using RalmeNex.FileHandler.Fileset.Configuration;
 using RalmeNex.IO.Compression;
 using RalmeNex.Logic;
+using RalmeNex.Messaging.Messages;
+using RalmeNex.Providers;
+using RalmeNex.Security.Permissions;
 using RalmeNex.Text;
 using RalmeNex.Text.Formulas;
 using Xunit;
@@ -339,6 +347,50 @@ namespace RalmeNex.Tests.Core
         public void DateTokenWithASpaceIsReplacedOnce()
         {
             Assert.Equal(DateTime.Now.ToString("yyyy"), new ReplacementExpression("[Date (yyyy)]").Process(new object()));
+        }
+
+        [Fact]
+        public void BalancedAndFileCreatedMessagesGiveTheirEnumsAndSerialize()
+        {
+            var balanced = new BalancedMessage("app", "joe", "teller", "host", ObjectClasses.Batch, "42", false);
+            var created = new FileCreatedMessage("app", "joe", "teller", "host", FileTypes.COF, "a.cof", @"C:\out", DateTime.Now, ObjectClasses.Run, "7");
+            Assert.Equal(ObjectClasses.Batch, balanced.ObjectClass);
+            Assert.Equal(FileTypes.COF, created.Filetype);
+            Assert.Equal(ObjectClasses.Run, created.ObjectClass);
+
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, balanced);
+            stream.Position = 0;
+            Assert.Equal("42", ((BalancedMessage)new BinaryFormatter().Deserialize(stream)).ObjectId);
+        }
+
+        [Fact]
+        public void PrincipalPermissionCopyAndIntersectionKeepTheirRequirements()
+        {
+            IPrincipal before = Thread.CurrentPrincipal;
+            try
+            {
+                Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("joe"), new[] { "Clerk" });
+                var approve = new WELROZOPrincipalPermission(null, "Clerk", "Approve", null);
+                Assert.Throws<SecurityException>(() => approve.Copy().Demand());
+
+                var alice = new WELROZOPrincipalPermission("alice", "Clerk", null, null);
+                Assert.Null(alice.Intersect(new WELROZOPrincipalPermission("bob", "Clerk", null, null)));
+            }
+            finally
+            {
+                Thread.CurrentPrincipal = before;
+            }
+        }
+
+        [Fact]
+        public void TwoOneOfPredicatesOnOneColumnGetTheirOwnParameters()
+        {
+            var set = new PredicateSet(new PredicateExpression("STATUS", PredicateOperators.IsOneOf, "1,2", TypeOfData.Numeric));
+            set.Or(new PredicateExpression("STATUS", PredicateOperators.IsOneOf, "3", TypeOfData.Numeric));
+            var cmd = new SqlCommand();
+            DBProvider.TranslatePredicateSet(set, cmd, "", true);
+            Assert.Equal(3, cmd.Parameters.Cast<DbParameter>().Select(p => p.ParameterName).Distinct().Count());
         }
     }
 }
