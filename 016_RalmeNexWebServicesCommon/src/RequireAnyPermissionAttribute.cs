@@ -116,7 +116,8 @@ namespace RalmeNex.Web.Services.Common
                     {
                         _log.Debug(string.Format("Using API token. Priority = {0}", Priority));
                         string apiKey = null;
-                        isSuccess = Utilities.LocateApiToken(req.Items, req.Headers, out apiToken, out apiKey);
+                        isSuccess = Utilities.LocateApiToken(req.Items, req.Headers, out apiToken, out apiKey)
+                            && AuthNZ.IsValidUser(apiToken, apiKey);
                     }
                     else
                     {
