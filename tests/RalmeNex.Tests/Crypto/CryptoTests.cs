@@ -135,5 +135,33 @@ namespace RalmeNex.Tests.Crypto
             unknownSender.PublicKeyHash = "0000";
             Assert.Null(RalmeNex.CryptoV2.RequestProtector.InterpretRequest(unknownSender));
         }
+
+        [Fact]
+        public void RekeyedSetIsVerifiedUnderTheHashItGives()
+        {
+            KeySet signer = KeySet.Initiate();
+            signer.Rekey();
+            var verifier = new KeySet(new byte[0], null, new[] { new PeerCommunicationState(signer.PublicKeyXML, 0) });
+            byte[] data = System.Text.Encoding.UTF8.GetBytes("file list");
+
+            Assert.True(verifier.Verify(data, signer.Authenticate(data), signer.PublicKeyHash));
+        }
+
+        [Fact]
+        public void SignedRequestGivesBackTheSignedDtoOfItsNamespace()
+        {
+            KeySet ks = KeySet.Initiate();
+            ks.PeerKeys.TryAdd(ks.PublicKeyHash, new PeerCommunicationState(ks.PublicKeyXML, 0));
+            byte[] v1Body = System.Text.Encoding.UTF8.GetBytes(ServiceStack.Text.JsonSerializer.SerializeToString(new RalmeNex.Crypto.Dto.PublicKey { Context = "atm-1" }));
+            byte[] v2Body = System.Text.Encoding.UTF8.GetBytes(ServiceStack.Text.JsonSerializer.SerializeToString(new V2.PublicKey { Context = "atm-2" }));
+
+            var v1 = new RalmeNex.Crypto.Dto.SignedRequest { Type = typeof(RalmeNex.Crypto.Dto.PublicKey), Body = Convert.ToBase64String(v1Body),
+                Signature = Convert.ToBase64String(ks.Authenticate(v1Body)), PublicKeyHash = ks.PublicKeyHash };
+            var v2 = new V2.SignedRequest { Type = typeof(V2.PublicKey), Body = Convert.ToBase64String(v2Body),
+                Signature = Convert.ToBase64String(ks.Authenticate(v2Body)), PublicKeyHash = ks.PublicKeyHash };
+
+            Assert.Equal("atm-1", ((RalmeNex.Crypto.Dto.PublicKey)v1.ToRequestDto(ks)).Context);
+            Assert.Equal("atm-2", ((V2.PublicKey)v2.ToRequestDto(ks)).Context);
+        }
     }
 }

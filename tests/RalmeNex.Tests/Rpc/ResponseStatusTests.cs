@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using ProtoBuf.Meta;
 using RalmeNex.Rpc;
 using ServiceStack.ServiceInterface.ServiceModel;
@@ -63,6 +65,23 @@ namespace RalmeNex.Tests.Rpc
             Assert.Equal(7, failedBack.ProcessStatus.Code);
             Assert.Equal("7", failedBack.ResponseStatus.ErrorCode);
             Assert.Equal("seven failed", failedBack.ResponseStatus.Message);
+        }
+
+        [Fact]
+        public async Task AuditsOfOneContextAtOnceAreAllWritten()
+        {
+            var request = new AuditableRequest { Context = "audit-" + Guid.NewGuid().ToString("N"), ActionId = "act" };
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "audits", request.Context);
+            try
+            {
+                await Task.WhenAll(Enumerable.Range(0, 20).Select(i => Task.Run(() => AuditableRequest.AuditActivityAsync(request, "entry " + i))));
+
+                Assert.Equal(20, File.ReadAllLines(file).Length);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

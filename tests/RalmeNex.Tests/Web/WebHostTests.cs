@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using RalmeNex.Web.Services.Common;
 using RalmeNex.Web.Services.Common.Dto;
 using ServiceStack.ServiceClient.Web;
@@ -134,6 +135,23 @@ namespace RalmeNex.Tests.Web
             Assert.Equal("master.example", master.Host);
             Assert.Equal(443, master.Port);
             Assert.Throws<UriFormatException>(() => new RalmeNex.Web.Services.Common.Uri("master:8080"));
+        }
+
+        [Fact]
+        public async Task AuditsOfOneContextAtOnceAreAllWritten()
+        {
+            var request = new AuditableRequest { Context = "audit-" + Guid.NewGuid().ToString("N"), ActionId = "act" };
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "audits", request.Context);
+            try
+            {
+                await Task.WhenAll(Enumerable.Range(0, 20).Select(i => Task.Run(() => AuditableRequest.AuditActivityAsync(request, "entry " + i))));
+
+                Assert.Equal(20, File.ReadAllLines(file).Length);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
