@@ -204,8 +204,6 @@ namespace RalmeNex.Transfer.FTP
                             allresults.AddResult(result);
                         }
 
-                        // Not reached if PutFile or Seek throws, so in that case the stream stays
-                        // open after the outer catch.
                         if (localFS != null)
                         {
                             localFS.Close();
@@ -247,6 +245,14 @@ namespace RalmeNex.Transfer.FTP
                     result.Result = new WhyBool(false, String.Format("FTP Transfer failed: {0}", ex.Message));
 
                     allresults.AddResult(result);
+                }
+                finally
+                {
+                    if (localFS != null)
+                    {
+                        localFS.Close();
+                        localFS = null;
+                    }
                 }
             }
 
