@@ -7,6 +7,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
     /// Current listener section. Source folder, control file and related settings live on each
     /// entry in Contexts instead of on the listener itself.
     /// </summary>
+    [System.Serializable]
     public class ListenerV2ConfigurationElement : ConfigurationElement, ISerializable
     {
         #region fields
