@@ -8,6 +8,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
     /// Configuration element for the FileServer.  On top of storing
     /// configuration details, also supports serialization.
     /// </summary>
+    [System.Serializable]
     public class FileServerV2ConfigurationElement : ConfigurationElement, ISerializable
     {
         private static log4net.ILog _log = log4net.LogManager.GetLogger(typeof(FileServerV2ConfigurationElement));
