@@ -11,6 +11,7 @@ using RalmeNex.Transfer.Chunky;
 using RalmeNex.Transfer.Clients;
 using RalmeNex.Transfer.FileServer;
 using RalmeNex.Transfer.FileServer.Configuration;
+using RalmeNex.Transfer.FileServer.ListenerTransferStatusHandlers;
 using ServiceStack.Plugins.ProtoBuf;
 using Xunit;
 using ChunkStates = RalmeNex.Transfer.FileServer.Dto.ChunkStates;
@@ -301,6 +302,24 @@ namespace RalmeNex.Tests.Transfer
             Assert.Contains("Configuration Saved.", output);
             Assert.Contains("<fileServer name=\"FI02\">", File.ReadAllText(Path.Combine(dir, "RalmeNex.FileServerService.exe.config")));
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void EachContextsControlFileHandlerMarksFilesWithItsOwnExtension()
+        {
+            string dir = ConfigDomain.NewTempDir();
+            Func<string, List<TransferStatus>> received = name =>
+            {
+                File.WriteAllText(Path.Combine(dir, name), name);
+                return new List<TransferStatus> { new TransferStatus(new FileInfo(Path.Combine(dir, name)), name, TransferState.Transferred) };
+            };
+            var done = new ControlFileTransferStatus(new ContextV2ConfigurationElement { ControlFileExtension = "done" });
+            var none = new ControlFileTransferStatus(new ContextV2ConfigurationElement());
+
+            none.TransferComplete(received("a.bin"));
+            done.TransferComplete(received("b.bin"));
+
+            Assert.Equal(new[] { "a.bin", "b.bin", "b.bin.done" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         }
     }
 }
