@@ -346,7 +346,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
             get { return (PusherV2ConfigurationElement)BaseGet(index); }
             set
             {
-                if (BaseGet(index) != null) { BaseRemoveAt(index); }
+                if (index < Count && BaseGet(index) != null) { BaseRemoveAt(index); }
                 base.BaseAdd(index, value);
             }
         }
