@@ -11,6 +11,7 @@ namespace RalmeNex.FileHandler.Fileset.Configuration
     /// <summary>
     /// Fileset configuration element.
     /// </summary>
+    [Serializable]
     public class FilesetConfigurationElement : ConfigurationElement, ISerializable
     {
         /// <summary>
