@@ -11,6 +11,7 @@ using RalmeNex.Transfer.Chunky;
 using RalmeNex.Transfer.Clients;
 using RalmeNex.Transfer.FileServer;
 using RalmeNex.Transfer.FileServer.Configuration;
+using RalmeNex.Transfer.FileServer.ListenerTransferStatusHandlers;
 using ServiceStack.Plugins.ProtoBuf;
 using Xunit;
 using ChunkStates = RalmeNex.Transfer.FileServer.Dto.ChunkStates;
@@ -275,6 +276,50 @@ namespace RalmeNex.Tests.Transfer
                 // Without a set in the request, the context's own set: every file older than its five seconds.
                 Assert.Equal(new[] { "a.txt", "c.log", "skip.txt" }, names(null));
             }));
+        }
+
+        /// <summary>
+        /// The agent's configure prompt (-p) on a config that still holds only the V1 section upgrades it
+        /// to the V2 one and saves the answers there.
+        /// </summary>
+        [Fact]
+        public void ConfigurePromptUpgradesAV1OnlyConfig()
+        {
+            string bin = Path.Combine(Root, "010_RalmeNexTransfer", "bin", "Debug");
+            string dir = ConfigDomain.NewTempDir();
+            File.Copy(Path.Combine(bin, "RalmeNex.FileServerService.exe"), Path.Combine(dir, "RalmeNex.FileServerService.exe"));
+            string config = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(Root, "010_RalmeNexTransfer", "App.config")),
+                "<ralmenex.fileserverV2>.*</ralmenex.fileserverV2>", "<ralmenex.fileserver><fileServer name=\"FI01\">" +
+                "<pusherConfiguration enabled=\"false\" name=\"atm-1\" listenerUrl=\"http://127.0.0.1:8002/\" timerInterval=\"00:00:10\"><fileSet setName=\"out\" /></pusherConfiguration>" +
+                "<cryptoConfiguration registrator=\"UNSET\" /></fileServer></ralmenex.fileserver>", System.Text.RegularExpressions.RegexOptions.Singleline)
+                .Replace("fileserverV2\" type=\"RalmeNex.Transfer.FileServer.Configuration.FileServerV2", "fileserver\" type=\"RalmeNex.Transfer.FileServer.Configuration.FileServer");
+            File.WriteAllText(Path.Combine(dir, "RalmeNex.FileServerService.exe.config"), config);
+
+            string output;
+            using (var agent = Processes.Start(dir, "mono RalmeNex.FileServerService.exe -p", bin))
+                output = Processes.Finish(agent, "FI02\n\n\n\n\n\n\n\n");
+
+            Assert.Contains("Configuration Saved.", output);
+            Assert.Contains("<fileServer name=\"FI02\">", File.ReadAllText(Path.Combine(dir, "RalmeNex.FileServerService.exe.config")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void EachContextsControlFileHandlerMarksFilesWithItsOwnExtension()
+        {
+            string dir = ConfigDomain.NewTempDir();
+            Func<string, List<TransferStatus>> received = name =>
+            {
+                File.WriteAllText(Path.Combine(dir, name), name);
+                return new List<TransferStatus> { new TransferStatus(new FileInfo(Path.Combine(dir, name)), name, TransferState.Transferred) };
+            };
+            var done = new ControlFileTransferStatus(new ContextV2ConfigurationElement { ControlFileExtension = "done" });
+            var none = new ControlFileTransferStatus(new ContextV2ConfigurationElement());
+
+            none.TransferComplete(received("a.bin"));
+            done.TransferComplete(received("b.bin"));
+
+            Assert.Equal(new[] { "a.bin", "b.bin", "b.bin.done" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         }
     }
 }

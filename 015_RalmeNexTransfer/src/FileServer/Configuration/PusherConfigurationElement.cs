@@ -9,6 +9,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
     /// Configuration element for one pusher; it also implements ISerializable so a configured
     /// instance can be written out and rebuilt field by field without a config file.
     /// </summary>
+    [Serializable]
     public class PusherConfigurationElement : ConfigurationElement, ISerializable
     {
         private const string EnabledAttr = "enabled";
@@ -345,7 +346,7 @@ namespace RalmeNex.Transfer.FileServer.Configuration
             get { return (PusherV2ConfigurationElement)BaseGet(index); }
             set
             {
-                if (BaseGet(index) != null) { BaseRemoveAt(index); }
+                if (index < Count && BaseGet(index) != null) { BaseRemoveAt(index); }
                 base.BaseAdd(index, value);
             }
         }
