@@ -520,17 +520,17 @@ namespace RalmeNex.Providers
         {
             cmd.CommandTimeout = 120;
 
-            List<byte> goofFestivalTransNT = new List<byte>();
+            List<byte> token = new List<byte>();
             int groupMemberCnt = 0;
             System.Security.Principal.WindowsIdentity wi = AuthNZ.GetWindowsIdentity(username);
 
             if (wi != null)
             {
-                goofFestivalTransNT.AddRange(Security.SecurityEntity.GetNetSqlAzmanBinarySid(wi.User));
+                token.AddRange(Security.SecurityEntity.GetNetSqlAzmanBinarySid(wi.User));
                 groupMemberCnt++;
                 foreach (System.Security.Principal.SecurityIdentifier groupSid in wi.Groups)
                 {
-                    goofFestivalTransNT.AddRange(Security.SecurityEntity.GetNetSqlAzmanBinarySid(groupSid));
+                    token.AddRange(Security.SecurityEntity.GetNetSqlAzmanBinarySid(groupSid));
                     groupMemberCnt++;
                 }
             }
@@ -590,7 +590,7 @@ namespace RalmeNex.Providers
 	                union select s.Name from netsqlazman_StoreGroupsTable s where exists (select sgt.Name from netsqlazman_StoreGroupMembersTable sgmt JOIN netsqlazman_StoreGroupsTable sgt on sgt.StoreGroupId = sgmt.StoreGroupId 
 					WHERE (sgmt.objectSid = @USERSID or sgmt.objectSid IN (SELECT objectSid from @USERGROUPS)) and sgt.Name = '{1}')", "{0}", Constants.RootGroup.Name, columnName);
 
-            addParameter(cmd, "@TOKEN", goofFestivalTransNT.ToArray(), System.Data.DbType.Binary, ParameterDirection.Input);
+            addParameter(cmd, "@TOKEN", token.ToArray(), System.Data.DbType.Binary, ParameterDirection.Input);
             addParameter(cmd, "@USERGROUPSCOUNT", groupMemberCnt, System.Data.DbType.Int32, ParameterDirection.Input);
         }
 
