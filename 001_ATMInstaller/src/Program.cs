@@ -1091,9 +1091,9 @@ namespace ATMInstaller
             string keyToSearch = @"SYSTEM\CurrentControlSet\Services\" + serviceName;
             RegistryKey rk = Registry.LocalMachine;
             RegistryKey sk = rk.OpenSubKey(keyToSearch);
-            var foo = sk.GetValue("ImagePath").ToString().Replace("\"", ""); ;
+            var imagePath = sk.GetValue("ImagePath").ToString().Replace("\"", ""); ;
             sk.Close();
-            return foo;
+            return imagePath;
         }
     }
 }
