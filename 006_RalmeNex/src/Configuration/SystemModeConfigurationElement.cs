@@ -118,7 +118,7 @@ namespace RalmeNex.Configuration
             // so only when both locations came through.
             if (ItemsLocation != null && SecurityLocation != null)
             {
-                var foo = IsSecDBinItemsDB;
+                var warmed = IsSecDBinItemsDB;
             }
         }
 
@@ -306,9 +306,9 @@ namespace RalmeNex.Configuration
         {
             var stores = new StoreStore(location1, location2);
 
-            bool? same2 = null;
-            _storeCompare.GetOrAdd(stores, same2);
-            _storeCompare.TryUpdate(stores, same, same2);
+            bool? unknown = null;
+            _storeCompare.GetOrAdd(stores, unknown);
+            _storeCompare.TryUpdate(stores, same, unknown);
 
         }
 
