@@ -16,9 +16,9 @@ namespace RalmeNex.Administration.NcrAtm
         public void Start()
         {
             // The input loop runs on a thread-pool thread, so Start returns at once.
-            Task.Run(() => doit());
+            Task.Run(() => readCommands());
         }
-        private void doit()
+        private void readCommands()
         {
             while (true)
             {
