@@ -59,22 +59,22 @@ namespace RalmeNex
 				if (assembly == null) throw new ArgumentNullException("assembly");
 				if (string.IsNullOrEmpty(fullSchemaName)) throw new ArgumentNullException("schemaName");
 
-				XmlSchema rooSchema = null;
+				XmlSchema rootSchema = null;
 
 				// The stream is never disposed.
 				Stream s = assembly.GetManifestResourceStream(fullSchemaName);
 				if (s != null)
 				{
 					XmlSerializer sr = new XmlSerializer(typeof(XmlSchema));
-					rooSchema = (XmlSchema)sr.Deserialize(s);
+					rootSchema = (XmlSchema)sr.Deserialize(s);
 					// Without a set only the root schema is returned and imports are not loaded.
 					if (set != null)
 					{
 						Type utilitiesType = typeof(Utilities);
-						set.Add(rooSchema);
-						if (rooSchema.Includes != null && rooSchema.Includes.Count > 0)
+						set.Add(rootSchema);
+						if (rootSchema.Includes != null && rootSchema.Includes.Count > 0)
 						{
-							foreach (XmlSchemaObject includeObject in rooSchema.Includes)
+							foreach (XmlSchemaObject includeObject in rootSchema.Includes)
 							{
 								// The cast expects every include to be an XmlSchemaExternal. Only
 								// xs:import is followed; xs:include and xs:redefine are added to
@@ -124,7 +124,7 @@ namespace RalmeNex
 					// A missing resource always throws and never returns null.
 					throw new MissingEmbeddedResourceException(String.Format(Resources.ERR_NO_EMBEDDED_SCHEMA, fullSchemaName, assembly.FullName));
 				}
-				return rooSchema;
+				return rootSchema;
 			}
 		}
 	}
