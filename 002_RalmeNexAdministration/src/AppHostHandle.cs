@@ -196,8 +196,7 @@ namespace RalmeNex.Administration
                         _log.ErrorFormat("Unable to include IStatefulAgentComponent [{0}]; {1}", t.FullName, ex);
                     }
                 }
-                var o = new System.Reflection.MethodInfo[0];
-                return o;
+                return new System.Reflection.MethodInfo[0];
             }, new List<MethodInfo>());
 
             createManifest(manifestList);

@@ -424,8 +424,7 @@ namespace RalmeNex.Injection
 
 		Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
-			Assembly a = null;
-			return a;
+			return null;
 		}
 
 		#region "Remoting Interface"

@@ -106,8 +106,7 @@ namespace RalmeNex.Administration.Dto
                     password = new SecureString();
                     foreach (char c in request.Password) password.AppendChar(c);
                 }
-                var task = AsyncProcess.Invoke(request.FileName, request.Arguments, request.UserName, password);
-                var result = task.Result;
+                var result = AsyncProcess.Invoke(request.FileName, request.Arguments, request.UserName, password).Result;
                 response.ExitCode = result.ExitCode;
                 response.StdOut = result.StdOut;
                 response.StdErr = result.StdErr;
