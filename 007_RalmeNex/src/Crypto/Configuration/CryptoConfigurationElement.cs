@@ -22,7 +22,7 @@ namespace RalmeNex.Crypto.Configuration
         {
             _props = new ConfigurationPropertyCollection();
             _registrator = new ConfigurationProperty(RegistratorAttr, typeof(string), "UNSET", ConfigurationPropertyOptions.None);
-            _keySize = new ConfigurationProperty(KeySizeAttr, typeof(Int32), 2048, ConfigurationPropertyOptions.None);
+            _keySize = new ConfigurationProperty(KeySizeAttr, typeof(Int32), (int)RsaKeyLengths.Bit2048, ConfigurationPropertyOptions.None);
             _keyType = new ConfigurationProperty(KeyTypeAttr, typeof(string), "AES", ConfigurationPropertyOptions.None);
             
             _props.Add(_registrator);
