@@ -23,7 +23,7 @@ namespace RalmeNex.Tests.AdminAgent
     public class AdminAgentTests
     {
         private static readonly string Build = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "005_RalmeNexServices", "bin", "Debug"));
+            "..", "..", "..", "..", "RalmeNex.AdministrationService", "bin", "Debug"));
 
         [Fact]
         public void InfoTellsTheFoldersAndTheManifestOfTheStartedDomain()

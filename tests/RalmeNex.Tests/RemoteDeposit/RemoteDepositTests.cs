@@ -17,7 +17,7 @@ namespace RalmeNex.Tests.RemoteDeposit
     public class RemoteDepositTests
     {
         private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "017_RalmeNexRemoteDepositService", "bin", "Debug"));
+            "..", "..", "..", "..", "RemoteDepositFileServer", "bin", "Debug"));
 
         [Fact]
         public void AllowedClientObtainsTheObject()

@@ -22,7 +22,7 @@ namespace RalmeNex.Tests.Transfer
     public class PushPullTests : IClassFixture<PushPullTests.Agents>
     {
         private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "010_RalmeNexTransfer", "bin", "Debug"));
+            "..", "..", "..", "..", "RalmeNex.FileServerService", "bin", "Debug"));
 
         private readonly Agents _agents;
 

@@ -30,7 +30,7 @@ namespace RalmeNex.Tests.Transfer
                 TransferTests.RunInHost(step, (config, dir) =>
                 {
                     config = config.Replace("value=\"Files\"", "value=\"" + Path.Combine(dir, "files") + "\"")
-                        .Replace("Data Source=FileServerAuthorization.xml", "Data Source=" + Path.Combine(TransferTests.Root, "010_RalmeNexTransfer", "FileServerAuthorization.xml"));
+                        .Replace("Data Source=FileServerAuthorization.xml", "Data Source=" + Path.Combine(TransferTests.Root, "RalmeNex.FileServerService", "FileServerAuthorization.xml"));
                     File.WriteAllText(webConfig, config);
                     return config;
                 });

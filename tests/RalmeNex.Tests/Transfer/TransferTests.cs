@@ -31,7 +31,7 @@ namespace RalmeNex.Tests.Transfer
         internal static void RunInHost(CrossAppDomainDelegate step, Func<string, string, string> edit = null)
         {
             string dir = ConfigDomain.NewTempDir();
-            string config = File.ReadAllText(Path.Combine(Root, "010_RalmeNexTransfer", "App.config"))
+            string config = File.ReadAllText(Path.Combine(Root, "RalmeNex.FileServerService", "App.config"))
                 .Replace("http://127.0.0.1:8001/", string.Format("http://127.0.0.1:{0}/", WebHostFixture.FreePort()))
                 .Replace("sourceFolder=\"PushedFiles\"", "sourceFolder=\"" + Path.Combine(dir, "in") + "\"");
             ConfigDomain.Run(edit == null ? config : edit(config, dir), step, dir);
@@ -285,10 +285,10 @@ namespace RalmeNex.Tests.Transfer
         [Fact]
         public void ConfigurePromptUpgradesAV1OnlyConfig()
         {
-            string bin = Path.Combine(Root, "010_RalmeNexTransfer", "bin", "Debug");
+            string bin = Path.Combine(Root, "RalmeNex.FileServerService", "bin", "Debug");
             string dir = ConfigDomain.NewTempDir();
             File.Copy(Path.Combine(bin, "RalmeNex.FileServerService.exe"), Path.Combine(dir, "RalmeNex.FileServerService.exe"));
-            string config = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(Root, "010_RalmeNexTransfer", "App.config")),
+            string config = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(Root, "RalmeNex.FileServerService", "App.config")),
                 "<ralmenex.fileserverV2>.*</ralmenex.fileserverV2>", "<ralmenex.fileserver><fileServer name=\"FI01\">" +
                 "<pusherConfiguration enabled=\"false\" name=\"atm-1\" listenerUrl=\"http://127.0.0.1:8002/\" timerInterval=\"00:00:10\"><fileSet setName=\"out\" /></pusherConfiguration>" +
                 "<cryptoConfiguration registrator=\"UNSET\" /></fileServer></ralmenex.fileserver>", System.Text.RegularExpressions.RegexOptions.Singleline)
