@@ -158,7 +158,10 @@ namespace RalmeNex.Serialization
                 }
                 if (!usedSurrogate) {
                     // Without a surrogate, no wrapping element is written for the object itself.
-                    // Its members appear directly under the caller's current element.
+                    // Its members appear directly under the caller's current element; at the top
+                    // of the document, where no element is open, the type name is the root element.
+                    bool isRoot = writer.WriteState == WriteState.Start;
+                    if (isRoot) writer.WriteStartElement(XmlConvert.EncodeLocalName(graph.GetType().Name));
                     MemberInfo[] mInfo = FormatterServices.GetSerializableMembers(graph.GetType(), _context);
                     object[] data = FormatterServices.GetObjectData(graph, mInfo);
                     for (int i = 0; i < mInfo.Length; i++) {
@@ -185,6 +188,7 @@ namespace RalmeNex.Serialization
                             }
                         }
                     }
+                    if (isRoot) writer.WriteEndElement();
                 }
             }
         } // _serialize
