@@ -250,7 +250,7 @@ namespace RalmeNex.Serialization
             // is written as an empty element.
             if ((objectType.IsPrimitive || objectType.IsValueType || objectType.IsEnum || (objectType == typeof(string))) || value == null) {
                 _log.DebugFormat("XML Serializing writing XML for [{0}] type [{1}]", name, objectType.Name);
-                writer.WriteStartElement(name);
+                writer.WriteStartElement(XmlConvert.EncodeLocalName(name));
                 writer.WriteString((value == null) ? string.Empty : value.ToString());
                 writer.WriteEndElement();
                 return true;
