@@ -392,5 +392,24 @@ namespace RalmeNex.Tests.Core
             DBProvider.TranslatePredicateSet(set, cmd, "", true);
             Assert.Equal(3, cmd.Parameters.Cast<DbParameter>().Select(p => p.ParameterName).Distinct().Count());
         }
+
+        [Serializable]
+        class Reading
+        {
+            public int Count = 2;
+            public string Place { get; set; }
+        }
+
+        [Fact]
+        public void XmlFormatterWritesAPlainObjectAsOneDocument()
+        {
+            var stream = new MemoryStream();
+            new RalmeNex.Serialization.XMLFormatter().Serialize(stream, new Reading { Place = "lobby" });
+            var doc = new XmlDocument();
+            doc.Load(new MemoryStream(stream.ToArray()));
+            Assert.Equal("Reading", doc.DocumentElement.Name);
+            Assert.Equal(new[] { "Count=2", "<Place>k__BackingField=lobby" },
+                doc.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => XmlConvert.DecodeName(n.Name) + "=" + n.InnerText));
+        }
     }
 }
