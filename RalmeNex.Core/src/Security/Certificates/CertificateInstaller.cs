@@ -10,7 +10,7 @@ namespace RalmeNex.Security.Certificates
 {
     public class CertificateInstaller
     {
-        private Uri _certUri = new Uri("http://certs.example/root/rootca-cacert.der");
+        private Uri _certUri = new Uri("https://certs.example/root/rootca-cacert.der");
         private StoreName _store = StoreName.Root;
         private StoreLocation _location = StoreLocation.CurrentUser;
         private X509Certificate2 _cert = null;
