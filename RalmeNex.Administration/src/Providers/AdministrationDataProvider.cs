@@ -214,6 +214,7 @@ namespace RalmeNex.Administration.Providers
                 // build the predicate used to update the records
                 var expr = new PredicateExpression("PkgId", PredicateOperators.EqualTo, package.Id.ToString(), TypeOfData.Numeric);
                 PredicateSet predicate = new PredicateSet(expr);
+                StringBuilder sb = new StringBuilder();
 
                 // if there are no actions, delete all existing ones
                 if (package.Actions.Count == 0)
@@ -227,7 +228,6 @@ namespace RalmeNex.Administration.Providers
                 else
                 {
                     // Generate a list of action ids to be kept
-                    StringBuilder sb = new StringBuilder();
                     foreach (PackageAction action in package.Actions)
                     {
                         if (action.Id > 0)
@@ -273,51 +273,51 @@ namespace RalmeNex.Administration.Providers
                     }
                     // sort the list based on sequence
                     package.Actions.Sort(delegate(PackageAction lhs, PackageAction rhs) { return (lhs.Sequence.CompareTo(rhs.Sequence)); });
+                }
 
-                    // delete any removed variables
-                    sb.Clear();
-                    foreach (Variable variable in package.Variables)
+                // delete any removed variables
+                sb.Clear();
+                foreach (Variable variable in package.Variables)
+                {
+                    if (variable.Id > 0)
                     {
-                        if (variable.Id > 0)
-                        {
-                            sb.AppendFormat("{0}{1}", sb.Length > 0 ? "," : string.Empty, variable.Id);
-                        }
+                        sb.AppendFormat("{0}{1}", sb.Length > 0 ? "," : string.Empty, variable.Id);
                     }
-                    // Only delete records that have an ID (ignore variables that do not have an ID because
-                    // they are new variables that have not yet been persisted)
-                    if (sb.Length > 0)
-                    {
-                        // rebuild the query
-                        predicate.Clear();
-                        predicate.First(expr);
-                        predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
+                }
+                // Only delete records that have an ID (ignore variables that do not have an ID because
+                // they are new variables that have not yet been persisted)
+                if (sb.Length > 0)
+                {
+                    // rebuild the query
+                    predicate.Clear();
+                    predicate.First(expr);
+                    predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
 
-                        using (DbCommand cmd = this.BuildDeleteVariablesCmd(conn, predicate))
+                    using (DbCommand cmd = this.BuildDeleteVariablesCmd(conn, predicate))
+                    {
+                        int count = cmd.ExecuteNonQuery();
+                    }
+                }
+
+                // update any existing variables, and create new variables if there are any
+                foreach (Variable variable in package.Variables)
+                {
+                    if (variable.Id > 0)
+                    {
+                        using (DbCommand cmd = this.BuildUpdateCmd(conn, variable))
                         {
                             int count = cmd.ExecuteNonQuery();
                         }
                     }
-
-                    // update any existing variables, and create new variables if there are any
-                    foreach (Variable variable in package.Variables)
+                    else // this is a new variable
                     {
-                        if (variable.Id > 0)
+                        variable.PackageId = package.Id;
+                        using (DbCommand cmd = this.BuildCreateCmd(conn, variable))
                         {
-                            using (DbCommand cmd = this.BuildUpdateCmd(conn, variable))
+                            object id = cmd.ExecuteScalar();
+                            if (id != null)
                             {
-                                int count = cmd.ExecuteNonQuery();
-                            }
-                        }
-                        else // this is a new variable
-                        {
-                            variable.PackageId = package.Id;
-                            using (DbCommand cmd = this.BuildCreateCmd(conn, variable))
-                            {
-                                object id = cmd.ExecuteScalar();
-                                if (id != null)
-                                {
-                                    variable.Id = Convert.ToInt64(id);
-                                }
+                                variable.Id = Convert.ToInt64(id);
                             }
                         }
                     }
