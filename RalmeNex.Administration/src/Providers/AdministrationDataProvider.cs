@@ -235,17 +235,14 @@ namespace RalmeNex.Administration.Providers
                             sb.AppendFormat("{0}{1}", sb.Length > 0 ? "," : string.Empty, action.Id);
                         }
                     }
-                    // Only delete records that have an ID (ignore actions that do not have an ID because
-                    // they are new actions that have not yet been persisted)
-                    if (sb.Length > 0)
-                    {
-                        // Add the AND to the predicate
-                        predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
+                    // Only keep records that have an ID (ignore actions that do not have an ID because
+                    // they are new actions that have not yet been persisted); with none, all are deleted
+                    // Add the AND to the predicate
+                    if (sb.Length > 0) predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
 
-                        using (DbCommand cmd = this.BuildDeletePackageActionsCmd(conn, predicate))
-                        {
-                            int count = cmd.ExecuteNonQuery();
-                        }
+                    using (DbCommand cmd = this.BuildDeletePackageActionsCmd(conn, predicate))
+                    {
+                        int count = cmd.ExecuteNonQuery();
                     }
 
                     // update any existing actions, and create new actions if there are any
