@@ -281,19 +281,16 @@ namespace RalmeNex.Administration.Providers
                         sb.AppendFormat("{0}{1}", sb.Length > 0 ? "," : string.Empty, variable.Id);
                     }
                 }
-                // Only delete records that have an ID (ignore variables that do not have an ID because
-                // they are new variables that have not yet been persisted)
-                if (sb.Length > 0)
-                {
-                    // rebuild the query
-                    predicate.Clear();
-                    predicate.First(expr);
-                    predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
+                // Only keep records that have an ID (ignore variables that do not have an ID because
+                // they are new variables that have not yet been persisted); with none, all are deleted
+                // rebuild the query
+                predicate.Clear();
+                predicate.First(expr);
+                if (sb.Length > 0) predicate.And(new PredicateExpression("Id", PredicateOperators.IsNotOneOf, sb.ToString(), TypeOfData.Numeric));
 
-                    using (DbCommand cmd = this.BuildDeleteVariablesCmd(conn, predicate))
-                    {
-                        int count = cmd.ExecuteNonQuery();
-                    }
+                using (DbCommand cmd = this.BuildDeleteVariablesCmd(conn, predicate))
+                {
+                    int count = cmd.ExecuteNonQuery();
                 }
 
                 // update any existing variables, and create new variables if there are any
