@@ -148,6 +148,70 @@ namespace RalmeNex.Tests.AdministrationStore
                 "|hotfix,1:run:RunProcess:FileName=setup.exe;3:reboot:Reboot:,dir=/tmp;site=B,True|True,0", result);
         }
 
+        /// <summary>
+        /// Update stores the variable changes of a package that has no actions: a changed value,
+        /// a removed variable and a new one.
+        /// </summary>
+        [Fact]
+        public void PackageWithoutActionsKeepsItsVariableChangesOnUpdate()
+        {
+            string result = Run(store =>
+            {
+                var package = new Package("pkg-" + Guid.NewGuid().ToString("N"), "vars") { CreatedBy = "tests" };
+                package.Variables.Add(new Variable { Name = "dir", Value = "/tmp" });
+                package.Variables.Add(new Variable { Name = "old", Value = "1" });
+                store.Create(package);
+
+                Package read = store.GetPackage(package.Id);
+                read.Variables[0].Value = "/srv";
+                read.Variables.RemoveAt(1);
+                read.Variables.Add(new Variable { Name = "site", Value = "B" });
+                store.Update(read);
+                Package updated = store.GetPackage(package.Id);
+
+                store.Delete(updated);
+                return string.Join(";", updated.Variables.OrderBy(v => v.Id).Select(v => v.Name + "=" + v.Value));
+            });
+
+            Assert.Equal("dir=/srv;site=B", result);
+        }
+
+        /// <summary>
+        /// Update of a package whose actions and variables are all new ones deletes the stored
+        /// ones, and so does an update whose variables were all removed.
+        /// </summary>
+        [Fact]
+        public void PackageUpdateWithNoStoredActionOrVariableKeptDeletesThem()
+        {
+            string result = Run(store =>
+            {
+                var package = new Package("pkg-" + Guid.NewGuid().ToString("N"), "swap") { CreatedBy = "tests" };
+                package.Actions.Add(new PackageAction { Sequence = 1, ActionTypeId = "RunProcess", Name = "run", CreatedBy = "tests" });
+                package.Variables.Add(new Variable { Name = "dir", Value = "/tmp" });
+                store.Create(package);
+                Func<Package, string> show = p => string.Join(";", p.Actions.Select(a => a.Name)) + "," +
+                    string.Join(";", p.Variables.Select(v => v.Name + "=" + v.Value));
+
+                Package read = store.GetPackage(package.Id);
+                read.Actions.Clear();
+                read.Actions.Add(new PackageAction { Sequence = 1, ActionTypeId = "Reboot", Name = "reboot", CreatedBy = "tests" });
+                read.Variables.Clear();
+                read.Variables.Add(new Variable { Name = "site", Value = "B" });
+                store.Update(read);
+                Package replaced = store.GetPackage(package.Id);
+                string swapped = show(replaced);
+
+                replaced.Variables.Clear();
+                store.Update(replaced);
+                Package emptied = store.GetPackage(package.Id);
+
+                store.Delete(emptied);
+                return swapped + "|" + show(emptied);
+            });
+
+            Assert.Equal("reboot,site=B|reboot,", result);
+        }
+
         /// <summary>Two conditions, one on a column given twice, joined with AND.</summary>
         [Fact]
         public void GetAgentsKeepsTheAgentsThePredicateSetSelects()
