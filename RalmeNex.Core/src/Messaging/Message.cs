@@ -397,7 +397,7 @@ namespace RalmeNex.Messaging
 				{
 					obj = this._propertyBag[ key ];
 
-					if( obj != null )
+					if( obj != null && IsSerializableType( obj.GetType() ) )
 					{
 						props.Add( key, obj );
 					}
