@@ -565,14 +565,20 @@ namespace RalmeNex.Messaging
 						continue;
 
 					t = propertyValue.GetType();
+					ser = null;
+					try
+					{
+						//Only serialize properties that are serializable and that the XmlSerializer supports.
+						if( IsSerializableType( t ) ) ser = new XmlSerializer( t );
+					}
+					catch( InvalidOperationException ) { }
+					catch( NotSupportedException ) { }
 
-					//Only serialize properties that are serializable.
-					if( IsSerializableType( t ) )
+					if( ser != null )
 					{
 						writer.WriteStartElement( "Property" );
 						writer.WriteAttributeString( "key", key );
 						writer.WriteAttributeString( "type", t.AssemblyQualifiedName );
-						ser = new XmlSerializer( t );
 						ser.Serialize( writer, propertyValue );
 						writer.WriteEndElement();
 					}
