@@ -502,9 +502,7 @@ namespace RalmeNex.Text
 
 					if (itemTransaction != null)
 					{
-						// This reads the TxnCredit property, so the debit fallback gets the same
-						// object as the credit fallback.
-						TxnDebit = this.getProperty(itemTransaction, "TxnCredit");
+						TxnDebit = this.getProperty(itemTransaction, "TxnDebit");
 						if (TxnDebit != null)
 							bos.Add("TXNDEBIT", TxnDebit);
 					}
