@@ -41,7 +41,14 @@ namespace RalmeNex.Validation
                 foreach (string key in rules.Keys)
                 {
                     if (!this.ContainsKey(key))
-                        Add(key, rules[key]);
+                    {
+                        // A copy, so rules later added for this type leave the base type's alone.
+                        ValidationRules copy = new ValidationRules();
+                        copy.AddRange(rules[key]);
+                        foreach (string dependency in rules[key].GetDependentProperties())
+                            copy.AddDependentProperty(dependency);
+                        Add(key, copy);
+                    }
                 }
             }
 
@@ -167,7 +174,7 @@ namespace RalmeNex.Validation
 
                     // Base-type rules are merged only once per PropertyRules, because
                     // SubclassesChecked is set on the first pass. Rules added to a base type
-                    // afterward are not copied into this type unless the property keys are shared.
+                    // afterward are not copied into this type.
                     getRulesForBaseClasses(targetType, rules);
 				}
 				else
@@ -258,7 +265,7 @@ namespace RalmeNex.Validation
 				if (HasRulesForType(validatedType))
 				{
 					// Removes only this type's entry. Derived types that already merged its
-					// property rules keep their shared references.
+					// property rules keep their copies.
 					_rules.Remove(validatedType);
 				}
 			}
