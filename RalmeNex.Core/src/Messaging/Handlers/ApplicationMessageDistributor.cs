@@ -68,14 +68,17 @@ namespace RalmeNex.Messaging.Handlers
             Type msgType = appmsg.GetType();
             // The lookup uses the exact runtime type, so a registration for a base type does not
             // receive subclasses. A type whose URLs were all unregistered keeps an empty entry and
-            // reports delivered without sending anything.
+            // reports delivered without sending anything. A message queued after failed sends goes
+            // only to its failed recipients that are still registered, and forgets them until they
+            // fail again.
             List<string> remoteUrls = null;
             lock (SyncLock)
             {
-                if (_distributionList.ContainsKey(msgType)) remoteUrls = new List<string>(_distributionList[msgType]);
+                if (_distributionList.ContainsKey(msgType)) remoteUrls = _distributionList[msgType].FindAll(url => appmsg.FailedRecipients.Count == 0 || appmsg.FailedRecipients.Contains(url));
             }
             if (remoteUrls != null)
             {
+                appmsg.FailedRecipients.Clear();
                 foreach (string url in remoteUrls)
                 {
                     try
