@@ -323,12 +323,15 @@ namespace RalmeNex.Messaging.Handlers
                         Log.WarnFormat("Unable to deliver message: {0}.", success);
                     }
                     
-                    //save off failure and re-deliver
-                    state.Message.DeliveryHistory.Add(new DeliveryStatus(SupportedProtocol, success));
-                    state.Message.FailedRecipients.Add(state.RemoteUrl);
-                    // Re-queued with this URL added to FailedRecipients; each failure adds one
-                    // entry to DeliveryHistory.
-                    Controller.EnqueueMessage(state.Message); 
+                    //save off failure and re-deliver; the sends to other URLs may fail at the same time
+                    lock (state.Message)
+                    {
+                        state.Message.DeliveryHistory.Add(new DeliveryStatus(SupportedProtocol, success));
+                        state.Message.FailedRecipients.Add(state.RemoteUrl);
+                        // Re-queued with this URL added to FailedRecipients; each failure adds one
+                        // entry to DeliveryHistory.
+                        Controller.EnqueueMessage(state.Message); 
+                    }
                 }
             }
             catch (Exception ex)
@@ -337,6 +340,7 @@ namespace RalmeNex.Messaging.Handlers
                 // recorded.
                 if (state != null)
                 {
+                    lock (state.Message)
                     try
                     {
                         // Same recording and re-queue as the failure path above. If this also
