@@ -13,15 +13,19 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using System.Xml.Serialization;
 using RalmeNex.Configuration;
 using RalmeNex.FileHandler.Fileset.Configuration;
 using RalmeNex.IO.Compression;
 using RalmeNex.Logic;
+using RalmeNex.Messaging;
+using RalmeNex.Messaging.Handlers;
 using RalmeNex.Messaging.Messages;
 using RalmeNex.Providers;
 using RalmeNex.Security.Permissions;
 using RalmeNex.Text;
 using RalmeNex.Text.Formulas;
+using RalmeNex.Validation;
 using Xunit;
 
 namespace RalmeNex.Tests.Core
@@ -362,6 +366,77 @@ namespace RalmeNex.Tests.Core
             new BinaryFormatter().Serialize(stream, balanced);
             stream.Position = 0;
             Assert.Equal("42", ((BalancedMessage)new BinaryFormatter().Deserialize(stream)).ObjectId);
+        }
+
+        class Unserializable { }
+
+        [Fact]
+        public void MessagesLeaveOutThePropertiesTheirSerializerCannotWrite()
+        {
+            var message = new Message("q", MessageType.Application, "s", "b", "p", "u");
+            message.AddProperty("kept", "yes");
+            message.AddProperty("handle", new Unserializable());
+            message.AddProperty("map", new Dictionary<string, string> { { "a", "1" } });
+
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, message);
+            stream.Position = 0;
+            var copy = (Message)new BinaryFormatter().Deserialize(stream);
+            Assert.Equal("yes", copy.GetProperty("kept"));
+            Assert.Null(copy.GetProperty("handle"));
+
+            var xml = new StringWriter();
+            new XmlSerializer(typeof(Message)).Serialize(xml, message);
+            var read = (Message)new XmlSerializer(typeof(Message)).Deserialize(new StringReader(xml.ToString()));
+            Assert.Equal("yes", read.GetProperty("kept"));
+            Assert.Null(read.GetProperty("map"));
+        }
+
+        [Fact]
+        public void AQueuedApplicationMessageGoesOnlyToItsFailedRecipients()
+        {
+            var distributor = new ApplicationMessageDistributor { Controller = new MessageController() };
+            foreach (string url in new[] { "none://a/mc", "none://b/mc", "none://c/mc" })
+                distributor.Register(typeof(BalancedMessage), url);
+            var message = new BalancedMessage("app", "joe", "teller", "host", ObjectClasses.Batch, "42", false);
+            message.FailedRecipients.Add("none://b/mc");
+
+            ((IMessageHandler)distributor).Deliver(message, null, null);
+            for (int i = 0; i < 50 && message.DeliveryHistory.Count == 0; i++) Thread.Sleep(100);
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "none://b/mc" }, message.FailedRecipients.Distinct());
+        }
+
+        class Item : WELROZOAutoKeyedBase
+        {
+            public Item Transaction { get; set; }
+            public Item TxnCredit { get; set; }
+            public Item TxnDebit { get; set; }
+            public string Side { get; set; }
+            public override string[] AttributeNames { get { return new[] { "ID" }; } }
+            public override string KeyColumn { get { return "ID"; } }
+            protected override void AddValidationRules() { }
+            protected override WELROZOClassBase OnClone(bool pristineCopy) { return this; }
+        }
+
+        [Fact]
+        public void DebitTokensOfAnItemReadTheDebitSideOfItsTransaction()
+        {
+            var transaction = new Item { TxnCredit = new Item { Side = "credit" }, TxnDebit = new Item { Side = "debit" } };
+            Assert.Equal("credit/debit", ReplacementExpression.ProcessExpression("[TxnCredit.Side]/[TxnDebit.Side]", new Item { Transaction = transaction }));
+        }
+
+        public class RuledBase { public string Name { get; set; } }
+        public class RuledDerived : RuledBase { }
+        static bool NeverValid(object target, ValidationArgs args) { return false; }
+
+        [Fact]
+        public void ARuleForADerivedTypeLeavesTheBaseTypesRulesAlone()
+        {
+            Validator.AddValidationRule(typeof(RuledBase), CommonValidation.IsNotNullOrEmptyString, new ValidationArgs("Name"));
+            Validator.AddValidationRule(typeof(RuledDerived), NeverValid, new ValidationArgs("Name"));
+            Assert.Equal(1, new Validator(new RuledBase()).TotalRuleCount);
+            Assert.Equal(2, new Validator(new RuledDerived()).TotalRuleCount);
         }
 
         [Fact]
