@@ -205,7 +205,9 @@ namespace RalmeNex.Crypto.Clients
                     if (response != null)
                     {
                         // Any non-null response counts as success; its contents are not examined.
+                        // The periodic registration stops too, until Register starts it again.
                         RegistrationState = RegistrationStates.Unregsitered;
+                        if (_timer != null) _timer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                     else
                     {
@@ -224,7 +226,8 @@ namespace RalmeNex.Crypto.Clients
             try
             {
                 // Blocking variant for callers that cannot await, for example during shutdown.
-                // Returns true once Post comes back without throwing, whatever the response holds.
+                // Returns true once Post comes back without throwing, whatever the response holds;
+                // then the periodic registration stops too, until Register starts it again.
                 if (RegistrationState == RegistrationStates.Registered)
                 {
                     UnRegistration request = new UnRegistration();
@@ -235,6 +238,7 @@ namespace RalmeNex.Crypto.Clients
                     RegistrationState = RegistrationStates.Unregsitering;
                     
                     var response = Post<CryptoV2.Dto.UnRegistrationResponse>(request);
+                    if (_timer != null) _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                     flag = true;
                 }
