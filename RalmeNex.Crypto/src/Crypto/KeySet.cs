@@ -172,9 +172,9 @@ namespace RalmeNex.Crypto
 
         public bool Verify(string data, string signature, string publicKeyHash)
         {
-            // Both data and signature must be Base64 text. Otherwise FromBase64String throws a
-            // FormatException.
-            byte[] dataToVerify = Convert.FromBase64String(data);
+            // The data is plain text, as Authenticate(string) takes it; the signature must be
+            // Base64 text. Otherwise FromBase64String throws a FormatException.
+            byte[] dataToVerify = Encoding.UTF8.GetBytes(data);
             byte[] signatureToVerify = Convert.FromBase64String(signature);
             return Verify(dataToVerify, signatureToVerify, publicKeyHash);
         }
