@@ -109,7 +109,7 @@ namespace RalmeNex.Crypto
         /// <summary>
         /// Writes fileName plus ".pgp" holding a one-pass signature header, the file as literal
         /// data and the signature, by the digest that digestName names (SHA1 when it names none).
-        /// The path is returned even when signing failed and was only logged.
+        /// Returns null when signing failed; the failure is logged.
         /// </summary>
         public string SignFile(string fileName, string digestName, string PGPKeyFile, string PGPPassword)
         {
@@ -171,6 +171,7 @@ namespace RalmeNex.Crypto
             catch (Exception e)
             {
                 Log.ErrorFormat("Failed to Sign file [{0}] - {1}", fileName, e);
+                return null;
             }
 
             return string.Format("{0}.pgp", fileName);
