@@ -201,11 +201,10 @@ namespace RalmeNex.SecurityManagement
                 _lastName = string.Empty;
             else _lastName = lastName;
 
-            // Order matters: MobileLocationId is set while _isMobileEnabled still holds its
-            // default of false, so the setter stores -1 whatever was passed; IsMobileEnabled is
-            // set after it.
-            this.MobileLocationId = new int?(mobileLocationId);
+            // Order matters: IsMobileEnabled is set first, so the MobileLocationId setter keeps
+            // the passed location when mobile is enabled and stores -1 otherwise.
             this.IsMobileEnabled = new bool?(isMobileEnabled);
+            this.MobileLocationId = new int?(mobileLocationId);
         }
 
         //----------------------------------------------------------------
