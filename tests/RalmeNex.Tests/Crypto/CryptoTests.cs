@@ -110,6 +110,28 @@ namespace RalmeNex.Tests.Crypto
         }
 
         [Fact]
+        public async Task UnregisteringStopsThePeriodicRegistrationUntilItIsStartedAgain()
+        {
+            var client = new AsyncProtobufCryptoClient(_fixture.BaseUrl);
+            Func<RegistrationStates, Task> waitFor = async state =>
+            {
+                for (int i = 0; i < 100 && client.RegistrationState != state; i++) await Task.Delay(100);
+            };
+
+            client.Register("atm-6", TimeSpan.FromSeconds(1.5), "atm6.local", TimeSpan.FromMinutes(1));
+            await waitFor(RegistrationStates.Registered);
+            Assert.True(await client.Unregister("atm-6"));
+            await Task.Delay(2500);
+            Assert.Equal(RegistrationStates.Unregsitered, client.RegistrationState);
+
+            client.Register("atm-6", TimeSpan.FromSeconds(1.5), "atm6.local", TimeSpan.FromMinutes(1));
+            await waitFor(RegistrationStates.Registered);
+            Assert.True(client.UnregisterBlocking("atm-6"));
+            await Task.Delay(2500);
+            Assert.NotEqual(RegistrationStates.Registered, client.RegistrationState);
+        }
+
+        [Fact]
         public void ProtectedRequestForARegisteredPeerDecryptsBackAndATamperedOneIsRefused()
         {
             // This process is its own peer: it registers its own public key.
@@ -145,6 +167,29 @@ namespace RalmeNex.Tests.Crypto
             byte[] data = System.Text.Encoding.UTF8.GetBytes("file list");
 
             Assert.True(verifier.Verify(data, signer.Authenticate(data), signer.PublicKeyHash));
+        }
+
+        [Fact]
+        public void TextSignedByAuthenticateIsVerified()
+        {
+            KeySet ks = KeySet.Initiate();
+            ks.PeerKeys.TryAdd(ks.PublicKeyHash, new PeerCommunicationState(ks.PublicKeyXML, 0));
+
+            Assert.True(ks.Verify("file list", ks.Authenticate("file list"), ks.PublicKeyHash));
+        }
+
+        [Fact]
+        public void SigningWithAMissingKeyFileGivesNoSignedFile()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            try
+            {
+                Assert.Null(new PGP().SignFile(file, "Sha256", file + ".missing-key", "secret"));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
         }
 
         [Fact]

@@ -138,6 +138,15 @@ namespace RalmeNex.Tests.Web
         }
 
         [Fact]
+        public void ExtendedUserWithMobileEnabledKeepsItsLocation()
+        {
+            var user = new RalmeNex.SecurityManagement.MembershipUserExtended("Ann", "Lee", true, 7, "AspNetSqlMembershipProvider", "ann",
+                Guid.NewGuid(), "ann@example.com", null, null, true, false, DateTime.Now, DateTime.Now, DateTime.Now, DateTime.Now, DateTime.Now);
+
+            Assert.Equal(7, user.MobileLocationId);
+        }
+
+        [Fact]
         public async Task AuditsOfOneContextAtOnceAreAllWritten()
         {
             var request = new AuditableRequest { Context = "audit-" + Guid.NewGuid().ToString("N"), ActionId = "act" };
