@@ -651,6 +651,8 @@ namespace RalmeNex.Transfer.FileServerV2.Dto
                                     {
                                         _log.DebugFormat("Received TransferComplete moving file from: [{0}] to: [{1}] ", filePath, newFilePath);
                                     }
+                                    // A file of the same name from an earlier transfer is replaced.
+                                    File.Delete(newFilePath);
                                     File.Move(filePath, newFilePath);
                                     file = new FileInfo(newFilePath);
                                 }
