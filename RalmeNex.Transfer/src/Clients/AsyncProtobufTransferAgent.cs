@@ -12,7 +12,8 @@ namespace RalmeNex.Transfer.Clients
 
     /// <summary>
     /// Every request carries the Context, ActionId and TransferContext that are set on this
-    /// instance when the request is built. Changing them between calls affects only later requests.
+    /// instance when the request is built (a file set request, the transfer context passed in).
+    /// Changing them between calls affects only later requests.
     /// </summary>
     public class AsyncProtobufTransferAgent : ProtoBufServiceClient, IAuditingAsyncTransferAgent
     {
@@ -435,8 +436,8 @@ namespace RalmeNex.Transfer.Clients
         {
             TaskCompletionSource<GetFileSetResponse> tcs = new TaskCompletionSource<GetFileSetResponse>();
 
-            // The request uses this instance's TransferContext property.
-            var request = new GetFileSet { Config = config, Context = Context, ActionId = ActionId, TransferContext = TransferContext };
+            // The request uses the transfer context passed in.
+            var request = new GetFileSet { Config = config, Context = Context, ActionId = ActionId, TransferContext = transferContext };
 
             this.PostAsync(request, (GetFileSetResponse response) => { tcs.SetResult(response); }, (GetFileSetResponse response, System.Exception e) => { tcs.SetException(e); });
 
