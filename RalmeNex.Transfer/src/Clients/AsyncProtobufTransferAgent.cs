@@ -139,8 +139,13 @@ namespace RalmeNex.Transfer.Clients
                 }
 
                 // Unwraps the encrypted reply into the caller's response type. The cast throws if
-                // the decrypted object is not a T.
+                // the decrypted object is not a T; an unsuccessful reply throws, as an unencrypted one does.
                 tcs.SetResult((T)Crypt.RequestProtector.InterpretResponse(t.Result.Task.Result));
+
+                if (tcs.Task.Result != null && !tcs.Task.Result.ProcessStatus.IsSuccessful)
+                {
+                    throw new System.Exception(string.Format("From agent: {0}", tcs.Task.Result.ResponseStatus.Message));
+                }
             }
             else
             {
