@@ -870,18 +870,19 @@ namespace ATMInstaller
                 if (!string.IsNullOrEmpty(backUpFolderPath))
                 {
                     // Only restore the config files when the backup holds the current agent, recognised by its
-                    // RalmeNex.FileServerService.exe.config file; an older agent's config is not carried over.
-                    var installedNewAgent = File.Exists(System.IO.Path.Combine(backUpFolderPath, "RalmeNex.FileServerService.exe.config"));
+                    // exe's config file (RalmeNex.FileServerService.exe.config, Service\RalmeNex.AdministrationService.exe.config);
+                    // an older agent's config is not carried over.
+                    var installedNewAgent = File.Exists(System.IO.Path.Combine(backUpFolderPath, exeName + ".config"));
                     if (installedNewAgent)
                     {
                         writeInstallerMessage("Restoring config files from backup...");
 
-                        // copy all of the config files from the backup
-                        foreach (var configFile in System.IO.Directory.GetFiles(backUpFolderPath, "*.config"))
+                        // copy all of the config files from the backup's config folder
+                        foreach (var configFile in System.IO.Directory.GetFiles(System.IO.Path.Combine(backUpFolderPath, defaultConfigsRelativePath), "*.config"))
                         {
-                            // Overwrite is false, so this relies on the extracted package holding
-                            // no .config file of the same name; a clash throws IOException.
-                            System.IO.File.Copy(configFile, System.IO.Path.Combine(installPath, System.IO.Path.GetFileName(configFile)), false);
+                            // Overwrite is true: the installed config replaces the package's copy of it
+                            // (the admin agent's package holds its exe's config, the ATM agent's none).
+                            System.IO.File.Copy(configFile, System.IO.Path.Combine(installPath, defaultConfigsRelativePath, System.IO.Path.GetFileName(configFile)), true);
                         }
                         
                     }
