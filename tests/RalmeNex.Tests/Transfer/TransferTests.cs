@@ -120,6 +120,29 @@ namespace RalmeNex.Tests.Transfer
         }
 
         [Fact]
+        public void RepeatedTransferCompleteReplacesTheDeliveredFiles()
+        {
+            RunInHost(() => WithHost((url, dir) =>
+            {
+                var client = new ProtoBufServiceClient(url);
+                string temporary = Path.Combine(dir, "in", "Transferring");
+                Directory.CreateDirectory(temporary);
+                var files = new List<string> { Path.Combine(temporary, "same.txt"), Path.Combine(temporary, "other.txt") };
+
+                foreach (string content in new[] { "first", "second" })
+                {
+                    files.ForEach(f => File.WriteAllText(f, content));
+                    V2.TransferCompleteResponse complete = client.Post(new V2.TransferComplete { Files = files, TransferContext = new TransferContext { Context = "*" } });
+                    Assert.True(complete.IsSuccessful, complete.ProcessStatus.Message);
+                }
+
+                Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "in", "same.txt")));
+                Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "in", "other.txt")));
+                Assert.Empty(Directory.GetFiles(temporary));
+            }));
+        }
+
+        [Fact]
         public void V2ZipsAFolderThatUnzipsElsewhere()
         {
             RunInHost(() => WithHost((url, dir) =>
@@ -155,6 +178,11 @@ namespace RalmeNex.Tests.Transfer
 
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dir, "in", "secret.bin")));
                 Assert.True(File.Exists(Path.Combine(dir, "in", "secret.bin.done")));
+
+                // A request the listener refuses fails as it does unencrypted: here a start over the delivered file without overwrite.
+                AggregateException refused = Assert.Throws<AggregateException>(() => agent.AppendChunkAsync(Path.Combine(dir, "in", "secret.bin"), new byte[] { 1 }, 0, false, ChunkStates.Only, 1).Wait());
+                Assert.Contains("overwrite is disabled", refused.ToString());
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dir, "in", "secret.bin")));
                 Assert.True(crypto.Unregister("atm-1").Result);
             }));
         }
@@ -263,11 +291,13 @@ namespace RalmeNex.Tests.Transfer
                     File.SetLastWriteTime(Path.Combine(folder, name), DateTime.Now.AddHours(-2));
                 }
                 WriteFile(Path.Combine(folder, "young.txt"), 5);
-                var agent = new AsyncProtobufTransferAgent(url, null, false) { TransferContext = new TransferContext { Context = "*" } };
+                // The agent has no transfer context of its own: the request carries the one passed in.
+                var agent = new AsyncProtobufTransferAgent(url, null, false);
+                var context = new TransferContext { Context = "*" };
                 var config = new FileSetBuilderConfig { FileInterval = TimeSpan.FromHours(1) };
                 config.Includes.Add("*.txt");
                 config.Excludes.Add("skip*");
-                Func<FileSetBuilderConfig, string[]> names = c => agent.GetFileSetAsync(c, agent.TransferContext).Result
+                Func<FileSetBuilderConfig, string[]> names = c => agent.GetFileSetAsync(c, context).Result
                     .Select(f => f.Path.Substring(folder.Length + 1)).OrderBy(n => n).ToArray();
 
                 Assert.Equal(new[] { "a.txt" }, names(config));
