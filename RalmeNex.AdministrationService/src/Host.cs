@@ -68,6 +68,11 @@ namespace RalmeNex.Services
 
         public void Stop(Args args)
         {
+            // As in a cycle, the web host and heartbeat stop, so the port is free for the domain that
+            // Start makes next.
+            if (_handle != null)
+                _handle.Stop();
+
             releaseAppDomain();
 
             _running = false;
