@@ -119,7 +119,9 @@ namespace RalmeNex.Services
 				{
 					trackTime();
 
-					if (performCycle())
+					Boolean? cycled = performCycle();
+
+					if (cycled == true)
 					{
 						if (_log.IsDebugEnabled)
                             _log.Debug("New AppDomain now in service; clearing patches directory.");
@@ -128,7 +130,7 @@ namespace RalmeNex.Services
 						// failure they stay in place while the backup is restored.
 						clearDirectory(AppHostHandle.ServicesPatchesPath);
 					}
-					else
+					else if (cycled == false)
 					{
                         if (_log.IsInfoEnabled)
                             _log.Info("Unable to bring new AppDomain into service; attempting to revert to previously running binaries.");
@@ -151,9 +153,10 @@ namespace RalmeNex.Services
 
 		/// <summary>
 		/// Backup must come before promotion, because promotion empties the services directory and
-		/// rollback copies the backup back. Returns false only when an exception escapes.
+		/// rollback copies the backup back. Returns false only when an exception escapes, and null
+		/// when no backup could be made: then the current files start again and the patches stay.
 		/// </summary>
-		private Boolean performCycle()
+		private Boolean? performCycle()
 		{
 			if (_log.IsDebugEnabled)
 				_log.DebugFormat("Performing AppDomain cycle on AppDomain [{0}]", AppDomain.CurrentDomain.SetupInformation.ApplicationName);
@@ -173,6 +176,11 @@ namespace RalmeNex.Services
 					// Starts from the promoted patches, or from the current files when none were
 					// pending.
 					startNewAppDomain();
+				}
+				else
+				{
+					startNewAppDomain();
+					return null;
 				}
 			}
 			catch (Exception ex)
