@@ -194,6 +194,12 @@ namespace RalmeNex.Services
 
 		private void reverseCycle()
 		{
+			// A domain that failed to start still has the services' assemblies loaded; it is unloaded
+			// before their files are swapped back.
+			if (_domain != null)
+				AppDomain.Unload(_domain);
+			releaseAppDomain();
+
 			Boolean rolledBackPatches = rollbackPatches();
 
 			if (rolledBackPatches)
@@ -302,7 +308,7 @@ namespace RalmeNex.Services
 		}
 
 		/// <summary>
-		/// Only drops references; the domain itself is unloaded in HandleTimer.
+		/// Only drops references; the domain itself is unloaded in HandleTimer and reverseCycle.
 		/// </summary>
 		private void releaseAppDomain()
         {
