@@ -137,6 +137,63 @@ namespace RalmeNex.Tests.AdminAgent
             Assert.DoesNotContain("broken.txt", current);
         }
 
+        /// <summary>
+        /// A backup that cannot be made (the earlier one cannot be kept: its time-stamped name is taken)
+        /// promotes nothing; the current files start again and the patches stay for the next cycle.
+        /// </summary>
+        [Fact]
+        public void CycleWithoutABackupRestartsTheCurrentFilesAndKeepsThePatches()
+        {
+            string services = Services("00:00:00", "");
+            File.WriteAllText(Path.Combine(services + "-patches", "patch.txt"), "new");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(services + "-backup").FullName, "old.txt"), "old");
+            DateTime now = DateTime.Now;
+            for (int i = -1; i < 120; i++)
+                Directory.CreateDirectory(services + "-backup-" + now.AddSeconds(i).ToString("yyyyMMddHHmmss")).CreateSubdirectory("taken");
+
+            string result = RunHost(services, () =>
+            {
+                using (new Started())
+                {
+                    DateTime started = Client().Get<AdministrationServiceInfoResponse>("/administrationserviceinfo").Info.LastCycleTime;
+                    Client().Post(new CycleAdministrationHost());
+                    ConfigDomain.Return(WaitForCycle(started));
+                }
+            });
+            string[] current = Directory.GetFiles(services).Select(Path.GetFileName).ToArray();
+            string[] patches = Directory.GetFiles(services + "-patches").Select(Path.GetFileName).ToArray();
+            Directory.Delete(Path.GetDirectoryName(services), true);
+
+            Assert.Equal("closed, reopened", result);
+            Assert.Contains("RalmeNex.Administration.dll", current);
+            Assert.DoesNotContain("patch.txt", current);
+            Assert.Equal(new[] { "patch.txt" }, patches);
+        }
+
+        /// <summary>Stop closes the port; a later Start opens it again from a new domain.</summary>
+        [Fact]
+        public void StopClosesThePortAndStartOpensItAgain()
+        {
+            string services = Services("00:00:00", "");
+            string result = RunHost(services, () =>
+            {
+                var host = new Host();
+                host.Start(null);
+                AppDomain first = Domain(host);
+                host.Stop(null);
+                string stopped = Answers();
+                host.Start(null);
+                ConfigDomain.Return(stopped + "|" + Answers());
+                AppDomain second = Domain(host);
+                host.Stop(null);
+                AppDomain.Unload(first);
+                AppDomain.Unload(second);
+            });
+            Directory.Delete(Path.GetDirectoryName(services), true);
+
+            Assert.Equal("closed|open", result);
+        }
+
         [Fact]
         public void HeartbeatReachesTheMaster()
         {
@@ -251,9 +308,28 @@ namespace RalmeNex.Tests.AdminAgent
             }
         }
 
+        private static AppDomain Domain(Host host)
+        {
+            return (AppDomain)typeof(Host).GetField("_domain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+        }
+
         private static JsonServiceClient Client()
         {
             return new JsonServiceClient(ConfigurationManager.AppSettings["test.baseUrl"]);
+        }
+
+        /// <summary>"open" when the info answers, else "closed".</summary>
+        private static string Answers()
+        {
+            try
+            {
+                Client().Get<AdministrationServiceInfoResponse>("/administrationserviceinfo");
+                return "open";
+            }
+            catch (WebException)
+            {
+                return "closed";
+            }
         }
 
         /// <summary>Polls the info until a new domain answers, noting whether the port closed meanwhile.</summary>
