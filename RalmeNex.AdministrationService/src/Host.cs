@@ -68,6 +68,11 @@ namespace RalmeNex.Services
 
         public void Stop(Args args)
         {
+            // As in a cycle, the web host and heartbeat stop, so the port is free for the domain that
+            // Start makes next.
+            if (_handle != null)
+                _handle.Stop();
+
             releaseAppDomain();
 
             _running = false;
@@ -114,7 +119,9 @@ namespace RalmeNex.Services
 				{
 					trackTime();
 
-					if (performCycle())
+					Boolean? cycled = performCycle();
+
+					if (cycled == true)
 					{
 						if (_log.IsDebugEnabled)
                             _log.Debug("New AppDomain now in service; clearing patches directory.");
@@ -123,7 +130,7 @@ namespace RalmeNex.Services
 						// failure they stay in place while the backup is restored.
 						clearDirectory(AppHostHandle.ServicesPatchesPath);
 					}
-					else
+					else if (cycled == false)
 					{
                         if (_log.IsInfoEnabled)
                             _log.Info("Unable to bring new AppDomain into service; attempting to revert to previously running binaries.");
@@ -146,9 +153,10 @@ namespace RalmeNex.Services
 
 		/// <summary>
 		/// Backup must come before promotion, because promotion empties the services directory and
-		/// rollback copies the backup back. Returns false only when an exception escapes.
+		/// rollback copies the backup back. Returns false only when an exception escapes, and null
+		/// when no backup could be made: then the current files start again and the patches stay.
 		/// </summary>
-		private Boolean performCycle()
+		private Boolean? performCycle()
 		{
 			if (_log.IsDebugEnabled)
 				_log.DebugFormat("Performing AppDomain cycle on AppDomain [{0}]", AppDomain.CurrentDomain.SetupInformation.ApplicationName);
@@ -169,6 +177,11 @@ namespace RalmeNex.Services
 					// pending.
 					startNewAppDomain();
 				}
+				else
+				{
+					startNewAppDomain();
+					return null;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -181,6 +194,12 @@ namespace RalmeNex.Services
 
 		private void reverseCycle()
 		{
+			// A domain that failed to start still has the services' assemblies loaded; it is unloaded
+			// before their files are swapped back.
+			if (_domain != null)
+				AppDomain.Unload(_domain);
+			releaseAppDomain();
+
 			Boolean rolledBackPatches = rollbackPatches();
 
 			if (rolledBackPatches)
@@ -289,7 +308,7 @@ namespace RalmeNex.Services
 		}
 
 		/// <summary>
-		/// Only drops references; the domain itself is unloaded in HandleTimer.
+		/// Only drops references; the domain itself is unloaded in HandleTimer and reverseCycle.
 		/// </summary>
 		private void releaseAppDomain()
         {
