@@ -120,15 +120,7 @@ namespace RalmeNex.Tests.AdminAgent
             string services = Services("00:00:00", "");
             File.WriteAllText(Path.Combine(services + "-patches", "broken.txt"), "no services here");
 
-            string result = RunHost(services, () =>
-            {
-                using (new Started())
-                {
-                    DateTime started = Client().Get<AdministrationServiceInfoResponse>("/administrationserviceinfo").Info.LastCycleTime;
-                    Client().Post(new CycleAdministrationHost());
-                    ConfigDomain.Return(WaitForCycle(started));
-                }
-            });
+            string result = RunHost(services, CycleOnce);
             string[] current = Directory.GetFiles(services).Select(Path.GetFileName).ToArray();
             Directory.Delete(Path.GetDirectoryName(services), true);
 
@@ -151,15 +143,7 @@ namespace RalmeNex.Tests.AdminAgent
             for (int i = -1; i < 120; i++)
                 Directory.CreateDirectory(services + "-backup-" + now.AddSeconds(i).ToString("yyyyMMddHHmmss")).CreateSubdirectory("taken");
 
-            string result = RunHost(services, () =>
-            {
-                using (new Started())
-                {
-                    DateTime started = Client().Get<AdministrationServiceInfoResponse>("/administrationserviceinfo").Info.LastCycleTime;
-                    Client().Post(new CycleAdministrationHost());
-                    ConfigDomain.Return(WaitForCycle(started));
-                }
-            });
+            string result = RunHost(services, CycleOnce);
             string[] current = Directory.GetFiles(services).Select(Path.GetFileName).ToArray();
             string[] patches = Directory.GetFiles(services + "-patches").Select(Path.GetFileName).ToArray();
             Directory.Delete(Path.GetDirectoryName(services), true);
@@ -329,6 +313,17 @@ namespace RalmeNex.Tests.AdminAgent
             catch (WebException)
             {
                 return "closed";
+            }
+        }
+
+        /// <summary>Asks the started host for one cycle and returns what <see cref="WaitForCycle"/> saw.</summary>
+        private static void CycleOnce()
+        {
+            using (new Started())
+            {
+                DateTime started = Client().Get<AdministrationServiceInfoResponse>("/administrationserviceinfo").Info.LastCycleTime;
+                Client().Post(new CycleAdministrationHost());
+                ConfigDomain.Return(WaitForCycle(started));
             }
         }
 
