@@ -2127,7 +2127,7 @@ namespace RalmeNex.Messaging
                         _log.Warn("Configuration error: some handler designates that it supports the Application protocol, but it does not support the appropriate interfaces.");
                     }
 
-                    if (_appMsgSink != null)
+                    if (_appMsgSink != null && _controller == null)
                     {
                         _controller = new MessageController();
                     }
