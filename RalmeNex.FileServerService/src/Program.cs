@@ -452,7 +452,7 @@ namespace RalmeNex.Transfer
                                 listenerIpAddresses = Dns.GetHostAddresses(uri.Host);
                             }
 
-                            // if there's more than one, list them and exit
+                            // if there's more than one, list them; the first one is tested below
                             if (listenerIpAddresses != null && listenerIpAddresses.Length > 1)
                             {
                                 Console.Write("Listener URL resolved to multiple IP Addresses.");
@@ -462,14 +462,10 @@ namespace RalmeNex.Transfer
                                 {
                                     Console.WriteLine("{0}", ipAddress);
                                 }
-                                // Returning here also skips the crypto and listener prompts and
-                                // the final save, so every value entered so far is discarded.
-                                return;
                             }
 
-                            // At this point the resolved array holds exactly one address: more
-                            // than one returned above, and DNS resolution that yields nothing
-                            // throws rather than returning an empty array.
+                            // At this point the resolved array holds at least one address: DNS
+                            // resolution that yields nothing throws rather than returning an empty array.
                             listenerIp = listenerIpAddresses[0];
                         }
 
