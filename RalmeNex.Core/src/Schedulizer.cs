@@ -761,8 +761,9 @@ namespace RalmeNex
 				}
 				businessDay = businessDay.AddDays(1);
 
-				// This loop never ends if no date can ever be a business day, for example with no
-				// business weekdays or operational days that never match.
+				// If no later date can be a business day, for example with no business weekdays or
+				// operational days that never match again, the search runs to DateTime's last date
+				// and AddDays throws ArgumentOutOfRangeException.
 				while (!IsABusinessDay(businessDay))
 				{
 					if (businessDay.DayOfWeek == DayOfWeek.Sunday)
