@@ -407,6 +407,26 @@ namespace RalmeNex.Tests.Core
             Assert.Equal(new[] { "none://b/mc" }, message.FailedRecipients.Distinct());
         }
 
+        [Fact]
+        public void AStoppedMessageControllerStartsAgainAsTheSameInstance()
+        {
+            string dir = ConfigDomain.NewTempDir();
+            string result = ConfigDomain.Run("<?xml version=\"1.0\"?><configuration><configSections>" +
+                "<section name=\"jaguar.messaging\" type=\"RalmeNex.Configuration.MessageControllerConfigSection, RalmeNex.Core\"/></configSections>" +
+                "<jaguar.messaging enabled=\"true\" rootPath=\"" + dir + "\"><queues><queue name=\"system\"><messageConfigs><message messageType=\"SystemStatus\"><protocolRefs><ref protocol=\"app\"/></protocolRefs></message></messageConfigs></queue></queues>" +
+                "<protocols><protocol name=\"app\" protocol=\"Application\" handlerType=\"RalmeNex.Messaging.Handlers.ApplicationMessageSink, RalmeNex.Core\"/></protocols>" +
+                "</jaguar.messaging></configuration>", () =>
+            {
+                MessageController controller = MessageController.Instance;
+                controller.Start();
+                controller.Stop();
+                controller.Start();
+                ConfigDomain.Return((MessageController.Instance == controller) + "|" + (MessageController.Instance.ApplicationMessageHandler as MessageHandler).Controller.Equals(controller));
+                controller.Stop();
+            }, dir);
+            Assert.Equal("True|True", result);
+        }
+
         class Item : WELROZOAutoKeyedBase
         {
             public Item Transaction { get; set; }
