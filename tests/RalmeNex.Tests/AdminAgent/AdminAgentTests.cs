@@ -181,7 +181,7 @@ namespace RalmeNex.Tests.AdminAgent
         [Fact]
         public void HeartbeatReachesTheMaster()
         {
-            string services = Services("00:00:01", string.Format("http://127.0.0.1:{0}/", Web.WebHostFixture.FreePort()));
+            string services = Services("00:01:00", string.Format("http://127.0.0.1:{0}/", Web.WebHostFixture.FreePort()));
             string baseUrl = BaseUrl(services);
 
             string body = RunHost(services, () => ConfigDomain.Return(ReceiveHeartbeat(20000)));
